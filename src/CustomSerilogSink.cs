@@ -46,7 +46,8 @@ public class CustomSerilogSink : ILogEventSink, IDisposable
             null);
         _apiFormatter = new EcsJsonFormatter();
 
-        _backgroundSender = Task.Factory.StartNew(() => SendLoop(_cts.Token), TaskCreationOptions.LongRunning);
+        // Unwrap gives the task of the loop itself, so Dispose waits until the last batch is sent.
+        _backgroundSender = Task.Factory.StartNew(() => SendLoop(_cts.Token), TaskCreationOptions.LongRunning).Unwrap();
     }
 
     /// <summary>
@@ -140,13 +141,19 @@ public class CustomSerilogSink : ILogEventSink, IDisposable
             }
         }
 
-        // After cancellation only the buffer is sent; lines still in the queue are not taken.
+        // After cancellation the lines still in the queue join the buffer, and all of it is sent
+        // once more without the cancelled token.
+        while (_queue.TryTake(out var pending))
+        {
+            try { buffer.Add(JsonConvert.DeserializeObject<CustomLog>(pending)); } catch { }
+        }
+
         if (buffer.Count > 0)
-            await SendBatchAsync(buffer);
+            await SendBatchAsync(buffer, CancellationToken.None);
     }
 
 
-    private async Task SendBatchAsync(System.Collections.Generic.List<CustomLog> logs)
+    private async Task SendBatchAsync(System.Collections.Generic.List<CustomLog> logs, CancellationToken? token = null)
     {
         int attempt = 0;
         // Only exceptions are retried, up to 3 attempts with 1, 2 and 3 s waits; a non-success
@@ -160,7 +167,7 @@ public class CustomSerilogSink : ILogEventSink, IDisposable
                     Encoding.UTF8,
                     "application/json");
 
-                var response = await _httpClient.PostAsync(_endpoint, content, _cts.Token);
+                var response = await _httpClient.PostAsync(_endpoint, content, token ?? _cts.Token);
                 if (!response.IsSuccessStatusCode)
                 {
                     var body = await response.Content.ReadAsStringAsync();

@@ -75,10 +75,15 @@ public class TemplateEngine
             string condition = match.Groups[1].Value.Trim();
             string content = match.Groups[2].Value;
             string nextPart = match.Groups[3].Value;
+            // An else branch is the text after this match up to the first endif.
+            var elseMatch = nextPart == "else"
+                ? new Regex(Regex.Escape(match.Value) + @"(.*?){{ endif }}", RegexOptions.Singleline).Match(template)
+                : null;
 
             if (EvaluateCondition(condition, context))
             {
-                template = template.Replace(match.Value, content);
+                // A true condition keeps its body and drops the else branch with its endif.
+                template = template.Replace(elseMatch?.Success == true ? elseMatch.Value : match.Value, content);
             }
             else if (nextPart == "elseif")
             {
@@ -101,11 +106,9 @@ public class TemplateEngine
             }
             else if (nextPart == "else")
             {
-                var elseRegex = new Regex(@"{{ else }}(.*?){{ endif }}", RegexOptions.Singleline);
-                var elseMatch = elseRegex.Match(template);
                 if (elseMatch.Success)
                 {
-                    template = template.Replace(match.Value + elseMatch.Value, elseMatch.Groups[1].Value);
+                    template = template.Replace(elseMatch.Value, elseMatch.Groups[1].Value);
                 }
             }
             else

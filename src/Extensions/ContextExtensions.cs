@@ -63,7 +63,7 @@ public static class ContextExtensions
           logging.AddConsoleFormatter<CustomJsonConsoleFormatter, Microsoft.Extensions.Logging.Console.ConsoleFormatterOptions>();
         })
         .AddHttpClient() // Adiciona o suporte a IHttpClientFactory
-        .AddTransient<IHttpClientService, HttpClientService>() // <-- registro
+        .AddTransient<IHttpClientService, HttpClientServiceV2>() // <-- registro
         .AddTransient<IElasticSearchLogAnalyticsService, ElasticSearchLogAnalyticsService>() // <-- registro
         .BuildServiceProvider();
 

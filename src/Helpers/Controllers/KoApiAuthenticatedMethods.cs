@@ -43,7 +43,7 @@ namespace obrono.lib.helpers.Helpers.Controllers
 
         protected string? GetAccountId()
         {
-            return User?.GetClientId();
+            return User?.GetAccountId();
         }
 
         protected List<string>? GetUserRoles()

@@ -81,8 +81,9 @@ public class KoManagerPageModel<T> : PageModel
         public override void OnPageHandlerExecuting(PageHandlerExecutingContext context)
         {
             CurrentCulture = System.Globalization.CultureInfo.CurrentCulture.Name;
-            // The same encoded value goes to both redirects and to ViewData["ReturnUrl"].
-            var returnUrl = WebUtility.UrlEncode(RequestHelper.CurrentUrlEncoded(HttpContext));
+            // The same value goes to both redirects, which encode it once as a route value, and to
+            // ViewData["ReturnUrl"].
+            var returnUrl = RequestHelper.CurrentUrl(HttpContext);
             var authenticated = context.HttpContext.User.Identity?.IsAuthenticated ?? false;
 
             (bool hasAttrAnon, bool hasAttrAnonPage) = CheckAttribute<AllowAnonymousAttribute>(context);
@@ -128,10 +129,10 @@ public class KoManagerPageModel<T> : PageModel
 
             // Started only after both redirect checks pass. It is disposed with a null check in
             // OnPageHandlerExecuted, because a redirected request may leave it unset.
-            _requestTimer = _logger.MeasureTime($"Page: {url}", categorizationKeys: ["request"]);
+            _requestTimer = _logger.MeasureTime($"Page: {url}", tags: ["request"]);
 
             _logger.LogInformation(
-                message: "Begin Page Handler",
+                operationName: "Begin Page Handler",
                 additionalData: new
                 {
                     Headers = headers,
@@ -142,7 +143,7 @@ public class KoManagerPageModel<T> : PageModel
                     Url = url,
                     Authenticated = authenticated
                 },
-                categorizationKeys: ["request"]);
+                tags: ["request"]);
 
             base.OnPageHandlerExecuting(context);
         }
@@ -164,8 +165,8 @@ public class KoManagerPageModel<T> : PageModel
                 context.ExceptionHandled = true;
 
                 _logger.LogError(
-                    exception: context.Exception,
-                    message: "Unhandled exception in Razor Page",
+                    ex: context.Exception,
+                    operationName: "Unhandled exception in Razor Page",
                     additionalData: new
                     {
                         Headers = headers,
@@ -188,7 +189,7 @@ public class KoManagerPageModel<T> : PageModel
             }
             else
             {
-                _logger.LogInformation(message: "End Page Handler",
+                _logger.LogInformation(operationName: "End Page Handler",
                    additionalData: new
                    {
                        Headers = headers,
@@ -197,7 +198,7 @@ public class KoManagerPageModel<T> : PageModel
                        Method = context.HttpContext.Request.Method,
                        DisplayUrl = displayUrl
                    },
-                   categorizationKeys: ["response"]);
+                   tags: ["response"]);
             }
 
             _requestTimer?.Dispose();
@@ -242,7 +243,7 @@ public class KoManagerPageModel<T> : PageModel
         }
         protected string? GetAccountId()
         {
-            return GetClientId();
+            return User?.GetAccountId();
         }
         protected List<string>? GetUserRoles()
         {
@@ -280,7 +281,7 @@ public class KoManagerPageModel<T> : PageModel
             if (httpClientService is null)
             {
                 _logger.LogWarning(
-                    message: "IHttpClientService not available to invalidate storefront cache",
+                    operationName: "IHttpClientService not available to invalidate storefront cache",
                     additionalData: new
                     {
                         Domain = domain,
@@ -299,24 +300,24 @@ public class KoManagerPageModel<T> : PageModel
                 var invalidateResult = await httpClientService.GetRequest<object, object>(invalidateUrl).ConfigureAwait(false);
                 // Only a success status returns early. A non-success status or an exception falls
                 // through to the legacy reload below.
-                if (invalidateResult.response?.IsSuccessStatusCode == true)
+                if (invalidateResult.Result?.IsSuccessStatusCode == true)
                 {
                     return;
                 }
 
                 _logger.LogWarning(
-                    message: "Storefront cache invalidation endpoint returned non-success",
+                    operationName: "Storefront cache invalidation endpoint returned non-success",
                     additionalData: new
                     {
                         Url = invalidateUrl,
-                        StatusCode = (int?)invalidateResult.response?.StatusCode,
+                        StatusCode = (int?)invalidateResult.Result?.StatusCode,
                         Features = validFeatures
                     });
             }
             catch (Exception ex)
             {
                 _logger.LogWarning(
-                    message: "Storefront cache invalidation endpoint failed",
+                    operationName: "Storefront cache invalidation endpoint failed",
                     additionalData: new
                     {
                         Url = invalidateUrl,
@@ -335,7 +336,7 @@ public class KoManagerPageModel<T> : PageModel
             catch (Exception ex)
             {
                 _logger.LogWarning(
-                    message: "Storefront legacy cache reload fallback failed",
+                    operationName: "Storefront legacy cache reload fallback failed",
                     additionalData: new
                     {
                         Url = legacyReloadUrl,

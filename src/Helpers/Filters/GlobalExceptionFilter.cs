@@ -38,7 +38,7 @@ namespace obrono.lib.helpers.Helpers.Filters
 
             _logger.LogCustomAsync(log);
 
-            context.Result = new ObjectResult(new ApiResponseErrors(_configuration["Program:AppVersion"], 500, new List<Error> { new("An internal error occurred.") }));
+            context.Result = new ObjectResult(new ApiResponseErrors(_configuration["Program:AppVersion"], 500, new List<Error> { new("An internal error occurred.") })) { StatusCode = 500 };
 
             // Without this flag the exception keeps propagating after the filter runs.
             context.ExceptionHandled = true;

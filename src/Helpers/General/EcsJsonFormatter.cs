@@ -5,11 +5,18 @@ using Newtonsoft.Json;
 
 using Serilog.Events;
 using Serilog.Formatting;
+using Serilog.Formatting.Display;
 
 namespace obrono.lib.helpers.Helpers.General;
 
 public class EcsJsonFormatter : ITextFormatter
 {
+    /// <summary>
+    /// Renders the message with string values as they are ("l"), where RenderMessage() would quote
+    /// them.
+    /// </summary>
+    private static readonly MessageTemplateTextFormatter MessageFormatter = new("{Message:l}");
+
     public void Format(LogEvent logEvent, TextWriter output)
     {
         // Formatting.None keeps each event on one line.
@@ -23,7 +30,9 @@ public class EcsJsonFormatter : ITextFormatter
 
         // message
         writer.WritePropertyName("message");
-        writer.WriteValue(logEvent.RenderMessage());
+        using var message = new StringWriter();
+        MessageFormatter.Format(logEvent, message);
+        writer.WriteValue(message.ToString());
 
         // log.level
         writer.WritePropertyName("log.level");

@@ -2,8 +2,6 @@ using System.Net.Http.Json;
 using Microsoft.Extensions.Caching.Distributed;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Configuration;
-using obrono.lib.helpers.Constants;
-using obrono.lib.helpers.Enums;
 using obrono.lib.helpers.Extensions;
 using obrono.lib.helpers.Models.Response;
 using obrono.lib.helpers.Models.Response.Torlelin;
@@ -45,7 +43,7 @@ public static class GetKoToken
             var baseUrl = UrlBaseApiHelper.GetBaseApiUrl(configuration, "api-security");
             var url = $"{baseUrl}/basic/authentication";
             var response = await httpClientService.PostRequest<string, AuthenticatedView, object>(url, configuration["Security:MasterToken"]).ConfigureAwait(false);
-            if (!response.responseMessage.IsSuccessStatusCode)
+            if (!response.Result.IsSuccessStatusCode)
             {
                 // If the login fails, an unexpired cached token is still returned unless the
                 // caller forced a refresh. Otherwise the result is null, which callers must
@@ -58,7 +56,7 @@ public static class GetKoToken
                 return null;
             }
 
-            var token = response.customResult?.token;
+            var token = response.Ok?.token;
             if (string.IsNullOrWhiteSpace(token))
             {
                 if (_cachedToken != null && DateTime.UtcNow < _cacheExpires && !overwriteCache)

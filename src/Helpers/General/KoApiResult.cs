@@ -2,6 +2,7 @@ using obrono.lib.helpers.Models.Response;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
+using System.Net;
 
 namespace obrono.lib.helpers.Helpers.General;
 
@@ -156,5 +157,18 @@ public class CustomInternalServerErrorResult : ObjectResult
             new List<Error> { new(errorMessage) }))
     {
         StatusCode = 500;
+    }
+}
+
+/// <summary>
+/// Any status in the error envelope; a null message gives an empty error list.
+/// </summary>
+public class AnyErrorResult : ObjectResult
+{
+    public AnyErrorResult(IConfiguration configuration, HttpStatusCode statusCode, string? errorMessage) : base(
+        new ApiResponseErrors(configuration["Program:AppVersion"], (int)statusCode,
+            errorMessage is null ? new List<Error>() : new List<Error> { new(errorMessage) }))
+    {
+        StatusCode = (int)statusCode;
     }
 }

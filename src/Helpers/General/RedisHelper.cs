@@ -1,5 +1,3 @@
-using obrono.lib.helpers.Models.Redis;
-using obrono.lib.helpers.Services.General;
 using obrono.lib.helpers.Services.Interfaces.General;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.Http;

@@ -25,9 +25,9 @@ namespace MvcManagerKo.Controllers
 
         private string GetResultStr(string type, string msg)
         {
-            // Hand-built JSON; only double quotes in msg are escaped, e.g. say "hi" is written as
-            // say \"hi\".
-            return $"{{\"res\":\"{type}\",\"msg\":\"{msg.Replace("\"", "\\\"")}\"}}";
+            // Hand-built JSON; backslashes and double quotes in msg are escaped, e.g. say "hi" is
+            // written as say \"hi\" and C:\x as C:\\x.
+            return $"{{\"res\":\"{type}\",\"msg\":\"{msg.Replace("\\", "\\\\").Replace("\"", "\\\"")}\"}}";
         }
     }
 }

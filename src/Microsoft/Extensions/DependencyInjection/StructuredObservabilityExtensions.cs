@@ -1,3 +1,4 @@
+using obrono.lib.helpers.Helpers.Extensions;
 using obrono.lib.helpers.Services.Repositories.General;
 using Microsoft.Extensions.Configuration;
 using Npgsql;
@@ -19,7 +20,7 @@ public static class StructuredObservabilityExtensions
     /// Unlike the copy in MemoryExtensions, there is no "local" case, so "local" is reported as
     /// "dev" here.
     /// </summary>
-    private static string NormalizeEnvironment(string environment)
+    internal static string NormalizeEnvironment(string environment)
     {
         if (!string.IsNullOrWhiteSpace(environment))
         {
@@ -34,9 +35,17 @@ public static class StructuredObservabilityExtensions
         return environment?.ToLower() ?? "dev";
     }
 
+    /// <summary>
+    /// The OTLP endpoint for log records: "OpenTelemetry:GrpcOtlpEndpoint" when it is an absolute
+    /// URI, else null, and then no log record is exported.
+    /// </summary>
+    internal static Uri? ResolveOtlpEndpoint(IConfiguration configuration)
+        => Uri.TryCreate(configuration["OpenTelemetry:GrpcOtlpEndpoint"], UriKind.Absolute, out var endpoint) ? endpoint : null;
+
     public static IServiceCollection AddStructuredLoggingAndTracing(this IServiceCollection services, IConfiguration configuration)
     {
         services.AddSingleton(typeof(ILogService<>), typeof(LogService<>));
+        services.AddLogging(logging => OtelLogging.Add(logging, configuration));
 
         var serviceName = configuration["Logging:ProductInformation:ProductName"] ?? "undefined";
         var serviceVersion = configuration["Program:AppVersion"] ?? "0.1.0";

@@ -3,6 +3,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using obrono.lib.helpers.Helpers.General;
 using obrono.lib.helpers.Logging;
+using ExecutionContext = obrono.lib.helpers.Logging.ExecutionContext;
 using obrono.lib.helpers.Models;
 using obrono.lib.helpers.Models.Response;
 using obrono.lib.helpers.Services.Interfaces.General;

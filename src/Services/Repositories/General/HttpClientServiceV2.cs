@@ -301,28 +301,28 @@ public class HttpClientServiceV2(
         return (response, model, default);
     }
 
-    public Task<(HttpResponseMessage response, TOk model, TErrors errors)> GetRequest<TOk, TErrors>(string uri, Dictionary<string, string> headers = null, bool ignoreHttpError = false, string? certificatePath = null)
+    public Task<(HttpResponseMessage Result, TOk Ok, TErrors Errors)> GetRequest<TOk, TErrors>(string uri, Dictionary<string, string> headers = null, bool ignoreHttpError = false, string? certificatePath = null)
         => GetRequestAsync<TOk, TErrors>(uri, headers, ignoreHttpError, certificatePath);
 
-    public async Task<(HttpResponseMessage response, TOk model, TErrors errors)> GetRequestAsync<TOk, TErrors>(string uri, Dictionary<string, string> headers = null, bool ignoreHttpError = false, string? certificatePath = null, CancellationToken cancellationToken = default)
+    public async Task<(HttpResponseMessage Result, TOk Ok, TErrors Errors)> GetRequestAsync<TOk, TErrors>(string uri, Dictionary<string, string> headers = null, bool ignoreHttpError = false, string? certificatePath = null, CancellationToken cancellationToken = default)
         => await SendJsonAsync<object, TOk, TErrors>(HttpMethod.Get, uri, null, headers, ignoreHttpError, certificatePath, null, null, cancellationToken).ConfigureAwait(false);
 
-    public Task<(HttpResponseMessage response, TOk model, TErrors errors)> DeleteRequest<TOk, TErrors>(string uri, Dictionary<string, string> headers = null, bool ignoreHttpError = false, string? certificatePath = null)
+    public Task<(HttpResponseMessage Result, TOk Ok, TErrors Errors)> DeleteRequest<TOk, TErrors>(string uri, Dictionary<string, string> headers = null, bool ignoreHttpError = false, string? certificatePath = null)
         => DeleteRequestAsync<TOk, TErrors>(uri, headers, ignoreHttpError, certificatePath);
 
-    public async Task<(HttpResponseMessage response, TOk model, TErrors errors)> DeleteRequestAsync<TOk, TErrors>(string uri, Dictionary<string, string> headers = null, bool ignoreHttpError = false, string? certificatePath = null, CancellationToken cancellationToken = default)
+    public async Task<(HttpResponseMessage Result, TOk Ok, TErrors Errors)> DeleteRequestAsync<TOk, TErrors>(string uri, Dictionary<string, string> headers = null, bool ignoreHttpError = false, string? certificatePath = null, CancellationToken cancellationToken = default)
         => await SendJsonAsync<object, TOk, TErrors>(HttpMethod.Delete, uri, null, headers, ignoreHttpError, certificatePath, null, null, cancellationToken).ConfigureAwait(false);
 
-    public Task<(HttpResponseMessage response, TOk model, TErrors errors)> PostRequest<TIn, TOk, TErrors>(string uri, TIn content, Dictionary<string, string> headers = null, string? certificatePath = null)
+    public Task<(HttpResponseMessage Result, TOk Ok, TErrors Errors)> PostRequest<TIn, TOk, TErrors>(string uri, TIn content, Dictionary<string, string> headers = null, string? certificatePath = null)
         => PostRequestAsync<TIn, TOk, TErrors>(uri, content, headers, certificatePath);
 
-    public async Task<(HttpResponseMessage response, TOk model, TErrors errors)> PostRequestAsync<TIn, TOk, TErrors>(string uri, TIn content, Dictionary<string, string> headers = null, string? certificatePath = null, CancellationToken cancellationToken = default)
+    public async Task<(HttpResponseMessage Result, TOk Ok, TErrors Errors)> PostRequestAsync<TIn, TOk, TErrors>(string uri, TIn content, Dictionary<string, string> headers = null, string? certificatePath = null, CancellationToken cancellationToken = default)
         => await SendJsonAsync<TIn, TOk, TErrors>(HttpMethod.Post, uri, content, headers, false, certificatePath, null, null, cancellationToken).ConfigureAwait(false);
 
-    public Task<(HttpResponseMessage response, TOk model, TErrors errors)> PutRequest<TIn, TOk, TErrors>(string uri, TIn content, Dictionary<string, string> headers = null, string? certificatePath = null)
+    public Task<(HttpResponseMessage Result, TOk Ok, TErrors Errors)> PutRequest<TIn, TOk, TErrors>(string uri, TIn content, Dictionary<string, string> headers = null, string? certificatePath = null)
         => PutRequestAsync<TIn, TOk, TErrors>(uri, content, headers, certificatePath);
 
-    public async Task<(HttpResponseMessage response, TOk model, TErrors errors)> PutRequestAsync<TIn, TOk, TErrors>(string uri, TIn content, Dictionary<string, string> headers = null, string? certificatePath = null, CancellationToken cancellationToken = default)
+    public async Task<(HttpResponseMessage Result, TOk Ok, TErrors Errors)> PutRequestAsync<TIn, TOk, TErrors>(string uri, TIn content, Dictionary<string, string> headers = null, string? certificatePath = null, CancellationToken cancellationToken = default)
     {
         var (response, model, errors) = await SendJsonAsync<TIn, TOk, TErrors>(HttpMethod.Put, uri, content, headers, false, certificatePath, null, null, cancellationToken).ConfigureAwait(false);
 
@@ -339,10 +339,10 @@ public class HttpClientServiceV2(
         return (response, model, errors);
     }
 
-    public Task<(HttpResponseMessage response, TOk model, ApiResponseErrors errors)> PutRequestErrorDefault<TIn, TOk>(string uri, TIn content, Dictionary<string, string>? headers = null, string? certificatePath = null)
+    public Task<(HttpResponseMessage Result, TOk Ok, ApiResponseErrors Errors)> PutRequestErrorDefault<TIn, TOk>(string uri, TIn content, Dictionary<string, string>? headers = null, string? certificatePath = null)
         => PutRequestErrorDefaultAsync<TIn, TOk>(uri, content, headers, certificatePath);
 
-    public async Task<(HttpResponseMessage response, TOk model, ApiResponseErrors errors)> PutRequestErrorDefaultAsync<TIn, TOk>(string uri, TIn content, Dictionary<string, string>? headers = null, string? certificatePath = null, CancellationToken cancellationToken = default)
+    public async Task<(HttpResponseMessage Result, TOk Ok, ApiResponseErrors Errors)> PutRequestErrorDefaultAsync<TIn, TOk>(string uri, TIn content, Dictionary<string, string>? headers = null, string? certificatePath = null, CancellationToken cancellationToken = default)
     {
         // ignoreHttpError is true, so every body, whether the status failed or not, is parsed as
         // TOk.
@@ -354,10 +354,10 @@ public class HttpClientServiceV2(
         return (response, model, default);
     }
 
-    public Task<(HttpResponseMessage response, TOk model, TErrors errors)> PostFormRequest<TOk, TErrors>(string uri, Dictionary<string, string> content, Dictionary<string, string> headers = null, string? certificatePath = null)
+    public Task<(HttpResponseMessage Result, TOk Ok, TErrors Errors)> PostFormRequest<TOk, TErrors>(string uri, Dictionary<string, string> content, Dictionary<string, string> headers = null, string? certificatePath = null)
         => PostFormRequestAsync<TOk, TErrors>(uri, content, headers, certificatePath);
 
-    public async Task<(HttpResponseMessage response, TOk model, TErrors errors)> PostFormRequestAsync<TOk, TErrors>(string uri, Dictionary<string, string> content, Dictionary<string, string> headers = null, string? certificatePath = null, CancellationToken cancellationToken = default)
+    public async Task<(HttpResponseMessage Result, TOk Ok, TErrors Errors)> PostFormRequestAsync<TOk, TErrors>(string uri, Dictionary<string, string> content, Dictionary<string, string> headers = null, string? certificatePath = null, CancellationToken cancellationToken = default)
     {
         // Null content is sent as an empty form body.
         var formData = new FormUrlEncodedContent(content ?? new Dictionary<string, string>());
@@ -371,10 +371,10 @@ public class HttpClientServiceV2(
     /// <param name="formData">A dictionary of form data to post</param>
     /// <param name="fileName">The name of the file to post</param>
     /// <param name="httpContext">Your current context from the controller action</param>
-    public Task<(HttpResponseMessage response, TOk model, TErrors errors)> PostFormRequest<TOk, TErrors>(string uri, Dictionary<string, string> formData, string? fileName = null, HttpContext? httpContext = null, Dictionary<string, string>? headers = null, string? certificatePath = null)
+    public Task<(HttpResponseMessage Result, TOk Ok, TErrors Errors)> PostFormRequest<TOk, TErrors>(string uri, Dictionary<string, string> formData, string? fileName = null, HttpContext? httpContext = null, Dictionary<string, string>? headers = null, string? certificatePath = null)
         => PostFormRequestAsync<TOk, TErrors>(uri, formData, fileName, httpContext, headers, certificatePath);
 
-    public async Task<(HttpResponseMessage response, TOk model, TErrors errors)> PostFormRequestAsync<TOk, TErrors>(string uri, Dictionary<string, string> formData, string? fileName = null, HttpContext? httpContext = null, Dictionary<string, string>? headers = null, string? certificatePath = null, CancellationToken cancellationToken = default)
+    public async Task<(HttpResponseMessage Result, TOk Ok, TErrors Errors)> PostFormRequestAsync<TOk, TErrors>(string uri, Dictionary<string, string> formData, string? fileName = null, HttpContext? httpContext = null, Dictionary<string, string>? headers = null, string? certificatePath = null, CancellationToken cancellationToken = default)
     {
         using var httpClient = CreateHttpClient(certificatePath);
         AddHeaders(httpClient, headers);

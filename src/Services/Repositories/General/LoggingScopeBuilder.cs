@@ -53,9 +53,10 @@ public static class LoggingScopeBuilder
         if (tags != null && tags.Any())
             items.Add(new("Tags", string.Join(",", tags)));
 
-        // The whole object is stored as one JSON string, not flattened into separate fields.
+        // The whole object is stored as one JSON string, not flattened into separate fields, with
+        // secret-named values redacted and the size capped by LogPayload.
         if (additionalData != null)
-            items.Add(new("AdditionalData", JsonConvert.SerializeObject(additionalData)));
+            items.Add(new("AdditionalData", LogPayload.Serialize(additionalData)));
 
         if (exception != null)
             items.Add(new("ErrorMessage", exception?.Message));
