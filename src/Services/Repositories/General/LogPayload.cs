@@ -224,13 +224,14 @@ namespace obrono.lib.helpers.Services.Repositories.General
         /// <summary>
         /// Reference loops are skipped rather than thrown, so a cyclic object graph
         /// degrades to output rather than an exception, and any other serialization
-        /// error is marked handled so the remaining members are still written.
+        /// error is marked handled so the remaining members are still written. The cap is not
+        /// such an error: it ends the serialization so that Serialize marks the cut.
         /// </summary>
         private static readonly JsonSerializerSettings Settings = new () {
             ReferenceLoopHandling = ReferenceLoopHandling.Ignore,
             ContractResolver = new RedactingContractResolver(),
             Converters = { new DictionaryRedactionConverter() },
-            Error = ( _ , args ) => args.ErrorContext.Handled = true
+            Error = ( _ , args ) => args.ErrorContext.Handled = args.ErrorContext.Error is not PayloadLimitException
         };
 
         /// <summary>

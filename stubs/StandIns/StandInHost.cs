@@ -1,0 +1,22 @@
+namespace StandIns;
+
+/// <summary>
+/// Builds the one app that holds every stand-in. Each part keeps its state in memory, as a
+/// singleton of this app, and maps its own routes.
+/// </summary>
+public static class StandInHost
+{
+    public static WebApplication Create(string[] args)
+    {
+        var builder = WebApplication.CreateBuilder(args);
+        builder.Services.AddSingleton<SecurityStandIn>();
+        builder.Services.AddSingleton<LogApiStandIn>();
+        builder.Services.AddSingleton<SearchStandIn>();
+
+        var app = builder.Build();
+        app.Services.GetRequiredService<LogApiStandIn>().Map(app);
+        app.Services.GetRequiredService<SecurityStandIn>().Map(app);
+        app.Services.GetRequiredService<SearchStandIn>().Map(app);
+        return app;
+    }
+}

@@ -1,0 +1,177 @@
+using System.Text.Json.Nodes;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+using obrono.lib.helpers.Helpers.Extensions;
+using obrono.lib.helpers.Helpers.General;
+using obrono.lib.helpers.Helpers.Logging;
+using obrono.lib.helpers.Models.Log;
+using obrono.lib.helpers.Services.Repositories.General;
+using obrono.lib.helpers.Tests.Support;
+using OpenTelemetry.Logs;
+using OpenTelemetry.Trace;
+using Serilog;
+using StandIns;
+using ExecutionContext = obrono.lib.helpers.Logging.ExecutionContext;
+
+namespace obrono.lib.helpers.Tests;
+
+/// <summary>J1 (structured logging), J2 (Serilog pipeline to the log API) and J3 (OpenTelemetry wiring).</summary>
+public class LoggingTests(StandInServer standIns) : IClassFixture<StandInServer>
+{
+    private static IConfiguration Configuration() => new ConfigurationBuilder()
+        .AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["Logging:ProductInformation:ProductName"] = "orders",
+            ["Logging:ProductInformation:ProductVersion"] = "2.0.0",
+            ["OpenTelemetry:GrpcOtlpEndpoint"] = "http://127.0.0.1:4317"
+        })
+        .Build();
+
+    private static ServiceProvider Services(CapturedLogs logs)
+    {
+        var configuration = Configuration();
+        var services = new ServiceCollection().AddSingleton(configuration);
+        services.AddStructuredLoggingAndTracing(configuration);
+        services.AddLogging(logging => logging.AddProvider(logs));
+        return services.BuildServiceProvider();
+    }
+
+    private sealed class Worker(ILogService<Worker> logService) : LogBaseService<Worker>(logService)
+    {
+        public void Run()
+        {
+            using (MeasureTime("worker run"))
+                LogWarning("worker warned", new { step = 1 });
+        }
+    }
+
+    [Fact]
+    public async Task Log_service_writes_scoped_entries_timings_and_custom_records()
+    {
+        var logs = new CapturedLogs();
+        using var provider = Services(logs);
+        var log = provider.GetRequiredService<ILogService<LoggingTests>>();
+
+        log.LogInformation("order saved", new { orderId = 5 }, ["orders"]);
+        using (log.MeasureTime("slow step", "perf")) { }
+        await log.LogCustomAsync(new LogResult { OperationName = "custom op", LogLevel = LogLevel.Warning, ElapsedMilliseconds = 12 });
+        log.LogError(new InvalidOperationException("bad"), "failed op");
+        new Worker(provider.GetRequiredService<ILogService<Worker>>()).Run();
+
+        var saved = logs.Entries.Single(e => e.Message == "order saved");
+        Assert.Equal("application", saved.Scope["EventCategory"]);
+        Assert.Equal("orders", saved.Scope["ServiceName"]);
+        Assert.Equal("2.0.0", saved.Scope["ServiceVersion"]);
+        Assert.Equal("orders", saved.Scope["Tags"]);
+        Assert.Equal("{\"orderId\":5}", saved.Scope["AdditionalData"]);
+
+        var timing = logs.Entries.Single(e => e.Message == "slow step");
+        Assert.Equal("performance", timing.Scope["EventCategory"]);
+        Assert.True(timing.Scope.ContainsKey("EventDuration"));
+
+        var custom = logs.Entries.Single(e => e.Message == "custom op");
+        Assert.Equal(LogLevel.Warning, custom.Level);
+        Assert.Equal("custom", custom.Scope["EventCategory"]);
+        Assert.Equal("12", custom.Scope["EventDuration"]);
+
+        var failed = logs.Entries.Single(e => e.Message == "Error: failed op");
+        Assert.Equal("bad", failed.Exception?.Message);
+        Assert.Equal("bad", failed.Scope["ErrorMessage"]);
+
+        Assert.Contains(logs.Entries, e => e.Message == "worker warned" && e.Level == LogLevel.Warning && e.Category.EndsWith("Worker"));
+        Assert.Contains(logs.Entries, e => e.Message == "worker run" && e.Scope["EventType"] == "timing");
+    }
+
+    [Fact]
+    public void Additional_data_is_redacted_and_capped_before_it_reaches_the_sinks()
+    {
+        var logs = new CapturedLogs();
+        using var provider = Services(logs);
+        var log = provider.GetRequiredService<ILogService<LoggingTests>>();
+
+        log.LogInformation("login", new
+        {
+            user = "ana",
+            password = "hunter2",
+            headers = new Dictionary<string, string> { ["Authorization"] = "Bearer abc", ["Accept"] = "json" }
+        });
+        log.LogInformation("big", new { text = new string('x', 10_000) });
+
+        var login = logs.Entries.Single(e => e.Message == "login").Scope["AdditionalData"]!;
+        Assert.Contains("\"user\":\"ana\"", login);
+        Assert.Contains("\"Accept\":\"json\"", login);
+        Assert.DoesNotContain("hunter2", login);
+        Assert.DoesNotContain("Bearer abc", login);
+
+        var big = logs.Entries.Single(e => e.Message == "big").Scope["AdditionalData"]!;
+        Assert.EndsWith("...[truncated]", big);
+        Assert.True(big.Length < 8_100);
+    }
+
+    [Fact]
+    public void Flat_dictionary_uses_dotted_and_indexed_keys()
+    {
+        var flat = HelperLogService.ToFlatDictionary(new { A = new { B = 1 }, L = new[] { "x", "y" }, N = (string?)null });
+
+        Assert.Equal("1", flat["A.B"]);
+        Assert.Equal("y", flat["L[1]"]);
+        Assert.Null(flat["N"]);
+    }
+
+    [Fact]
+    public void Serilog_sink_posts_ecs_entries_to_the_log_api_and_flushes_them_on_dispose()
+    {
+        ExecutionContext.TraceIdentifier = "trace-abc";
+        using (var logger = new LoggerConfiguration()
+                   .Enrich.With(new TraceIdEnricher())
+                   .Enrich.With(new DefaultTagsEnricher())
+                   .WriteTo.Sink(new CustomSerilogSink(standIns.BaseUrl + "/orders-api"))
+                   .CreateLogger())
+        {
+            logger.Information("Hello {Name}", "world");
+            logger.ForContext("Tags", "billing").Error(new InvalidOperationException("broke"), "Failed {Count} times", 3);
+        }
+
+        var documents = standIns.Part<LogApiStandIn>().Documents.Select(d => d!.AsObject()).ToList();
+        var hello = documents.Single(d => d["Name"]?.GetValue<string>() == "world");
+        Assert.Equal("Hello world", hello["message"]!.GetValue<string>());
+        Assert.Equal("information", hello["log.level"]!.GetValue<string>());
+        Assert.Equal("logentry", hello["Tags"]!.GetValue<string>());
+        Assert.Equal("trace-abc", hello["TraceId"]!.GetValue<string>());
+        Assert.True(DateTime.Parse(hello["@timestamp"]!.ToString()) > DateTime.UtcNow.AddMinutes(-5));
+
+        var failed = documents.Single(d => d["Count"]?.GetValue<int>() == 3);
+        Assert.Equal("Failed 3 times", failed["message"]!.GetValue<string>());
+        Assert.Equal("error", failed["log.level"]!.GetValue<string>());
+        Assert.Equal("broke", failed["error"]!["message"]!.GetValue<string>());
+        Assert.Equal("billing", failed["Tags"]!.GetValue<string>());
+    }
+
+    [Fact]
+    public void Structured_logging_registers_the_log_service_tracing_and_one_otel_logger()
+    {
+        var configuration = Configuration();
+        var services = new ServiceCollection().AddSingleton(configuration);
+        services.AddStructuredLoggingAndTracing(configuration);
+        services.AddStructuredLoggingAndTracing(configuration);
+
+        using var provider = services.BuildServiceProvider();
+        Assert.IsType<LogService<LoggingTests>>(provider.GetRequiredService<ILogService<LoggingTests>>());
+        Assert.Single(provider.GetServices<ILoggerProvider>().OfType<OpenTelemetryLoggerProvider>());
+        Assert.NotNull(provider.GetService<TracerProvider>());
+    }
+
+    [Fact]
+    public void Custom_application_host_logs_only_through_opentelemetry()
+    {
+        using var host = Host.CreateDefaultBuilder()
+            .ConfigureHostConfiguration(c => c.AddInMemoryCollection(new Dictionary<string, string?>
+            {
+                ["OpenTelemetry:GrpcOtlpEndpoint"] = "http://127.0.0.1:4317"
+            }))
+            .ConfigureCustomApplication()
+            .Build();
+
+        Assert.IsType<OpenTelemetryLoggerProvider>(Assert.Single(host.Services.GetServices<ILoggerProvider>()));
+    }
+}

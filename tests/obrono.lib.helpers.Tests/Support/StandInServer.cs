@@ -1,0 +1,29 @@
+using Microsoft.AspNetCore.Builder;
+using StandIns;
+
+namespace obrono.lib.helpers.Tests.Support;
+
+/// <summary>The stand-ins program, started in-process on a free 127.0.0.1 port.</summary>
+public sealed class StandInServer : IAsyncLifetime
+{
+    public const string MasterToken = "tests-master-token";
+
+    private WebApplication? _app;
+
+    public string BaseUrl { get; private set; } = "";
+
+    public T Part<T>() where T : notnull => _app!.Services.GetRequiredService<T>();
+
+    public async Task InitializeAsync()
+    {
+        _app = StandInHost.Create(["--urls=http://127.0.0.1:0", $"--Security:MasterToken={MasterToken}", "--Logging:LogLevel:Default=Warning"]);
+        await _app.StartAsync();
+        BaseUrl = _app.Urls.First();
+    }
+
+    public async Task DisposeAsync()
+    {
+        if (_app != null)
+            await _app.DisposeAsync();
+    }
+}
