@@ -345,8 +345,10 @@ public class HttpClientServiceV2(
     public async Task<(HttpResponseMessage Result, TOk Ok, ApiResponseErrors Errors)> PutRequestErrorDefaultAsync<TIn, TOk>(string uri, TIn content, Dictionary<string, string>? headers = null, string? certificatePath = null, CancellationToken cancellationToken = default)
     {
         // ignoreHttpError is true, so every body, whether the status failed or not, is parsed as
-        // TOk.
-        var (response, model, errors) = await SendJsonAsync<TIn, TOk, ApiResponseErrors>(HttpMethod.Put, uri, content, headers, true, certificatePath, null, null, cancellationToken).ConfigureAwait(false);
+        // TOk; the same body is then read as the error envelope, which is what the checks below
+        // hand back.
+        var (response, model, _) = await SendJsonAsync<TIn, TOk, ApiResponseErrors>(HttpMethod.Put, uri, content, headers, true, certificatePath, null, null, cancellationToken).ConfigureAwait(false);
+        var errors = TryDeserialize<ApiResponseErrors>(await ReadContentAsync(response).ConfigureAwait(false), out var parsedErrors) ? parsedErrors : null;
 
         if (!response.IsSuccessStatusCode) { return (response, default, errors); }
         if (errors?.Status > 299) { return (response, default, errors); }

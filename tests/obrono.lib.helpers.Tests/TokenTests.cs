@@ -1,0 +1,60 @@
+using obrono.lib.helpers.Helpers.General;
+using obrono.lib.helpers.Services.Interfaces.General;
+using obrono.lib.helpers.Services.Repositories.General;
+using obrono.lib.helpers.Tests.Support;
+using StandIns;
+
+namespace obrono.lib.helpers.Tests;
+
+/// <summary>J8: the service login token and the API base URLs.</summary>
+public class TokenTests(StandInServer standIns) : IClassFixture<StandInServer>
+{
+    private static IConfiguration Configuration(params (string Key, string? Value)[] values)
+        => new ConfigurationBuilder().AddInMemoryCollection(values.Select(v => KeyValuePair.Create(v.Key, v.Value))).Build();
+
+    private IConfiguration Platform(string masterToken) => Configuration(
+        ("Program:UseInternalServiceUrl", "false"),
+        ("Program:ApiUrlTemplate", standIns.BaseUrl + "/{api}"),
+        ("Security:MasterToken", masterToken));
+
+    private static IHttpClientService HttpClient(IConfiguration configuration)
+    {
+        var services = new ServiceCollection().AddSingleton(configuration).AddHttpClient();
+        services.AddStructuredLoggingAndTracing(configuration);
+        services.AddTransient<IHttpClientService, HttpClientServiceV2>();
+        return services.BuildServiceProvider().GetRequiredService<IHttpClientService>();
+    }
+
+    [Fact]
+    public async Task Token_is_refused_for_a_wrong_master_token_then_fetched_cached_and_refreshed()
+    {
+        var right = Platform(StandInServer.MasterToken);
+        var wrong = Platform("not-the-master-token");
+        var http = HttpClient(right);
+        var security = standIns.Part<SecurityStandIn>();
+
+        Assert.Null(await GetKoToken.GetAsync(wrong, http));
+
+        var first = await GetKoToken.GetAsync(right, http);
+        Assert.True(security.IsAuthorized("Bearer " + first));
+        Assert.Equal(first, await GetKoToken.GetAsync(right, http));
+        Assert.Equal(1, security.Logins);
+
+        Assert.Null(await GetKoToken.GetAsync(wrong, http, overwriteCache: true));
+
+        var refreshed = await GetKoToken.GetAsync(right, http, overwriteCache: true);
+        Assert.NotEqual(first, refreshed);
+        Assert.Equal(2, security.Logins);
+    }
+
+    [Fact]
+    public void Base_url_is_the_cluster_service_inside_kubernetes_and_the_template_elsewhere()
+    {
+        Assert.Equal("http://api-post-dev-service.apis.svc.cluster.local", UrlBaseApiHelper.GetBaseApiUrl(Configuration(
+            ("Program:ShortEnvironmentName", "dev"), ("Program:NamespaceApis", "apis"), ("KUBERNETES_SERVICE_HOST", "10.0.0.1")), "api-post"));
+
+        Assert.Equal("http://api-post-prod.apis.example.test", UrlBaseApiHelper.GetBaseApiUrl(Configuration(
+            ("Program:UseInternalServiceUrl", "false"), ("Program:ShortEnvironmentName", "prod"),
+            ("Program:NamespaceApis", "apis"), ("Program:MainDomainApis", "example.test"), ("KUBERNETES_SERVICE_HOST", "10.0.0.1")), "api-post"));
+    }
+}
