@@ -1,4 +1,6 @@
 using System.Net;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Microsoft.Extensions.Primitives;
 using Newtonsoft.Json.Linq;
@@ -20,7 +22,7 @@ public class HttpClientTests(EchoServer echo, StandInServer standIns) : IClassFi
         public string? Note { get; set; }
     }
 
-    private static IHttpClientService Client()
+    private static IHttpClientService Client(CapturedLogs? logs = null)
     {
         var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
         {
@@ -29,6 +31,7 @@ public class HttpClientTests(EchoServer echo, StandInServer standIns) : IClassFi
         }).Build();
         var services = new ServiceCollection().AddSingleton<IConfiguration>(configuration).AddHttpClient();
         services.AddStructuredLoggingAndTracing(configuration);
+        services.AddLogging(logging => logging.AddProvider(logs ?? new CapturedLogs()));
         services.AddTransient<IHttpClientService, HttpClientServiceV2>();
         return services.BuildServiceProvider().GetRequiredService<IHttpClientService>();
     }
@@ -102,6 +105,25 @@ public class HttpClientTests(EchoServer echo, StandInServer standIns) : IClassFi
         Assert.Equal("cat.png", file["fileName"]!.ToString());
         Assert.Equal(bytes.Length, file["length"]!.Value<int>());
         Assert.Equal("image/png", file["contentType"]!.ToString());
+    }
+
+    [Fact]
+    public async Task A_client_certificate_is_loaded_beside_the_library_and_a_missing_one_is_reported()
+    {
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest("CN=tests-client", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddHours(1));
+        System.IO.File.WriteAllBytes(Path.Combine(AppContext.BaseDirectory, "tests-client.pfx"), certificate.Export(X509ContentType.Pkcs12));
+        var logs = new CapturedLogs();
+        var http = Client(logs);
+
+        var (loaded, _, _) = await http.GetRequest<JObject, object>(echo.BaseUrl + "/echo", certificatePath: "tests-client.pfx");
+        var (unloaded, _, _) = await http.GetRequest<JObject, object>(echo.BaseUrl + "/echo", certificatePath: "absent.pfx");
+
+        Assert.True(loaded!.IsSuccessStatusCode && unloaded!.IsSuccessStatusCode);
+        Assert.Contains(logs.Entries, e => e.Message == "Certificate path resolved" && e.Scope["AdditionalData"]!.Contains("tests-client.pfx\",\"exists\":true"));
+        Assert.Contains(logs.Entries, e => e.Message == "Certificate file not found");
+        Assert.DoesNotContain(logs.Entries, e => e.Message.Contains("Failed to load certificate"));
     }
 
     [Fact]
