@@ -71,6 +71,7 @@ public class ControllerTests(ManagerApp app) : IClassFixture<ManagerApp>
         var body = (await Json(await client.GetAsync("/api/envelope/claims"))).GetProperty("body");
         Assert.Equal("account-9", body.GetProperty("account").GetString());
         Assert.Equal("client-1", body.GetProperty("client").GetString());
+        Assert.Equal("UTC", body.GetProperty("timezone").GetString());
     }
 
     [Fact]

@@ -17,8 +17,7 @@ namespace obrono.lib.helpers.Helpers.Controllers
         }
 
         /// <summary>
-        /// Unlike GlobalExceptionFilter, this puts the exception message in the client reply and
-        /// sets status 500 explicitly.
+        /// Unlike GlobalExceptionFilter, this puts the exception message in the client reply.
         /// </summary>
         public void OnException(ExceptionContext context)
         {
