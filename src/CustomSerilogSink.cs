@@ -106,28 +106,14 @@ public class CustomSerilogSink : ILogEventSink, IDisposable
                 // The 100 ms wait lets the loop check the flush interval and cancellation even
                 // when nothing arrives.
                 if (_queue.TryTake(out var line, 100))
-                {
-                    try
-                    {
-                        // Parsed back into CustomLog so a batch is posted as one JSON array of
-                        // objects, not of strings.
-                        var obj = JsonConvert.DeserializeObject<CustomLog>(line);
-                        buffer.Add(obj);
-                    }
-                    catch (Exception exDeserialize)
-                    {
-                        Console.ForegroundColor = ConsoleColor.DarkRed;
-                        Console.WriteLine($"[{DateTime.UtcNow:HH:mm:ss} LogSinkError] Deserialization failed: {exDeserialize.Message}");
-                        Console.ResetColor();
-                    }
-                }
+                    AddToBatch(buffer, line);
 
                 var elapsed = (DateTime.UtcNow - lastFlush).TotalMilliseconds;
                 // Sends at 20 entries, or when anything is pending and 5000 ms have passed since
                 // the last send, e.g. 3 entries after 5 s.
                 if (buffer.Count >= BatchSize || (buffer.Count > 0 && elapsed >= FlushIntervalMs))
                 {
-                    await SendBatchAsync(buffer);
+                    await SendBatchAsync(buffer, token);
                     buffer.Clear();
                     lastFlush = DateTime.UtcNow;
                 }
@@ -144,16 +130,29 @@ public class CustomSerilogSink : ILogEventSink, IDisposable
         // After cancellation the lines still in the queue join the buffer, and all of it is sent
         // once more without the cancelled token.
         while (_queue.TryTake(out var pending))
-        {
-            try { buffer.Add(JsonConvert.DeserializeObject<CustomLog>(pending)); } catch { }
-        }
+            AddToBatch(buffer, pending);
 
         if (buffer.Count > 0)
             await SendBatchAsync(buffer, CancellationToken.None);
     }
 
+    private static void AddToBatch(System.Collections.Generic.List<CustomLog> buffer, string line)
+    {
+        try
+        {
+            // Parsed back into CustomLog so a batch is posted as one JSON array of
+            // objects, not of strings.
+            buffer.Add(JsonConvert.DeserializeObject<CustomLog>(line));
+        }
+        catch (Exception exDeserialize)
+        {
+            Console.ForegroundColor = ConsoleColor.DarkRed;
+            Console.WriteLine($"[{DateTime.UtcNow:HH:mm:ss} LogSinkError] Deserialization failed: {exDeserialize.Message}");
+            Console.ResetColor();
+        }
+    }
 
-    private async Task SendBatchAsync(System.Collections.Generic.List<CustomLog> logs, CancellationToken? token = null)
+    private async Task SendBatchAsync(System.Collections.Generic.List<CustomLog> logs, CancellationToken token)
     {
         int attempt = 0;
         // Only exceptions are retried, up to 3 attempts with 1, 2 and 3 s waits; a non-success
@@ -167,7 +166,7 @@ public class CustomSerilogSink : ILogEventSink, IDisposable
                     Encoding.UTF8,
                     "application/json");
 
-                var response = await _httpClient.PostAsync(_endpoint, content, token ?? _cts.Token);
+                var response = await _httpClient.PostAsync(_endpoint, content, token);
                 if (!response.IsSuccessStatusCode)
                 {
                     var body = await response.Content.ReadAsStringAsync();
