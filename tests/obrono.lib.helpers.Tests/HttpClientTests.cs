@@ -6,7 +6,6 @@ using Microsoft.Extensions.Primitives;
 using Newtonsoft.Json.Linq;
 using obrono.lib.helpers.Models.Response;
 using obrono.lib.helpers.Services.Interfaces.General;
-using obrono.lib.helpers.Services.Repositories.General;
 using obrono.lib.helpers.Tests.Support;
 using ExecutionContext = obrono.lib.helpers.Logging.ExecutionContext;
 
@@ -23,18 +22,8 @@ public class HttpClientTests(EchoServer echo, StandInServer standIns) : IClassFi
     }
 
     private static IHttpClientService Client(CapturedLogs? logs = null)
-    {
-        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
-        {
-            ["Program:XTraceIdName"] = "X-Trace",
-            ["Program:ShortEnvironmentName"] = "test"
-        }).Build();
-        var services = new ServiceCollection().AddSingleton<IConfiguration>(configuration).AddHttpClient();
-        services.AddStructuredLoggingAndTracing(configuration);
-        services.AddLogging(logging => logging.AddProvider(logs ?? new CapturedLogs()));
-        services.AddTransient<IHttpClientService, HttpClientServiceV2>();
-        return services.BuildServiceProvider().GetRequiredService<IHttpClientService>();
-    }
+        => Library.Services(Library.Configuration(("Program:XTraceIdName", "X-Trace"), ("Program:ShortEnvironmentName", "test")), logs)
+            .GetRequiredService<IHttpClientService>();
 
     [Fact]
     public async Task Json_calls_send_camel_cased_bodies_without_nulls_with_the_trace_header()

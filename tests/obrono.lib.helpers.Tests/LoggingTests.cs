@@ -18,23 +18,12 @@ namespace obrono.lib.helpers.Tests;
 /// <summary>J1 (structured logging), J2 (Serilog pipeline to the log API) and J3 (OpenTelemetry wiring).</summary>
 public class LoggingTests(StandInServer standIns) : IClassFixture<StandInServer>
 {
-    private static IConfiguration Configuration() => new ConfigurationBuilder()
-        .AddInMemoryCollection(new Dictionary<string, string?>
-        {
-            ["Logging:ProductInformation:ProductName"] = "orders",
-            ["Logging:ProductInformation:ProductVersion"] = "2.0.0",
-            ["OpenTelemetry:GrpcOtlpEndpoint"] = "http://127.0.0.1:4317"
-        })
-        .Build();
+    private static IConfiguration Configuration() => Library.Configuration(
+        ("Logging:ProductInformation:ProductName", "orders"),
+        ("Logging:ProductInformation:ProductVersion", "2.0.0"),
+        ("OpenTelemetry:GrpcOtlpEndpoint", "http://127.0.0.1:4317"));
 
-    private static ServiceProvider Services(CapturedLogs logs)
-    {
-        var configuration = Configuration();
-        var services = new ServiceCollection().AddSingleton(configuration);
-        services.AddStructuredLoggingAndTracing(configuration);
-        services.AddLogging(logging => logging.AddProvider(logs));
-        return services.BuildServiceProvider();
-    }
+    private static ServiceProvider Services(CapturedLogs logs) => Library.Services(Configuration(), logs);
 
     private sealed class Worker(ILogService<Worker> logService) : LogBaseService<Worker>(logService)
     {

@@ -1,6 +1,5 @@
 using obrono.lib.helpers.Helpers.General;
 using obrono.lib.helpers.Services.Interfaces.General;
-using obrono.lib.helpers.Services.Repositories.General;
 using obrono.lib.helpers.Tests.Support;
 using StandIns;
 
@@ -9,28 +8,17 @@ namespace obrono.lib.helpers.Tests;
 /// <summary>J8: the service login token and the API base URLs.</summary>
 public class TokenTests(StandInServer standIns) : IClassFixture<StandInServer>
 {
-    private static IConfiguration Configuration(params (string Key, string? Value)[] values)
-        => new ConfigurationBuilder().AddInMemoryCollection(values.Select(v => KeyValuePair.Create(v.Key, v.Value))).Build();
-
-    private IConfiguration Platform(string masterToken) => Configuration(
+    private IConfiguration Platform(string masterToken) => Library.Configuration(
         ("Program:UseInternalServiceUrl", "false"),
         ("Program:ApiUrlTemplate", standIns.BaseUrl + "/{api}"),
         ("Security:MasterToken", masterToken));
-
-    private static IHttpClientService HttpClient(IConfiguration configuration)
-    {
-        var services = new ServiceCollection().AddSingleton(configuration).AddHttpClient();
-        services.AddStructuredLoggingAndTracing(configuration);
-        services.AddTransient<IHttpClientService, HttpClientServiceV2>();
-        return services.BuildServiceProvider().GetRequiredService<IHttpClientService>();
-    }
 
     [Fact]
     public async Task Token_is_refused_for_a_wrong_master_token_then_fetched_cached_and_refreshed()
     {
         var right = Platform(StandInServer.MasterToken);
         var wrong = Platform("not-the-master-token");
-        var http = HttpClient(right);
+        var http = Library.Services(right).GetRequiredService<IHttpClientService>();
         var security = standIns.Part<SecurityStandIn>();
 
         Assert.Null(await GetKoToken.GetAsync(wrong, http));
@@ -50,10 +38,10 @@ public class TokenTests(StandInServer standIns) : IClassFixture<StandInServer>
     [Fact]
     public void Base_url_is_the_cluster_service_inside_kubernetes_and_the_template_elsewhere()
     {
-        Assert.Equal("http://api-post-dev-service.apis.svc.cluster.local", UrlBaseApiHelper.GetBaseApiUrl(Configuration(
+        Assert.Equal("http://api-post-dev-service.apis.svc.cluster.local", UrlBaseApiHelper.GetBaseApiUrl(Library.Configuration(
             ("Program:ShortEnvironmentName", "dev"), ("Program:NamespaceApis", "apis"), ("KUBERNETES_SERVICE_HOST", "10.0.0.1")), "api-post"));
 
-        Assert.Equal("http://api-post-prod.apis.example.test", UrlBaseApiHelper.GetBaseApiUrl(Configuration(
+        Assert.Equal("http://api-post-prod.apis.example.test", UrlBaseApiHelper.GetBaseApiUrl(Library.Configuration(
             ("Program:UseInternalServiceUrl", "false"), ("Program:ShortEnvironmentName", "prod"),
             ("Program:NamespaceApis", "apis"), ("Program:MainDomainApis", "example.test"), ("KUBERNETES_SERVICE_HOST", "10.0.0.1")), "api-post"));
     }
