@@ -12,11 +12,13 @@ public static class StandInHost
         builder.Services.AddSingleton<SecurityStandIn>();
         builder.Services.AddSingleton<LogApiStandIn>();
         builder.Services.AddSingleton<SearchStandIn>();
+        builder.Services.AddSingleton<CloudFlareStandIn>();
 
         var app = builder.Build();
         app.Services.GetRequiredService<LogApiStandIn>().Map(app);
         app.Services.GetRequiredService<SecurityStandIn>().Map(app);
         app.Services.GetRequiredService<SearchStandIn>().Map(app);
+        app.Services.GetRequiredService<CloudFlareStandIn>().Map(app);
         return app;
     }
 }

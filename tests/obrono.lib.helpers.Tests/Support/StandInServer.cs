@@ -7,6 +7,7 @@ namespace obrono.lib.helpers.Tests.Support;
 public sealed class StandInServer : IAsyncLifetime
 {
     public const string MasterToken = "tests-master-token";
+    public const string CloudFlareToken = "tests-cloudflare-token";
 
     private WebApplication? _app;
 
@@ -16,7 +17,8 @@ public sealed class StandInServer : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        _app = StandInHost.Create(["--urls=http://127.0.0.1:0", $"--Security:MasterToken={MasterToken}", "--Logging:LogLevel:Default=Warning"]);
+        _app = StandInHost.Create(["--urls=http://127.0.0.1:0", $"--Security:MasterToken={MasterToken}",
+            $"--CloudFlare:Token={CloudFlareToken}", "--CloudFlare:Zones=example.test", "--Logging:LogLevel:Default=Warning"]);
         await _app.StartAsync();
         BaseUrl = _app.Urls.First();
     }

@@ -4,7 +4,7 @@ namespace obrono.lib.helpers.Services.Interfaces.General;
 
 public interface IPostgresqlClientService
 {
-    Task<IEnumerable<T>> GetAllAsync<T>(string sqlQuery, object sqlParams);
+    Task<IEnumerable<T>> GetAllAsync<T>(string sqlQuery, object sqlParams = null);
     Task<T> GetByIdAsync<T>(string sqlQuery, object sqlParams);
     Task<long> CreateAsync(string sqlQuery, object sqlParams);
     Task<bool> UpdateAsync(string sqlQuery, object sqlParams);

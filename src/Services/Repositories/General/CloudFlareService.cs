@@ -18,12 +18,14 @@ namespace obrono.lib.helpers.Services.Repositories.General
         private readonly Config _config;
         private readonly IConfiguration _configuration;
         private readonly IHttpClientService _httpClientService;
+        private readonly string _urlBase;
         private Dictionary<string, string> _headers = new Dictionary<string, string>();
         public CloudFlareService(IOptions<Config> config, IHttpClientService httpClientService, IConfiguration configuration)
         {
             _config = config.Value;
             _httpClientService = httpClientService;
             _configuration = configuration;
+            _urlBase = _configuration["Program:CloudFlareUrlBase"] ?? "https://api.cloudflare.com/client/v4";
             // A missing or blank token stops construction, so every request below can assume the
             // Authorization header is present.
             if (string.IsNullOrWhiteSpace(_configuration["Program:CloudFlareToken"]))
@@ -36,16 +38,17 @@ namespace obrono.lib.helpers.Services.Repositories.General
         }
         public async Task<Response<object>> VerifyToken()
         {
-            var result = (await _httpClientService.GetRequest<Response<object>, Response<JObject>>("https://api.cloudflare.com/client/v4/user/tokens/verify", _headers)).Item2;
+            // A refused token comes back with an error status, so its envelope is in the error slot.
+            var result = await _httpClientService.GetRequest<Response<object>, Response<object>>(_urlBase + "/user/tokens/verify", _headers);
 
-            return result;
+            return result.Ok ?? result.Errors;
         }
         public async Task<List<Zone>> Zones(int page = 1, int per_page = 1000)
         {
             var param = new Dictionary<string, string>() { { "page", page.ToString() }, { "per_page", per_page.ToString() } };
-            var url = RequestHelper.BuildUrl("https://api.cloudflare.com/client/v4/zones", param);
+            var url = RequestHelper.BuildUrl(_urlBase + "/zones", param);
             var result = await _httpClientService.GetRequest<Response<List<Zone>>, Response<JObject>>(url, _headers);
-            if (result.Item2.Success)
+            if (result.Ok?.Success == true)
             {
                 return result.Item2.Result;
             }
@@ -73,9 +76,9 @@ namespace obrono.lib.helpers.Services.Repositories.General
         public async Task<List<Models.Response.CloudFlare.Dns>> GetDnsByZoneId(string zoneId, int page = 1, int per_page = 1000)
         {
             var param = new Dictionary<string, string>() { { "page", page.ToString() }, { "per_page", per_page.ToString() } };
-            var url = RequestHelper.BuildUrl("https://api.cloudflare.com/client/v4/zones/" + zoneId + "/dns_records", param);
+            var url = RequestHelper.BuildUrl(_urlBase + "/zones/" + zoneId + "/dns_records", param);
             var result = await _httpClientService.GetRequest<Response<List<Models.Response.CloudFlare.Dns>>, Response<JObject>>(url, _headers);
-            if (result.Item2.Success)
+            if (result.Ok?.Success == true)
             {
                 return result.Item2.Result;
             }
@@ -85,7 +88,7 @@ namespace obrono.lib.helpers.Services.Repositories.General
         {
             var result = new Response<JObject>();
 
-            string url = "https://api.cloudflare.com/client/v4/zones/" + zoneId + "/dns_records";
+            string url = _urlBase + "/zones/" + zoneId + "/dns_records";
 
             // A non-empty dnsId updates that record with PUT on its own URL. A null or empty dnsId
             // creates a new record with POST on the zone's record list.
@@ -93,11 +96,13 @@ namespace obrono.lib.helpers.Services.Repositories.General
             {
                 url = url + "/" + dnsId;
 
-                result = (await _httpClientService.PutRequest<Models.Request.CloudFlare.Dns, Response<JObject>, Response<JObject>>(url, content, _headers)).Item2;
+                var put = await _httpClientService.PutRequest<Models.Request.CloudFlare.Dns, Response<JObject>, Response<JObject>>(url, content, _headers);
+                result = put.Ok ?? put.Errors;
             }
             else
             {
-                result = (await _httpClientService.PostRequest<Models.Request.CloudFlare.Dns, Response<JObject>, Response<JObject>>(url, content, _headers)).Item2;
+                var post = await _httpClientService.PostRequest<Models.Request.CloudFlare.Dns, Response<JObject>, Response<JObject>>(url, content, _headers);
+                result = post.Ok ?? post.Errors;
             }
 
             return result;
@@ -105,9 +110,10 @@ namespace obrono.lib.helpers.Services.Repositories.General
         public async Task<bool> DnsDelete(string zoneId, string dnsId)
         {
             bool result = false;
-            var response = await _httpClientService.DeleteRequest<JObject, Response<JObject>>("https://api.cloudflare.com/client/v4/zones/" + zoneId + "/dns_records" + "/" + dnsId, _headers);
-            // The result is the "success" flag from the response body.
-            result = response.Item2.Value<bool>("success");
+            var response = await _httpClientService.DeleteRequest<JObject, Response<JObject>>(_urlBase + "/zones/" + zoneId + "/dns_records" + "/" + dnsId, _headers);
+            // The result is the "success" flag from the response body; a failed delete has its body
+            // in the error slot.
+            result = response.Ok?.Value<bool>("success") ?? false;
             return result;
         }
 

@@ -34,7 +34,7 @@ public class PostgresqlClientService : IPostgresqlClientService
         return _dataSource.CreateConnection();
     }
 
-    public async Task<IEnumerable<T>> GetAllAsync<T>(string sqlQuery, object sqlParams)
+    public async Task<IEnumerable<T>> GetAllAsync<T>(string sqlQuery, object sqlParams = null)
     {
         using var conn = CreateConnection();
         return await conn.QueryAsync<T>(sqlQuery, sqlParams).ConfigureAwait(false);
@@ -89,17 +89,19 @@ public class PostgresqlClientService : IPostgresqlClientService
         var safeOrderByField = EnsureSafeIdentifier(orderByField, nameof(orderByField));
         var safeOrderByDirection = string.Equals(orderByDirection, "ASC", StringComparison.OrdinalIgnoreCase) ? "ASC" : "DESC";
         StringBuilder sqlQueryBuilder = new StringBuilder($"SELECT {string.Join(", ", selectFields)} FROM {safeTableName}");
+        // The where clause's values join the caller's parameters as @w0, @w1, ...
+        var parameters = new DynamicParameters(sqlParams);
         if (whereClause != null)
         {
 
-            string whereClauseExtracted = ExtractWhereClause(whereClause);
+            string whereClauseExtracted = ExtractWhereClause(whereClause, parameters);
             sqlQueryBuilder.Append(" WHERE ").Append(whereClauseExtracted);
         }
         // An ORDER BY is always appended, so the table needs a createdtimestamp column unless
         // another field is passed.
         sqlQueryBuilder.Append($" order by {safeOrderByField} {safeOrderByDirection} ");
         string sqlQuery = sqlQueryBuilder.ToString();
-        return await conn.QueryAsync<T>(sqlQuery, sqlParams).ConfigureAwait(false);
+        return await conn.QueryAsync<T>(sqlQuery, parameters).ConfigureAwait(false);
     }
 
     private static string EnsureSafeIdentifier(string value, string paramName)
@@ -141,27 +143,55 @@ public class PostgresqlClientService : IPostgresqlClientService
     }
 
     /// <summary>
-    /// Builds SQL from the expression's ToString text, e.g. x =&gt; x.Id == 5 &amp;&amp; x.Age &gt;
-    /// 3 gives "((Id == 5) AND (Age &gt; 3))".
+    /// Builds SQL from the expression tree: members of T become column names, every other value is
+    /// evaluated and sent as a parameter, e.g. x =&gt; x.Id == id &amp;&amp; x.Age &gt; 3 gives
+    /// "((Id = @w0) AND (Age &gt; @w1))". A comparison with null becomes IS NULL or IS NOT NULL.
     /// </summary>
-    private string ExtractWhereClause<T>(Expression<Func<T, bool>> whereClause)
+    private string ExtractWhereClause<T>(Expression<Func<T, bool>> whereClause, DynamicParameters parameters)
     {
-        // Convert the expression tree to a string (e.g., "customer_id == 535626") and replace 'x.' with empty string
-        string whereClauseString = whereClause.Body.ToString();
+        return ToSql(whereClause.Body, whereClause.Parameters[0], parameters);
+    }
 
-        // Replace any property expressions like "x.customer_id" to "customer_id" (handle "x." dynamically)
-        var parameterName = whereClause.Parameters[0].Name; // Get the name of the parameter used in the lambda, e.g., "x"
-        // Only properties of T are stripped; other names keep their parameter prefix.
-        foreach (var property in typeof(T).GetProperties())
+    private static string ToSql(Expression expression, ParameterExpression row, DynamicParameters parameters)
+    {
+        if (expression is UnaryExpression { NodeType: ExpressionType.Not } not)
         {
-            // Replace e.g., "x.customer_id" with "customer_id"
-            whereClauseString = whereClauseString.Replace($"{parameterName}.{property.Name}", property.Name);
+            return $"(NOT {ToSql(not.Operand, row, parameters)})";
+        }
+        if (expression is UnaryExpression { NodeType: ExpressionType.Convert or ExpressionType.ConvertChecked, Operand: MemberExpression converted } && converted.Expression == row)
+        {
+            return converted.Member.Name;
+        }
+        if (expression is MemberExpression member && member.Expression == row)
+        {
+            return member.Member.Name;
+        }
+        if (expression is BinaryExpression binary && SqlOperators.TryGetValue(binary.NodeType, out var sqlOperator))
+        {
+            var left = ToSql(binary.Left, row, parameters);
+            if (binary.NodeType is ExpressionType.Equal or ExpressionType.NotEqual && binary.Right is ConstantExpression { Value: null })
+            {
+                return $"({left} IS {(binary.NodeType == ExpressionType.Equal ? "" : "NOT ")}NULL)";
+            }
+            return $"({left} {sqlOperator} {ToSql(binary.Right, row, parameters)})";
         }
 
-        // Replace AndAlso with AND, and OrElse with OR for SQL compatibility
-        whereClauseString = whereClauseString.Replace("AndAlso", "AND")
-                                             .Replace("OrElse", "OR");
-
-        return whereClauseString;
+        // A constant or anything computed from captured variables is evaluated here and sent as
+        // a parameter, never spliced into the SQL text.
+        var name = "w" + parameters.ParameterNames.Count();
+        parameters.Add(name, Expression.Lambda(expression).Compile().DynamicInvoke());
+        return "@" + name;
     }
+
+    private static readonly Dictionary<ExpressionType, string> SqlOperators = new()
+    {
+        [ExpressionType.AndAlso] = "AND",
+        [ExpressionType.OrElse] = "OR",
+        [ExpressionType.Equal] = "=",
+        [ExpressionType.NotEqual] = "<>",
+        [ExpressionType.LessThan] = "<",
+        [ExpressionType.LessThanOrEqual] = "<=",
+        [ExpressionType.GreaterThan] = ">",
+        [ExpressionType.GreaterThanOrEqual] = ">="
+    };
 }

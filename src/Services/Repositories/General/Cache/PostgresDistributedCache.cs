@@ -391,7 +391,8 @@ SELECT EXISTS (
         var cmd = connection.CreateCommand();
         cmd.CommandTimeout = 30;
 
-        // The table is created only when enabled; the added columns are ensured in any case.
+        // The table and the expiration index that the cleanup needs are created only when enabled;
+        // the added columns are ensured in any case.
         var createTable = _options.CreateTableIfNotExists
             ? @"
 CREATE UNLOGGED TABLE IF NOT EXISTS " + _qualifiedTable + @" (
@@ -400,7 +401,8 @@ CREATE UNLOGGED TABLE IF NOT EXISTS " + _qualifiedTable + @" (
     expiration timestamp with time zone,
     sliding_seconds bigint,
     absolute_expiration timestamp with time zone
-);"
+);
+CREATE INDEX IF NOT EXISTS " + QuoteIdentifier(_options.TableName + "_expiration_idx") + " ON " + _qualifiedTable + @" (expiration);"
             : string.Empty;
 
         // The ALTER statements run even when table creation is disabled, so the table must already
