@@ -13,12 +13,14 @@ public static class StandInHost
         builder.Services.AddSingleton<LogApiStandIn>();
         builder.Services.AddSingleton<SearchStandIn>();
         builder.Services.AddSingleton<CloudFlareStandIn>();
+        builder.Services.AddSingleton<PlatformStandIn>();
 
         var app = builder.Build();
         app.Services.GetRequiredService<LogApiStandIn>().Map(app);
         app.Services.GetRequiredService<SecurityStandIn>().Map(app);
         app.Services.GetRequiredService<SearchStandIn>().Map(app);
         app.Services.GetRequiredService<CloudFlareStandIn>().Map(app);
+        app.Services.GetRequiredService<PlatformStandIn>().Map(app);
         return app;
     }
 }

@@ -6,7 +6,8 @@ using StandIns;
 namespace obrono.lib.helpers.Tests;
 
 /// <summary>J8: the service login token and the API base URLs.</summary>
-public class TokenTests(StandInServer standIns) : IClassFixture<StandInServer>
+[Collection(PlatformCollection.Name)]
+public class TokenTests(StandInServer standIns)
 {
     private IConfiguration Platform(string masterToken) => Library.Configuration(
         ("Program:UseInternalServiceUrl", "false"),
@@ -14,25 +15,26 @@ public class TokenTests(StandInServer standIns) : IClassFixture<StandInServer>
         ("Security:MasterToken", masterToken));
 
     [Fact]
-    public async Task Token_is_refused_for_a_wrong_master_token_then_fetched_cached_and_refreshed()
+    public async Task Token_is_refused_for_a_wrong_master_token_then_fetched_cached_even_for_a_wrong_one_and_refreshed()
     {
         var right = Platform(StandInServer.MasterToken);
         var wrong = Platform("not-the-master-token");
         var http = Library.Services(right).GetRequiredService<IHttpClientService>();
         var security = standIns.Part<SecurityStandIn>();
 
-        Assert.Null(await GetKoToken.GetAsync(wrong, http));
-
-        var first = await GetKoToken.GetAsync(right, http);
-        Assert.True(security.IsAuthorized("Bearer " + first));
-        Assert.Equal(first, await GetKoToken.GetAsync(right, http));
-        Assert.Equal(1, security.Logins);
+        var logins = security.Logins;
 
         Assert.Null(await GetKoToken.GetAsync(wrong, http, overwriteCache: true));
 
+        var first = await GetKoToken.GetAsync(right, http, overwriteCache: true);
+        Assert.True(security.IsAuthorized("Bearer " + first));
+        Assert.Equal(first, await GetKoToken.GetAsync(right, http));
+        Assert.Equal(first, await GetKoToken.GetAsync(wrong, http));
+        Assert.Equal(logins + 1, security.Logins);
+
         var refreshed = await GetKoToken.GetAsync(right, http, overwriteCache: true);
         Assert.NotEqual(first, refreshed);
-        Assert.Equal(2, security.Logins);
+        Assert.Equal(logins + 2, security.Logins);
     }
 
     [Fact]

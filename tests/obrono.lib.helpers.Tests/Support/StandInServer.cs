@@ -8,6 +8,8 @@ public sealed class StandInServer : IAsyncLifetime
 {
     public const string MasterToken = "tests-master-token";
     public const string CloudFlareToken = "tests-cloudflare-token";
+    public const long FailingStoreId = 500;
+    public const string ImportKey = "tests-import-key";
 
     private WebApplication? _app;
 
@@ -18,7 +20,8 @@ public sealed class StandInServer : IAsyncLifetime
     public async Task InitializeAsync()
     {
         _app = StandInHost.Create(["--urls=http://127.0.0.1:0", $"--Security:MasterToken={MasterToken}",
-            $"--CloudFlare:Token={CloudFlareToken}", "--CloudFlare:Zones=example.test", "--Logging:LogLevel:Default=Warning"]);
+            $"--CloudFlare:Token={CloudFlareToken}", "--CloudFlare:Zones=example.test",
+            $"--Platform:FailingStoreId={FailingStoreId}", $"--Platform:ImportKey={ImportKey}", "--Logging:LogLevel:Default=Warning"]);
         await _app.StartAsync();
         BaseUrl = _app.Urls.First();
     }
@@ -28,4 +31,14 @@ public sealed class StandInServer : IAsyncLifetime
         if (_app != null)
             await _app.DisposeAsync();
     }
+}
+
+/// <summary>
+/// The tests that log in to the platform share one stand-in and run one at a time, because
+/// GetKoToken keeps its token for the whole process.
+/// </summary>
+[CollectionDefinition(Name)]
+public class PlatformCollection : ICollectionFixture<StandInServer>
+{
+    public const string Name = "platform";
 }

@@ -1,4 +1,3 @@
-using obrono.lib.helpers.ExtensionMethods;
 using obrono.lib.helpers.Models.Response.Torlelin.Product;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Rendering;

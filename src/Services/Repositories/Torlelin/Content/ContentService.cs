@@ -6,6 +6,7 @@ using obrono.lib.helpers.Models.Request.Torlelin;
 using obrono.lib.helpers.Models.Response;
 using obrono.lib.helpers.Services.Interfaces.General;
 using obrono.lib.helpers.Services.Interfaces.General.Cache;
+using IMemoryCacheService = obrono.lib.helpers.Services.Interfaces.General.Cache.IMemoryCacheService;
 using obrono.lib.helpers.Services.Interfaces.Torlelin.Content;
 using obrono.lib.helpers.Services.Interfaces.Torlelin.General;
 using Microsoft.Extensions.Configuration;
@@ -94,13 +95,13 @@ public class ContentService : IContentService
                 .ConfigureAwait(false);
 
             //return only in success
-            if (!getResource.ResultHTTP.IsSuccessStatusCode)
+            if (!getResource.Result.IsSuccessStatusCode)
             {
-                _logger.LogError(new Exception("Error on Get Content List Async"), "Error on Get Content List Async", getResource.ResultHTTP);
+                _logger.LogError(new Exception("Error on Get Content List Async"), "Error on Get Content List Async", getResource.Result);
                 return [];
             }
 
-            var items = getResource.dataResult?.Body?.Items ?? [];
+            var items = getResource.Ok?.Body?.Items ?? [];
 
             // Returning early skips the time zone lookup, so an unknown zone id only throws when
             // there are items to convert.
@@ -156,9 +157,9 @@ public class ContentService : IContentService
                 .ConfigureAwait(false);
 
             //return only in success
-            if (!getResource.ResultHTTP.IsSuccessStatusCode)
+            if (!getResource.Result.IsSuccessStatusCode)
             {
-                _logger.LogError(new Exception("Error on get post"), "Error on get post", getResource.ResultHTTP);
+                _logger.LogError(new Exception("Error on get post"), "Error on get post", getResource.Result);
                 return null;
             }
 
@@ -181,10 +182,10 @@ public class ContentService : IContentService
                 timeZone = TimeZoneInfo.Utc;
             }
 
-            getResource.dataResult.Body.CreateTimestamp = TimeZoneInfo.ConvertTimeFromUtc(getResource.dataResult.Body.CreateTimestamp, timeZone);
-            getResource.dataResult.Body.UpdateTimestamp = TimeZoneInfo.ConvertTimeFromUtc(getResource.dataResult.Body.UpdateTimestamp, timeZone);
+            getResource.Ok.Body.CreateTimestamp = TimeZoneInfo.ConvertTimeFromUtc(getResource.Ok.Body.CreateTimestamp, timeZone);
+            getResource.Ok.Body.UpdateTimestamp = TimeZoneInfo.ConvertTimeFromUtc(getResource.Ok.Body.UpdateTimestamp, timeZone);
 
-            return getResource.dataResult?.Body ?? null;
+            return getResource.Ok?.Body ?? null;
         }
     }
 
@@ -222,17 +223,17 @@ public class ContentService : IContentService
                 .ConfigureAwait(false);
 
             //return only in success
-            if (!saveResource.ResultHTTP.IsSuccessStatusCode)
+            if (!saveResource.Result.IsSuccessStatusCode)
             {
-                _logger.LogError("Error Save Content Async", saveResource.ResultHTTP);
+                _logger.LogError("Error Save Content Async", saveResource.Result);
                 // The message joins the reason phrase with the error descriptions separated by
                 // commas, e.g. "Error Save Content Async: Bad Request:Title required,Slug taken".
                 // "Undefined" is used when no errors are returned.
-                throw new HttpRequestException($"Error Save Content Async: {saveResource.ResultHTTP.ReasonPhrase}:{(saveResource.dataError?.Errors != null ? string.Join(",", saveResource.dataError.Errors.Select(s => s.Description)) : "Undefined")}");
+                throw new HttpRequestException($"Error Save Content Async: {saveResource.Result.ReasonPhrase}:{(saveResource.Errors?.Errors != null ? string.Join(",", saveResource.Errors.Errors.Select(s => s.Description)) : "Undefined")}");
             }
 
             //get as object
-            var content2Save = saveResource.dataResult?.Body;
+            var content2Save = saveResource.Ok?.Body;
             
             // A success with no body returns null and records no history version.
             if (content2Save == null) return null;
@@ -277,14 +278,14 @@ public class ContentService : IContentService
                 .ConfigureAwait(false);
 
             //return only in success
-            if (!getResource.ResultHTTP.IsSuccessStatusCode)
+            if (!getResource.Result.IsSuccessStatusCode)
             {
-                _logger.LogError(new Exception("Error on Content By Id"), "Error on Content By Id", getResource.ResultHTTP);
+                _logger.LogError(new Exception("Error on Content By Id"), "Error on Content By Id", getResource.Result);
                 return false;
             }
 
             // This line is only reached on success, so the result is always true here.
-            return getResource.ResultHTTP.IsSuccessStatusCode;
+            return getResource.Result.IsSuccessStatusCode;
         }
     }
 
@@ -333,16 +334,16 @@ public class ContentService : IContentService
                 .ConfigureAwait(false);
 
             //return only in success
-            if (!getResource.ResultHTTP.IsSuccessStatusCode)
+            if (!getResource.Result.IsSuccessStatusCode)
             {
-                _logger.LogError(new Exception("Error on Get Content List Async"), "Error on Get Content List Async", getResource.ResultHTTP);
+                _logger.LogError(new Exception("Error on Get Content List Async"), "Error on Get Content List Async", getResource.Result);
                 // A failed request and an empty page give the same result, so callers cannot tell
                 // them apart.
                 var emptyResult = CreateEmptyResult(pageNumber, pageSize, pagesPerSet);
                 return emptyResult;
             }
 
-            var content2Save = getResource.dataResult?.Body?.Items ?? [];
+            var content2Save = getResource.Ok?.Body?.Items ?? [];
 
             if (!content2Save.Any())
             {
@@ -359,9 +360,9 @@ public class ContentService : IContentService
                 item.UpdateTimestamp = TimeZoneInfo.ConvertTimeFromUtc(item.UpdateTimestamp, timeZone);
             }
 
-            getResource.dataResult.Body.Items = content2Save;
+            getResource.Ok.Body.Items = content2Save;
             
-            return getResource.dataResult.Body;
+            return getResource.Ok.Body;
         }
     }
     

@@ -7,6 +7,7 @@ using obrono.lib.helpers.Models.Response;
 using obrono.lib.helpers.Models.Response.Torlelin;
 using obrono.lib.helpers.Services.Interfaces.General;
 using obrono.lib.helpers.Services.Interfaces.General.Cache;
+using IMemoryCacheService = obrono.lib.helpers.Services.Interfaces.General.Cache.IMemoryCacheService;
 using obrono.lib.helpers.Services.Interfaces.Torlelin.Content;
 using Microsoft.Extensions.Configuration;
 
@@ -50,14 +51,14 @@ public class ContentTemplateService : IContentTemplateService
                 .GetRequest<ApiResponse<List<ContentTemplateView>>, object>(_urlBaseApi + "/content-template", headers)
                 .ConfigureAwait(false);
 
-            if (!response.ResultHTTP.IsSuccessStatusCode)
+            if (!response.Result.IsSuccessStatusCode)
             {
-                _logger.LogError("Error fetching all ContentTemplateView", response.ResultHTTP);
+                _logger.LogError("Error fetching all ContentTemplateView", response.Result);
                 throw new HttpRequestException(
-                    $"Error fetching all ContentTemplateView: {response.ResultHTTP.ReasonPhrase}");
+                    $"Error fetching all ContentTemplateView: {response.Result.ReasonPhrase}");
             }
 
-            return response.dataResult?.Body;
+            return response.Ok?.Body;
         }
     }
 
@@ -87,14 +88,14 @@ public class ContentTemplateService : IContentTemplateService
                 .GetRequest<ApiResponse<PagedResult<ContentTemplateView>>, object>(url, headers)
                 .ConfigureAwait(false);
 
-            if (!response.ResultHTTP.IsSuccessStatusCode)
+            if (!response.Result.IsSuccessStatusCode)
             {
-                _logger.LogError("Error fetching paginated ContentTemplateView", response.ResultHTTP);
+                _logger.LogError("Error fetching paginated ContentTemplateView", response.Result);
                 throw new HttpRequestException(
-                    $"Error fetching paginated ContentTemplateView: {response.ResultHTTP.ReasonPhrase}");
+                    $"Error fetching paginated ContentTemplateView: {response.Result.ReasonPhrase}");
             }
 
-            return response.dataResult?.Body;
+            return response.Ok?.Body;
         }
     }
 
@@ -111,14 +112,14 @@ public class ContentTemplateService : IContentTemplateService
                 .GetRequest<ApiResponse<ContentTemplateView>, object>(url, headers)
                 .ConfigureAwait(false);
 
-            if (!response.ResultHTTP.IsSuccessStatusCode)
+            if (!response.Result.IsSuccessStatusCode)
             {
-                _logger.LogError("Error fetching ContentTemplateView by ID", response.ResultHTTP);
+                _logger.LogError("Error fetching ContentTemplateView by ID", response.Result);
                 throw new HttpRequestException(
-                    $"Error fetching ContentTemplateView by ID: {response.ResultHTTP.ReasonPhrase}");
+                    $"Error fetching ContentTemplateView by ID: {response.Result.ReasonPhrase}");
             }
 
-            return response.dataResult?.Body;
+            return response.Ok?.Body;
         }
     }
 
@@ -135,13 +136,13 @@ public class ContentTemplateService : IContentTemplateService
                     $"{_urlBaseApi}/content-template", request, headers)
                 .ConfigureAwait(false);
 
-            if (!response.ResultHTTP.IsSuccessStatusCode)
+            if (!response.Result.IsSuccessStatusCode)
             {
-                _logger.LogError("Error creating ContentTemplateView", response.ResultHTTP);
-                throw new HttpRequestException($"Error creating ContentTemplateView: {response.ResultHTTP.ReasonPhrase}");
+                _logger.LogError("Error creating ContentTemplateView", response.Result);
+                throw new HttpRequestException($"Error creating ContentTemplateView: {response.Result.ReasonPhrase}");
             }
 
-            return response.dataResult?.Body;
+            return response.Ok?.Body;
         }
     }
 
@@ -161,13 +162,13 @@ public class ContentTemplateService : IContentTemplateService
                 .PutRequest<ContentTemplateRequest, ApiResponse<ContentTemplateView>, object>(url, request, headers)
                 .ConfigureAwait(false);
 
-            if (!response.ResultHTTP.IsSuccessStatusCode)
+            if (!response.Result.IsSuccessStatusCode)
             {
-                _logger.LogError("Error updating ContentTemplateView", response.ResultHTTP);
-                throw new HttpRequestException($"Error updating ContentTemplateView: {response.ResultHTTP.ReasonPhrase}");
+                _logger.LogError("Error updating ContentTemplateView", response.Result);
+                throw new HttpRequestException($"Error updating ContentTemplateView: {response.Result.ReasonPhrase}");
             }
 
-            return response.dataResult?.Body;
+            return response.Ok?.Body;
         }
     }
 
@@ -187,13 +188,13 @@ public class ContentTemplateService : IContentTemplateService
                 .DeleteRequest<ApiResponse<string>, object>(url, headers)
                 .ConfigureAwait(false);
 
-            if (!response.ResultHTTP.IsSuccessStatusCode)
+            if (!response.Result.IsSuccessStatusCode)
             {
-                _logger.LogError("Error deleting ContentTemplateView", response.ResultHTTP);
-                throw new HttpRequestException($"Error deleting ContentTemplateView: {response.ResultHTTP.ReasonPhrase}");
+                _logger.LogError("Error deleting ContentTemplateView", response.Result);
+                throw new HttpRequestException($"Error deleting ContentTemplateView: {response.Result.ReasonPhrase}");
             }
 
-            return response.dataResult;
+            return response.Ok;
         }
     }
 

@@ -3,6 +3,7 @@ using obrono.lib.helpers.Helpers.General;
 using obrono.lib.helpers.Models.Response;
 using obrono.lib.helpers.Models.Response.Torlelin;
 using obrono.lib.helpers.Services.Interfaces.General.Cache;
+using IMemoryCacheService = obrono.lib.helpers.Services.Interfaces.General.Cache.IMemoryCacheService;
 using obrono.lib.helpers.Services.Interfaces.Torlelin.Content;
 using obrono.lib.helpers.Services.Interfaces.Torlelin.General;
 using Microsoft.Extensions.Configuration;

@@ -5,9 +5,9 @@ using obrono.lib.helpers.Helpers.General;
 using obrono.lib.helpers.Models.Request.Torlelin;
 using obrono.lib.helpers.Models.Response;
 using obrono.lib.helpers.Models.Response.Torlelin;
-using obrono.lib.helpers.Models.Response.Torlelin.Content;
 using obrono.lib.helpers.Services.Interfaces.General;
 using obrono.lib.helpers.Services.Interfaces.General.Cache;
+using IMemoryCacheService = obrono.lib.helpers.Services.Interfaces.General.Cache.IMemoryCacheService;
 using obrono.lib.helpers.Services.Interfaces.Torlelin.Content;
 using obrono.lib.helpers.Services.Interfaces.Torlelin.General;
 using Microsoft.Extensions.Configuration;
@@ -150,7 +150,7 @@ public class PostService(
             // DateTime.Kind matters here. ConvertTimeFromUtc treats an Unspecified value as UTC
             // and throws ArgumentException for a Local one. So timestamps must come off the wire
             // as UTC or Unspecified. For example, 15:00 becomes 12:00 in a zone at UTC−3.
-            i.DataPublicacao = TimeZoneInfo.ConvertTimeFromUtc(i.CreateTimestamp, destinationTimeZone);
+            i.DataPublicacao = TimeZoneInfo.ConvertTimeFromUtc(i.DataPublicacao, destinationTimeZone);
             i.CreateTimestamp = TimeZoneInfo.ConvertTimeFromUtc(i.CreateTimestamp, destinationTimeZone);
             i.UpdateTimestamp = TimeZoneInfo.ConvertTimeFromUtc(i.UpdateTimestamp, destinationTimeZone);
         });
@@ -249,7 +249,7 @@ public class PostService(
 
         posts.ForEach(i =>
         {
-            i.DataPublicacao = TimeZoneInfo.ConvertTimeFromUtc(i.CreateTimestamp, destinationTimeZone);
+            i.DataPublicacao = TimeZoneInfo.ConvertTimeFromUtc(i.DataPublicacao, destinationTimeZone);
             i.CreateTimestamp = TimeZoneInfo.ConvertTimeFromUtc(i.CreateTimestamp, destinationTimeZone);
             i.UpdateTimestamp = TimeZoneInfo.ConvertTimeFromUtc(i.UpdateTimestamp, destinationTimeZone);
         });
@@ -606,16 +606,16 @@ public class PostService(
                 // A null body leaves posts null, which falls into the null return below.
                 posts?.ForEach(i =>
                 {
-                    i.DataPublicacao = TimeZoneInfo.ConvertTimeFromUtc(i.CreateTimestamp, destinationTimeZone);
+                    i.DataPublicacao = TimeZoneInfo.ConvertTimeFromUtc(i.DataPublicacao, destinationTimeZone);
                     i.CreateTimestamp = TimeZoneInfo.ConvertTimeFromUtc(i.CreateTimestamp, destinationTimeZone);
                     i.UpdateTimestamp = TimeZoneInfo.ConvertTimeFromUtc(i.UpdateTimestamp, destinationTimeZone);
                 });
 
                 return posts?.Count > 0 ? posts : null;
             },
-            overwriteCache: false,
-            cacheExpirationInSeconds: Convert.ToDouble(_configuration["Program:HardCacheExpirationInSeconds"] ?? "300"),
-            cacheType: Services.Repositories.General.Cache.CacheMemoryType.Distributed);
+            overwrite: false,
+            expirationInSeconds: Convert.ToDouble(_configuration["Program:HardCacheExpirationInSeconds"] ?? "300"),
+            cacheMemoryType: Services.Repositories.General.Cache.CacheMemoryType.Distributed);
 
     /// <summary>
     /// No token check is made before the request here, unlike the read methods.

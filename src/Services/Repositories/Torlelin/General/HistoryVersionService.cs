@@ -1,15 +1,12 @@
 using Microsoft.Extensions.Configuration;
-using obrono.lib.helpers.Constraint;
-using obrono.lib.helpers.General.Logging.Extension;
 using Microsoft.AspNetCore.Http;
 using obrono.lib.helpers.Models.Response.Torlelin;
-using obrono.lib.helpers.Repositories.Torlelin.General;
 using obrono.lib.helpers.Services.Interfaces.Torlelin.General;
 using obrono.lib.helpers.Models.Response;
 using obrono.lib.helpers.Models.Request.Torlelin;
 using obrono.lib.helpers.Services.Interfaces.General;
 using obrono.lib.helpers.Services.Interfaces.General.Cache;
-using obrono.lib.helpers.Models.Views.General;
+using IMemoryCacheService = obrono.lib.helpers.Services.Interfaces.General.Cache.IMemoryCacheService;
 using obrono.lib.helpers.Helpers.General;
 using obrono.lib.helpers.General;
 

@@ -1,0 +1,218 @@
+using System.Collections.Concurrent;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace StandIns;
+
+/// <summary>
+/// Stands in for the platform's REST APIs, kept in memory. The first path segment names the API
+/// and the second the resource: /{api}/{resource}[/{literal}]/{storeId}[/{id or slug}]. Every
+/// call must carry a bearer token that SecurityStandIn handed out (else 401). POST creates (or
+/// replaces, when the body carries a known id) and assigns the id, PUT replaces, DELETE removes,
+/// GET reads one by id or slug, a list, or a page of {items,currentPage,pageSize,totalItems,
+/// pagesPerSet} filtered by keyword/searchTerm. Answers use the platform's envelope
+/// {version,status,body} or {version,status,errors:[{description}]}. Platform:FailingStoreId
+/// names a store whose every call answers 500; Platform:ImportKey is the post import key.
+/// </summary>
+public class PlatformStandIn(SecurityStandIn security, IConfiguration configuration)
+{
+    /// <summary>A resource: the collection it keeps, its id field, and whether the store id leads its path.</summary>
+    private sealed record Resource(string Collection, string? IdField, bool Scoped = true, bool PagedList = false);
+
+    private static readonly Dictionary<(string Api, string Name), Resource> Resources = new()
+    {
+        [("api-page-content", "content")] = new("content", "idConteudo"),
+        [("api-page-content", "content-template")] = new("content-template", "templateId", Scoped: false),
+        [("api-page-content", "page")] = new("page", "idPagina"),
+        [("api-editorial", "editorial")] = new("editorial", "idEditoria"),
+        [("api-post", "post")] = new("post", "idPost", PagedList: true),
+        [("api-post", "basic")] = new("post", "idPost"),
+        [("api-home-edition", "basic")] = new("home", null),
+        [("api-home-edition", "home")] = new("home", null),
+        [("api-home-edition", "block-editorial")] = new("block-editorial", "idBloco"),
+        [("api-home-edition", "content-editorial")] = new("content-editorial", "idEditoria"),
+        [("api-history-version", "version")] = new("version", "historyId"),
+    };
+
+    private static readonly HashSet<string> Literals = ["paged", "byName", "seo", "tree", "video", "import", "more-visited", "status", "urlseo"];
+
+    private readonly ConcurrentDictionary<string, List<JsonObject>> _collections = new();
+    private long _lastId = 1000;
+
+    public void Map(WebApplication app)
+    {
+        foreach (var api in Resources.Keys.Select(k => k.Api).Distinct())
+            app.Map("/" + api + "/{**path}", (HttpContext context, string path) => Handle(context, api, path));
+    }
+
+    private async Task<IResult> Handle(HttpContext context, string api, string path)
+    {
+        if (!security.IsAuthorized(context.Request.Headers.Authorization))
+            return Error(StatusCodes.Status401Unauthorized, "Unauthorized");
+
+        var segments = path.Split('/', StringSplitOptions.RemoveEmptyEntries);
+        if (segments.Length == 0 || !Resources.TryGetValue((api, segments[0]), out var resource))
+            return Error(StatusCodes.Status404NotFound, "Unknown resource");
+        var literal = segments.Skip(1).FirstOrDefault(Literals.Contains);
+        var positional = segments.Skip(1).Where(s => s != literal).ToArray();
+        var storeId = resource.Scoped && positional.Length > 0 && long.TryParse(positional[0], out var parsed) ? parsed : (long?)null;
+        var key = positional.Skip(resource.Scoped ? 1 : 0).FirstOrDefault();
+        if (storeId is { } store && store.ToString() == configuration["Platform:FailingStoreId"])
+            return Error(StatusCodes.Status500InternalServerError, "Store " + store + " is failing");
+
+        var query = context.Request.Query;
+        var method = context.Request.Method;
+        var body = method is "POST" or "PUT" ? await ReadBody(context) : null;
+        var items = _collections.GetOrAdd(resource.Collection, _ => []);
+        lock (items)
+        {
+            var inStore = items.Where(i => storeId is null || (long?)i["idLoja"] == storeId).ToList();
+
+            // Routes with rules of their own: one line each.
+            if (resource.Collection == "version")
+                return method == "POST"
+                    ? Ok((long)Save(items, resource, Stamp(body!.AsObject(), storeId, ("itemType", positional[1]), ("itemId", long.Parse(positional[2]))))["historyId"]!)
+                    : Ok(new JsonArray([.. inStore.Where(v => (string?)v["itemType"] == positional[1] && (long?)v["itemId"] == long.Parse(positional[2])).Select(v => v.DeepClone())]));
+            if (resource.Collection == "page" && method == "POST" && body is JsonArray variants)
+                return Ok(Replace(_collections.GetOrAdd("page-seo", _ => []), storeId, long.Parse(key!), variants));
+            if (literal == "seo")
+                return Ok(new JsonArray([.. _collections.GetOrAdd("page-seo", _ => []).Where(s => (long?)s["storeId"] == storeId && (long?)s["pageIdOriginal"] == long.Parse(key!)).Select(s => s.DeepClone())]));
+            if (literal == "import")
+                return query["key"] == configuration["Platform:ImportKey"] ? Ok(true) : Error(StatusCodes.Status404NotFound, "Unknown import key");
+            if (literal is "status" or "urlseo")
+            {
+                if (Find(inStore, resource, key) is not { } post)
+                    return Error(StatusCodes.Status404NotFound, "Not found");
+                post[literal == "status" ? "status" : "urlSeo"] = body!.GetValue<string>();
+                return literal == "urlseo" ? Results.Text((string?)post["urlSeo"]) : Ok(true);
+            }
+            if (literal == "tree")
+                return Ok(Tree(inStore, null));
+            if (resource.Collection == "home" && method == "GET")
+                return segments[0] == "home" && positional.Length == 1
+                    ? Ok(new JsonObject { ["idLoja"] = storeId, ["conteudos"] = List(inStore) })
+                    : Ok(List(inStore.Where(h => positional.Length < 2 || h["idLocal"]?.ToString() == positional[1])));
+            if (resource.Collection == "home" && method == "PUT")
+                return Ok(Save(items, resource, body!.AsObject(), items.FirstOrDefault(h => new[] { "idLoja", "idLocal", "partial" }.All(f => h[f]?.ToString() == body![f]?.ToString()))));
+
+            switch (method)
+            {
+                case "GET" when literal == "byName":
+                    return One(inStore.FirstOrDefault(i => (string?)i["nome"] == query["name"]));
+                case "GET" when literal == "video":
+                    return One(inStore.FirstOrDefault(i => (string?)i["urlVideo"] == query["urlVideo"]));
+                case "GET" when literal == "more-visited":
+                    return Ok(List(inStore));
+                case "GET" when literal == "paged" || (key is null && resource.PagedList):
+                    return Ok(Page(inStore, query));
+                case "GET" when key is null:
+                    return Ok(List(inStore));
+                case "GET":
+                    return One(Find(inStore, resource, key));
+                case "POST":
+                    return Ok(Save(items, resource, Stamp(body!.AsObject(), storeId),
+                        inStore.FirstOrDefault(i => resource.IdField is not null && i[resource.IdField]?.ToString() == body![resource.IdField]?.ToString())));
+                case "PUT":
+                    return Find(inStore, resource, key ?? body![resource.IdField!]?.ToString()) is { } existing
+                        ? Ok(Save(items, resource, Stamp(body!.AsObject(), storeId), existing))
+                        : Error(StatusCodes.Status404NotFound, "Not found");
+                case "DELETE":
+                    return Find(inStore, resource, key) is { } removed && items.Remove(removed)
+                        ? Ok(true)
+                        : Error(StatusCodes.Status404NotFound, "Not found");
+                default:
+                    return Error(StatusCodes.Status405MethodNotAllowed, "Method not allowed");
+            }
+        }
+    }
+
+    private static async Task<JsonNode?> ReadBody(HttpContext context)
+    {
+        using var reader = new StreamReader(context.Request.Body);
+        var text = await reader.ReadToEndAsync();
+        return string.IsNullOrWhiteSpace(text) ? null : JsonNode.Parse(text);
+    }
+
+    /// <summary>An item by its numeric id, else by its urlSeo.</summary>
+    private static JsonObject? Find(IEnumerable<JsonObject> items, Resource resource, string? key)
+        => key is null || resource.IdField is null
+            ? null
+            : items.FirstOrDefault(i => i[resource.IdField]?.ToString() == key) ?? items.FirstOrDefault(i => (string?)i["urlSeo"] == key);
+
+    /// <summary>Puts the path's store id and the given fields on a body.</summary>
+    private static JsonObject Stamp(JsonObject body, long? storeId, params (string Field, JsonNode Value)[] fields)
+    {
+        if (storeId is not null)
+            body["idLoja"] = storeId;
+        foreach (var (field, value) in fields)
+            body[field] = value;
+        return body;
+    }
+
+    /// <summary>Stores a body in place of existing (keeping its id and creation time) or as a new item with a new id.</summary>
+    private JsonObject Save(List<JsonObject> items, Resource resource, JsonObject body, JsonObject? existing = null)
+    {
+        var now = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+        if (resource.IdField is not null)
+            body[resource.IdField] = existing?[resource.IdField]?.DeepClone() ?? Interlocked.Increment(ref _lastId);
+        body["createTimestamp"] = existing?["createTimestamp"]?.DeepClone() ?? now;
+        body["updateTimestamp"] = now;
+        if (existing is not null)
+            items[items.IndexOf(existing)] = body;
+        else
+            items.Add(body);
+        return body;
+    }
+
+    /// <summary>The page SEO variants of one original page, replaced as a whole.</summary>
+    private static JsonArray Replace(List<JsonObject> variants, long? storeId, long pageIdOriginal, JsonArray given)
+    {
+        lock (variants)
+        {
+            variants.RemoveAll(v => (long?)v["storeId"] == storeId && (long?)v["pageIdOriginal"] == pageIdOriginal);
+            variants.AddRange(given.OfType<JsonObject>().Select(v => { var copy = v.DeepClone().AsObject(); copy["storeId"] = storeId; copy["pageIdOriginal"] = pageIdOriginal; return copy; }));
+        }
+        return given;
+    }
+
+    /// <summary>Editorials nested under their parent (idEditoriaPai) in editoriasRelacionadas.</summary>
+    private static JsonArray Tree(List<JsonObject> items, long? parent)
+        => new([.. items.Where(i => (long?)i["idEditoriaPai"] == parent).Select(i =>
+        {
+            var node = i.DeepClone().AsObject();
+            node["editoriasRelacionadas"] = Tree(items, (long?)i["idEditoria"]);
+            return node;
+        })]);
+
+    private static JsonObject Page(List<JsonObject> items, IQueryCollection query)
+    {
+        var keyword = query["keyword"].FirstOrDefault() ?? query["searchTerm"].FirstOrDefault();
+        var found = items.Where(i => string.IsNullOrEmpty(keyword) || i.Any(p => p.Value is JsonValue v
+            && v.TryGetValue<string>(out var text) && text.Contains(keyword, StringComparison.OrdinalIgnoreCase))).ToList();
+        var number = int.TryParse(query["pageNumber"], out var n) && n > 0 ? n : 1;
+        var size = int.TryParse(query["pageSize"], out var s) && s > 0 ? s : 10;
+        return new JsonObject
+        {
+            ["items"] = List(found.Skip((number - 1) * size).Take(size)),
+            ["currentPage"] = number,
+            ["pageSize"] = size,
+            ["totalItems"] = found.Count,
+            ["pagesPerSet"] = 5
+        };
+    }
+
+    private static JsonArray List(IEnumerable<JsonObject> items) => new([.. items.Select(i => i.DeepClone())]);
+
+    private static IResult One(JsonObject? item) => item is null ? Error(StatusCodes.Status404NotFound, "Not found") : Ok(item.DeepClone());
+
+    private static IResult Ok(JsonNode? body)
+        => Results.Json(new JsonObject { ["version"] = "1.0.0", ["status"] = 200, ["body"] = body });
+
+    private static IResult Error(int status, string description)
+        => Results.Json(new JsonObject
+        {
+            ["version"] = "1.0.0",
+            ["status"] = status,
+            ["errors"] = new JsonArray(new JsonObject { ["description"] = description })
+        }, statusCode: status);
+}
