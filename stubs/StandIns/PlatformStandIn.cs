@@ -72,11 +72,11 @@ public class PlatformStandIn(SecurityStandIn security, IConfiguration configurat
             if (resource.Collection == "version")
                 return method == "POST"
                     ? Ok((long)Save(items, resource, Stamp(body!.AsObject(), storeId, ("itemType", positional[1]), ("itemId", long.Parse(positional[2]))))["historyId"]!)
-                    : Ok(new JsonArray([.. inStore.Where(v => (string?)v["itemType"] == positional[1] && (long?)v["itemId"] == long.Parse(positional[2])).Select(v => v.DeepClone())]));
+                    : Ok(List(inStore.Where(v => (string?)v["itemType"] == positional[1] && (long?)v["itemId"] == long.Parse(positional[2]))));
             if (resource.Collection == "page" && method == "POST" && body is JsonArray variants)
-                return Ok(Replace(_collections.GetOrAdd("page-seo", _ => []), storeId, long.Parse(key!), variants));
+                return Ok(ReplaceSeoVariants(storeId, long.Parse(key!), variants));
             if (literal == "seo")
-                return Ok(new JsonArray([.. _collections.GetOrAdd("page-seo", _ => []).Where(s => (long?)s["storeId"] == storeId && (long?)s["pageIdOriginal"] == long.Parse(key!)).Select(s => s.DeepClone())]));
+                return Ok(SeoVariants(storeId, long.Parse(key!)));
             if (literal == "import")
                 return query["key"] == configuration["Platform:ImportKey"] ? Ok(true) : Error(StatusCodes.Status404NotFound, "Unknown import key");
             if (literal is "status" or "urlseo")
@@ -110,8 +110,7 @@ public class PlatformStandIn(SecurityStandIn security, IConfiguration configurat
                 case "GET":
                     return One(Find(inStore, resource, key));
                 case "POST":
-                    return Ok(Save(items, resource, Stamp(body!.AsObject(), storeId),
-                        inStore.FirstOrDefault(i => resource.IdField is not null && i[resource.IdField]?.ToString() == body![resource.IdField]?.ToString())));
+                    return Ok(Save(items, resource, Stamp(body!.AsObject(), storeId), FindById(inStore, resource, body![resource.IdField ?? ""]?.ToString())));
                 case "PUT":
                     return Find(inStore, resource, key ?? body![resource.IdField!]?.ToString()) is { } existing
                         ? Ok(Save(items, resource, Stamp(body!.AsObject(), storeId), existing))
@@ -133,11 +132,12 @@ public class PlatformStandIn(SecurityStandIn security, IConfiguration configurat
         return string.IsNullOrWhiteSpace(text) ? null : JsonNode.Parse(text);
     }
 
+    private static JsonObject? FindById(IEnumerable<JsonObject> items, Resource resource, string? key)
+        => key is null || resource.IdField is null ? null : items.FirstOrDefault(i => i[resource.IdField]?.ToString() == key);
+
     /// <summary>An item by its numeric id, else by its urlSeo.</summary>
-    private static JsonObject? Find(IEnumerable<JsonObject> items, Resource resource, string? key)
-        => key is null || resource.IdField is null
-            ? null
-            : items.FirstOrDefault(i => i[resource.IdField]?.ToString() == key) ?? items.FirstOrDefault(i => (string?)i["urlSeo"] == key);
+    private static JsonObject? Find(List<JsonObject> items, Resource resource, string? key)
+        => FindById(items, resource, key) ?? (key is null || resource.IdField is null ? null : items.FirstOrDefault(i => (string?)i["urlSeo"] == key));
 
     /// <summary>Puts the path's store id and the given fields on a body.</summary>
     private static JsonObject Stamp(JsonObject body, long? storeId, params (string Field, JsonNode Value)[] fields)
@@ -164,16 +164,28 @@ public class PlatformStandIn(SecurityStandIn security, IConfiguration configurat
         return body;
     }
 
-    /// <summary>The page SEO variants of one original page, replaced as a whole.</summary>
-    private static JsonArray Replace(List<JsonObject> variants, long? storeId, long pageIdOriginal, JsonArray given)
+    /// <summary>The page SEO variants of one original page.</summary>
+    private JsonArray SeoVariants(long? storeId, long pageIdOriginal)
     {
+        var variants = _collections.GetOrAdd("page-seo", _ => []);
+        lock (variants)
+            return List(variants.Where(v => IsVariantOf(v, storeId, pageIdOriginal)));
+    }
+
+    /// <summary>Replaces the page SEO variants of one original page as a whole.</summary>
+    private JsonArray ReplaceSeoVariants(long? storeId, long pageIdOriginal, JsonArray given)
+    {
+        var variants = _collections.GetOrAdd("page-seo", _ => []);
         lock (variants)
         {
-            variants.RemoveAll(v => (long?)v["storeId"] == storeId && (long?)v["pageIdOriginal"] == pageIdOriginal);
+            variants.RemoveAll(v => IsVariantOf(v, storeId, pageIdOriginal));
             variants.AddRange(given.OfType<JsonObject>().Select(v => { var copy = v.DeepClone().AsObject(); copy["storeId"] = storeId; copy["pageIdOriginal"] = pageIdOriginal; return copy; }));
         }
         return given;
     }
+
+    private static bool IsVariantOf(JsonObject variant, long? storeId, long pageIdOriginal)
+        => (long?)variant["storeId"] == storeId && (long?)variant["pageIdOriginal"] == pageIdOriginal;
 
     /// <summary>Editorials nested under their parent (idEditoriaPai) in editoriasRelacionadas.</summary>
     private static JsonArray Tree(List<JsonObject> items, long? parent)

@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.DataProtection;
 using Microsoft.Extensions.Caching.Distributed;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Options;
-using Npgsql;
 using obrono.lib.helpers.Services.Interfaces.General.Cache;
 using obrono.lib.helpers.Services.Repositories.General.Cache;
 using obrono.lib.helpers.Tests.Support;
@@ -31,7 +30,9 @@ public class CacheTests
 
     private ServiceProvider OnRedis() => WithMemoryServices(("Program:RedisUri", Library.Redis), ("Logging:ProductInformation:ProductName", _service));
 
-    private static IDatabase Redis() => ConnectionMultiplexer.Connect(Library.Redis).GetDatabase();
+    private static readonly Lazy<ConnectionMultiplexer> RedisConnection = new(() => ConnectionMultiplexer.Connect(Library.Redis));
+
+    private static IDatabase Redis() => RedisConnection.Value.GetDatabase();
 
     [Fact]
     public async Task Memory_and_distributed_tiers_serve_a_hit_and_run_the_factory_on_a_miss_or_an_overwrite()
@@ -123,9 +124,8 @@ public class CacheTests
         Assert.Equal("secret", protector.Unprotect(protector.Protect("secret")));
         Assert.Contains(provider.GetServices<IHostedService>(), s => s is PostgresDistributedCacheCleanupService);
 
-        await using var db = NpgsqlDataSource.Create(Library.Postgres);
-        Assert.Equal(1L, await db.CreateCommand($"SELECT count(*) FROM \"cache_{_service}\"").ExecuteScalarAsync());
-        Assert.Equal(1L, await db.CreateCommand($"SELECT count(*) FROM \"keys_{_service}\"").ExecuteScalarAsync());
+        Assert.Equal(1L, await Library.PostgresScalar($"SELECT count(*) FROM \"cache_{_service}\""));
+        Assert.Equal(1L, await Library.PostgresScalar($"SELECT count(*) FROM \"keys_{_service}\""));
     }
 }
 
@@ -134,11 +134,7 @@ public class PostgresDistributedCacheTests
 {
     private readonly string _table = "cache_" + Guid.NewGuid().ToString("N");
 
-    private async Task<long> Rows()
-    {
-        await using var db = NpgsqlDataSource.Create(Library.Postgres);
-        return (long)(await db.CreateCommand($"SELECT count(*) FROM \"{_table}\"").ExecuteScalarAsync())!;
-    }
+    private async Task<long> Rows() => (long)(await Library.PostgresScalar($"SELECT count(*) FROM \"{_table}\""))!;
 
     [Fact]
     public async Task Keeps_values_with_absolute_and_sliding_expiry_and_removes_them()

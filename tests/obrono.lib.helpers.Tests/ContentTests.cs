@@ -1,4 +1,3 @@
-using Npgsql;
 using obrono.lib.helpers.Helpers.General;
 using obrono.lib.helpers.Models.Request.Torlelin;
 using obrono.lib.helpers.Models.Response;
@@ -154,11 +153,8 @@ public class ContentTests(StandInServer standIns)
     {
         var provider = Platform();
         var home = provider.GetRequiredService<IHomeEditionService>();
-        await using (var db = NpgsqlDataSource.Create(Library.Postgres))
-        {
-            await db.CreateCommand(await System.IO.File.ReadAllTextAsync(Path.Combine(AppContext.BaseDirectory, "Sql", "dbo.sql"))).ExecuteNonQueryAsync();
-            await db.CreateCommand($"INSERT INTO dbo.editoria (ideditoria, idloja) VALUES ({_store}, {_store})").ExecuteNonQueryAsync();
-        }
+        await Library.PostgresScalar(await System.IO.File.ReadAllTextAsync(Path.Combine(AppContext.BaseDirectory, "Sql", "dbo.sql")));
+        await Library.PostgresScalar($"INSERT INTO dbo.editoria (ideditoria, idloja) VALUES ({_store}, {_store})");
 
         var created = await home.CreateAsync(new EdicaoHomeView { IdLoja = _store, IdLocal = 1, Partial = "_Banner", Nome = "Top", Ativo = true });
         Assert.Equal("Top", created.Nome);
@@ -173,11 +169,8 @@ public class ContentTests(StandInServer standIns)
         await home.SaveBlockEditorialAsync(block);
         Assert.Equal((block.IdBloco, "Top stories", "grid"), Assert.Single(await home.GetBlocksByStoreIdAsync(_store)) is var b ? (b.IdBloco, b.Nome, b.Layout) : default);
         var section = await home.SaveContentEditorialAsync(new HomeEditionEditorialContentView { IdEditoria = _store, IdLoja = _store, LayoutHome = "list", Post = [new() { IdPost = 9, Ordem = 2 }] });
-        await using (var db = NpgsqlDataSource.Create(Library.Postgres))
-        {
-            Assert.Equal(1L, await db.CreateCommand($"SELECT count(*) FROM dbo.blococonteudoeditorialpost WHERE idbloco = {block.IdBloco}").ExecuteScalarAsync());
-            Assert.Equal("list", await db.CreateCommand($"SELECT layouthome FROM dbo.editoria WHERE ideditoria = {section.IdEditoria}").ExecuteScalarAsync());
-        }
+        Assert.Equal(1L, await Library.PostgresScalar($"SELECT count(*) FROM dbo.blococonteudoeditorialpost WHERE idbloco = {block.IdBloco}"));
+        Assert.Equal("list", await Library.PostgresScalar($"SELECT layouthome FROM dbo.editoria WHERE ideditoria = {section.IdEditoria}"));
 
         // The platform serves the blocks and sections it holds.
         var http = provider.GetRequiredService<IHttpClientService>();

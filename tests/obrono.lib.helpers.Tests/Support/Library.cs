@@ -1,3 +1,4 @@
+using Npgsql;
 using obrono.lib.helpers.Services.Interfaces.General;
 using obrono.lib.helpers.Services.Repositories.General;
 
@@ -28,4 +29,11 @@ public static class Library
     /// <summary>The Redis host:port that .ci/run hands on (see README).</summary>
     public static string Redis => Environment.GetEnvironmentVariable("OBRONO_TEST_REDIS")
         ?? throw new InvalidOperationException("OBRONO_TEST_REDIS is not set: start Redis as the README says.");
+
+    /// <summary>Runs one statement on the test PostgreSQL and gives its first value, to set up or check what the library wrote.</summary>
+    public static async Task<object?> PostgresScalar(string sql)
+    {
+        await using var db = NpgsqlDataSource.Create(Postgres);
+        return await db.CreateCommand(sql).ExecuteScalarAsync();
+    }
 }
