@@ -1,4 +1,4 @@
--- The dbo tables that HomeEditionService's SQL reads and writes, in their plainest form.
+-- The dbo tables that HomeEditionService's and AnalyticsService's SQL read and write, in their plainest form.
 CREATE SCHEMA IF NOT EXISTS dbo;
 
 CREATE TABLE IF NOT EXISTS dbo.editoria (
@@ -30,4 +30,9 @@ CREATE TABLE IF NOT EXISTS dbo.blococonteudoeditorialpost (
     idbloco bigint NOT NULL,
     idpost bigint NOT NULL,
     ordem integer NOT NULL
+);
+
+CREATE TABLE IF NOT EXISTS dbo.post (
+    idpost bigint PRIMARY KEY,
+    titulo text
 );

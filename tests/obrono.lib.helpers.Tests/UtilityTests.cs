@@ -10,6 +10,7 @@ using obrono.lib.helpers.Models.Response;
 namespace obrono.lib.helpers.Tests;
 
 /// <summary>J10: utilities.</summary>
+[Collection(FileManagerCollection.Name)]
 public class UtilityTests
 {
     private record Product(string Name, decimal Price);

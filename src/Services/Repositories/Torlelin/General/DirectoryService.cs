@@ -74,7 +74,8 @@ public class DirectoryService : Interfaces.Torlelin.General.IDirectoryService
 
         DirectoryInfo origem = new DirectoryInfo(obrono.lib.helpers.File.FileHelperService.FixPath(path));
         // The destination keeps the source's own name, so copying "a/b" into "c" creates "c/b".
-        DirectoryInfo destino = new DirectoryInfo(obrono.lib.helpers.File.FileHelperService.FixPath(newPath + "/" + origem.Name));
+        // Only the target folder goes through FixPath, which would create the destination itself.
+        DirectoryInfo destino = new DirectoryInfo(System.IO.Path.Combine(obrono.lib.helpers.File.FileHelperService.FixPath(newPath), origem.Name));
 
 
         if (!origem.Exists)

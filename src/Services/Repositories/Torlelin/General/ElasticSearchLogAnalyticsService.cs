@@ -36,7 +36,7 @@ public class ElasticSearchLogAnalyticsService : Interfaces.Torlelin.General.IEla
         // default.
         if (string.IsNullOrWhiteSpace(_logApiBaseUrl))
         {
-            if (!string.IsNullOrWhiteSpace(configuration["ShortEnvironmentName"]))
+            if (!string.IsNullOrWhiteSpace(configuration["Program:ShortEnvironmentName"]))
             {
                 _logApiBaseUrl = $"http://api-log-{configuration["Program:ShortEnvironmentName"]}.{configuration["Program:NamespaceApis"]}.{configuration["Program:MainDomainApis"]}";
             }

@@ -9,7 +9,6 @@ using SixLabors.ImageSharp.Formats;
 using SixLabors.ImageSharp.PixelFormats;
 using Image = SixLabors.ImageSharp.Image;
 using FileInfo = System.IO.FileInfo;
-using File = System.IO.File;
 using Path = System.IO.Path;
 using Directory = System.IO.Directory;
 using DirectoryInfo = System.IO.DirectoryInfo;
@@ -18,7 +17,6 @@ using Microsoft.AspNetCore.Http;
 using SixLabors.ImageSharp.Processing;
 using SixLabors.ImageSharp.Formats.Jpeg;
 using SixLabors.ImageSharp.Drawing.Processing;
-using SixLabors.ImageSharp.Drawing;
 using SixLabors.Fonts;
 using SixLabors.ImageSharp.Formats.Webp;
 using SixLabors.ImageSharp.Formats.Gif;
@@ -29,6 +27,9 @@ using Microsoft.AspNetCore.Http.Features;
 
 namespace obrono.lib.helpers.Services.Repositories.Torlelin.General
 {
+    // Inside the namespace, so that it wins over obrono.lib.helpers.File.
+    using File = System.IO.File;
+
     /// <summary>
     /// Lists, copies, moves, renames, deletes, uploads and thumbnails files under the store's media
     /// root. Every public path goes through FileHelperService.CheckPath and then FixPath before any
@@ -108,12 +109,12 @@ namespace obrono.lib.helpers.Services.Repositories.Torlelin.General
             return resFiles;
         }
 
+        /// <summary>
+        /// The caller disposes the image.
+        /// </summary>
         public Image GetInfo(string path)
         {
-            using (var image = Image.Load(FileHelperService.FixPath(path)))
-            {
-                return image;
-            }
+            return Image.Load(FileHelperService.FixPath(path));
         }
 
         public void CopyFile(string path, string newPath)
@@ -129,8 +130,8 @@ namespace obrono.lib.helpers.Services.Repositories.Torlelin.General
             }
 
             // File.Copy without overwrite throws if the target name already exists, so the name is
-            // taken from MakeUniqueFilename first.
-            string newFileName = FileHelperService.MakeUniqueFilename(Path.GetDirectoryName(fixedNewPath), Path.GetFileName(fixedPath));
+            // taken from MakeUniqueFilename first, in the target folder.
+            string newFileName = FileHelperService.MakeUniqueFilename(fixedNewPath, Path.GetFileName(fixedPath));
 
             File.Copy(fixedPath, Path.Combine(fixedNewPath, newFileName));
         }
@@ -150,9 +151,11 @@ namespace obrono.lib.helpers.Services.Repositories.Torlelin.General
         public void MoveFile(string path, string newPath)
         {
             FileHelperService.CheckPath(path);
-            FileHelperService.CheckPath(newPath);
+            // newPath names a file that does not exist yet, so its folder is the one checked and
+            // resolved, and the new name is kept.
+            FileHelperService.CheckPath(Path.GetDirectoryName(newPath));
             string fixedPath = FileHelperService.FixPath(path);
-            string fixedNewPath = FileHelperService.FixPath(newPath);
+            string fixedNewPath = Path.Combine(FileHelperService.FixPath(Path.GetDirectoryName(newPath)), Path.GetFileName(newPath));
 
             if (!File.Exists(fixedPath))
             {
