@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Microsoft.Extensions.Primitives;
 
 namespace StandIns;
 
@@ -12,7 +13,8 @@ namespace StandIns;
 /// GET reads one by id or slug, a list, or a page of {items,currentPage,pageSize,totalItems,
 /// pagesPerSet} filtered by keyword/searchTerm. Answers use the platform's envelope
 /// {version,status,body} or {version,status,errors:[{description}]}. Platform:FailingStoreId
-/// names a store whose every call answers 500; Platform:ImportKey is the post import key.
+/// names a store whose every call answers 500; Platform:ImportKey is the post import key;
+/// Platform:Permissions is the permission catalogue (comma-separated names, ids from 1).
 /// </summary>
 public class PlatformStandIn(SecurityStandIn security, IConfiguration configuration)
 {
@@ -32,9 +34,19 @@ public class PlatformStandIn(SecurityStandIn security, IConfiguration configurat
         [("api-home-edition", "block-editorial")] = new("block-editorial", "idBloco"),
         [("api-home-edition", "content-editorial")] = new("content-editorial", "idEditoria"),
         [("api-history-version", "version")] = new("version", "historyId"),
+        [("api-store", "basic")] = new("store", "idLoja", Scoped: false),
+        [("api-store", "store")] = new("store", "idLoja", Scoped: false),
+        [("api-store", "configuration")] = new("configuration", "idConfiguracao"),
+        [("api-store", "script")] = new("script", "idScript"),
+        [("api-menu", "basic")] = new("menu", "idMenu"),
+        [("api-client", "user")] = new("user", "idUsuario", PagedList: true),
+        [("api-client", "customer")] = new("customer", "idUsuario", PagedList: true),
+        [("api-client", "permission")] = new("permission", "idPermissao"),
+        [("api-product", "product")] = new("product", "idProduto", PagedList: true),
     };
 
-    private static readonly HashSet<string> Literals = ["paged", "byName", "seo", "tree", "video", "import", "more-visited", "status", "urlseo"];
+    private static readonly HashSet<string> Literals = ["paged", "byName", "seo", "tree", "video", "import", "more-visited", "status", "urlseo",
+        "highlights", "options", "save", "password", "replace", "pagedByStoreIds"];
 
     private readonly ConcurrentDictionary<string, List<JsonObject>> _collections = new();
     private long _lastId = 1000;
@@ -54,7 +66,7 @@ public class PlatformStandIn(SecurityStandIn security, IConfiguration configurat
         if (segments.Length == 0 || !Resources.TryGetValue((api, segments[0]), out var resource))
             return Error(StatusCodes.Status404NotFound, "Unknown resource");
         var literal = segments.Skip(1).FirstOrDefault(Literals.Contains);
-        var positional = segments.Skip(1).Where(s => s != literal).ToArray();
+        var positional = segments.Skip(1).Where(s => !Literals.Contains(s)).ToArray();
         var storeId = resource.Scoped && positional.Length > 0 && long.TryParse(positional[0], out var parsed) ? parsed : (long?)null;
         var key = positional.Skip(resource.Scoped ? 1 : 0).FirstOrDefault();
         if (storeId is { } store && store.ToString() == configuration["Platform:FailingStoreId"])
@@ -87,7 +99,24 @@ public class PlatformStandIn(SecurityStandIn security, IConfiguration configurat
                 return literal == "urlseo" ? Results.Text((string?)post["urlSeo"]) : Ok(true);
             }
             if (literal == "tree")
-                return Ok(Tree(inStore, null));
+                return Ok(Tree(inStore, resource, null));
+            if (resource.Collection == "store" && method == "POST" && literal is null)
+                return Ok(CreateStore(items, resource, body!.AsObject()));
+            if (literal == "pagedByStoreIds")
+                return Ok(Page(body is JsonArray ids ? inStore.Where(i => ids.Any(id => id?.ToString() == i["idLoja"]?.ToString())).ToList() : inStore, query));
+            if (resource.Collection == "configuration" && method == "GET" && key is null)
+                return One(inStore.FirstOrDefault());
+            if (literal == "options")
+                return Ok(MenuOptions(storeId, query["keyword"].FirstOrDefault() ?? ""));
+            if (literal == "password")
+                return Find(inStore, resource, key) is not { } user ? Error(StatusCodes.Status404NotFound, "Not found")
+                    : !segments.Contains("replace") && (string?)user["senha"] != (string?)body!["oldPassword"] ? Error(StatusCodes.Status400BadRequest, "Wrong password")
+                    : Ok((user["senha"] = (segments.Contains("replace") ? body : body!["newPassword"])!.DeepClone()) is not null);
+            if (resource.Collection == "permission")
+                return method == "PUT" ? ReplacePermissions(items, storeId!.Value, positional, body!.AsArray())
+                    : Ok(storeId is null ? Catalogue() : List(inStore.Where(p => p["idUsuario"]?.ToString() == key)));
+            if (resource.Collection == "product" && method == "GET" && key is null)
+                return Ok(literal == "highlights" ? List(Products(inStore, new QueryCollection(new Dictionary<string, StringValues> { ["active"] = "True", ["selling"] = "True" }))) : Page(Products(inStore, query), query, searchAttributes: true));
             if (resource.Collection == "home" && method == "GET")
                 return segments[0] == "home" && positional.Length == 1
                     ? Ok(new JsonObject { ["idLoja"] = storeId, ["conteudos"] = List(inStore) })
@@ -187,23 +216,113 @@ public class PlatformStandIn(SecurityStandIn security, IConfiguration configurat
     private static bool IsVariantOf(JsonObject variant, long? storeId, long pageIdOriginal)
         => (long?)variant["storeId"] == storeId && (long?)variant["pageIdOriginal"] == pageIdOriginal;
 
-    /// <summary>Editorials nested under their parent (idEditoriaPai) in editoriasRelacionadas.</summary>
-    private static JsonArray Tree(List<JsonObject> items, long? parent)
-        => new([.. items.Where(i => (long?)i["idEditoriaPai"] == parent).Select(i =>
+    /// <summary>
+    /// Editorials nested under their parent (idEditoriaPai) in editoriasRelacionadas; menus under
+    /// theirs (idMenuPai) in children, as one group of items.
+    /// </summary>
+    private static JsonArray Tree(List<JsonObject> items, Resource resource, long? parent)
+    {
+        var (parentField, childrenField) = resource.Collection == "menu" ? ("idMenuPai", "children") : ("idEditoriaPai", "editoriasRelacionadas");
+        return new([.. items.Where(i => (long?)i[parentField] == parent).Select(i =>
         {
             var node = i.DeepClone().AsObject();
-            node["editoriasRelacionadas"] = Tree(items, (long?)i["idEditoria"]);
+            var children = Tree(items, resource, (long?)i[resource.IdField!]);
+            node[childrenField] = resource.Collection == "menu" && children.Count > 0 ? new JsonArray(children) : children;
             return node;
         })]);
+    }
 
-    private static JsonObject Page(List<JsonObject> items, IQueryCollection query)
+    /// <summary>A new store from a CreateStoreRequest, with its configuration and its first user.</summary>
+    private JsonObject CreateStore(List<JsonObject> stores, Resource resource, JsonObject request)
+    {
+        var store = Save(stores, resource, new JsonObject
+        {
+            ["nomeFantasia"] = request["businessName"]?.DeepClone(),
+            ["razaoSocial"] = request["businessName"]?.DeepClone(),
+            ["dominio"] = request["domain"]?.DeepClone(),
+            ["subdominioTorlelin"] = request["subdomain"]?.DeepClone(),
+            ["email"] = request["userEmail"]?.DeepClone(),
+            ["celular"] = request["userCellphone"]?.DeepClone(),
+            ["ativa"] = true,
+            ["status"] = "ACTIVE"
+        });
+        foreach (var (api, name, item) in new[]
+        {
+            ("api-store", "configuration", new JsonObject()),
+            ("api-client", "user", new JsonObject
+            {
+                ["nome"] = request["userName"]?.DeepClone(), ["sobrenome"] = request["userLastName"]?.DeepClone(),
+                ["email"] = request["userEmail"]?.DeepClone(), ["senha"] = request["userPassword"]?.DeepClone(),
+                ["celular"] = request["userCellphone"]?.DeepClone(), ["ativo"] = true, ["status"] = "ACTIVE"
+            })
+        })
+        {
+            var related = _collections.GetOrAdd(Resources[(api, name)].Collection, _ => []);
+            lock (related)
+                Save(related, Resources[(api, name)], Stamp(item, (long?)store["idLoja"]));
+        }
+        return store;
+    }
+
+    /// <summary>The store's editorials and posts whose name matches the keyword, as menu link options.</summary>
+    private JsonArray MenuOptions(long? storeId, string keyword)
+    {
+        var options = new JsonArray();
+        foreach (var (collection, idField, nameField, type) in new[] { ("editorial", "idEditoria", "nome", "Editoria"), ("post", "idPost", "titulo", "Post") })
+        {
+            var items = _collections.GetOrAdd(collection, _ => []);
+            lock (items)
+                foreach (var item in items.Where(i => (long?)i["idLoja"] == storeId && ((string?)i[nameField] ?? "").Contains(keyword, StringComparison.OrdinalIgnoreCase)))
+                    options.Add(new JsonObject { ["id"] = item[idField]?.ToString(), ["nome"] = item[nameField]?.DeepClone(), ["urlSeo"] = item["urlSeo"]?.DeepClone(), ["idLoja"] = storeId, ["tipo"] = type });
+        }
+        return options;
+    }
+
+    /// <summary>The permission catalogue: Platform:Permissions, ids from 1.</summary>
+    private JsonArray Catalogue()
+        => new([.. (configuration["Platform:Permissions"] ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Select((name, i) => (JsonNode)new JsonObject { ["idPermissao"] = i + 1, ["nome"] = name })]);
+
+    /// <summary>Replaces one user's permission ids in a store (path: store, user, company); an id outside the catalogue is refused.</summary>
+    private IResult ReplacePermissions(List<JsonObject> items, long storeId, string[] positional, JsonArray ids)
+    {
+        var catalogue = Catalogue().Select(p => p!.AsObject()).ToList();
+        if (ids.Any(id => catalogue.All(p => p["idPermissao"]!.ToString() != id?.ToString())))
+            return Error(StatusCodes.Status400BadRequest, "Unknown permission");
+        items.RemoveAll(p => (long?)p["idLoja"] == storeId && p["idUsuario"]?.ToString() == positional[1]);
+        items.AddRange(ids.Select(id => Stamp(catalogue.First(p => p["idPermissao"]!.ToString() == id!.ToString()).DeepClone().AsObject(), storeId,
+            ("idUsuario", long.Parse(positional[1])), ("idEmpresa", long.Parse(positional[2])))));
+        return Ok(true);
+    }
+
+    /// <summary>Products narrowed by the list's filters: categoryIds (in categorias), brandIds (idMarca), active, selling.</summary>
+    private static List<JsonObject> Products(List<JsonObject> items, IQueryCollection query)
+        => items.Where(p => (query["categoryIds"].FirstOrDefault() is not { } category || (p["categorias"] as JsonArray ?? []).Any(c => c?["idCategoria"]?.ToString() == category))
+            && (query["brandIds"].FirstOrDefault() is not { } brand || p["idMarca"]?.ToString() == brand)
+            && (query["active"].FirstOrDefault() is not { } active || string.Equals(p["ativo"]?.ToString(), active, StringComparison.OrdinalIgnoreCase))
+            && (query["selling"].FirstOrDefault() is not { } selling || string.Equals(p["venda"]?.ToString(), selling, StringComparison.OrdinalIgnoreCase))).ToList();
+
+    /// <summary>
+    /// A page of the items that carry the keyword (keyword or searchTerm) in a text field, sorted by
+    /// orderBy/orderByField (any case) in orderDirection/orderByDirection. With searchAttributes, the
+    /// attributes of the found items that are offered as filters come too.
+    /// </summary>
+    private static JsonObject Page(List<JsonObject> items, IQueryCollection query, bool searchAttributes = false)
     {
         var keyword = query["keyword"].FirstOrDefault() ?? query["searchTerm"].FirstOrDefault();
         var found = items.Where(i => string.IsNullOrEmpty(keyword) || i.Any(p => p.Value is JsonValue v
             && v.TryGetValue<string>(out var text) && text.Contains(keyword, StringComparison.OrdinalIgnoreCase))).ToList();
+        if ((query["orderBy"].FirstOrDefault() ?? query["orderByField"].FirstOrDefault()) is { } field)
+        {
+            JsonNode? Value(JsonObject item) => item.FirstOrDefault(p => string.Equals(p.Key, field, StringComparison.OrdinalIgnoreCase)).Value;
+            found.Sort((a, b) => Value(a) is JsonValue x && Value(b) is JsonValue y && x.TryGetValue<double>(out var dx) && y.TryGetValue<double>(out var dy)
+                ? dx.CompareTo(dy) : string.CompareOrdinal(Value(a)?.ToString(), Value(b)?.ToString()));
+            if (string.Equals(query["orderDirection"].FirstOrDefault() ?? query["orderByDirection"].FirstOrDefault(), "DESC", StringComparison.OrdinalIgnoreCase))
+                found.Reverse();
+        }
         var number = int.TryParse(query["pageNumber"], out var n) && n > 0 ? n : 1;
         var size = int.TryParse(query["pageSize"], out var s) && s > 0 ? s : 10;
-        return new JsonObject
+        var page = new JsonObject
         {
             ["items"] = List(found.Skip((number - 1) * size).Take(size)),
             ["currentPage"] = number,
@@ -211,6 +330,10 @@ public class PlatformStandIn(SecurityStandIn security, IConfiguration configurat
             ["totalItems"] = found.Count,
             ["pagesPerSet"] = 5
         };
+        if (searchAttributes)
+            page["searchAttributes"] = new JsonArray([.. found.SelectMany(i => i["caracteristicas"] as JsonArray ?? [])
+                .Where(a => (bool?)a?["disponivelComoFiltro"] == true).DistinctBy(a => a!.ToJsonString()).Select(a => a!.DeepClone())]);
+        return page;
     }
 
     private static JsonArray List(IEnumerable<JsonObject> items) => new([.. items.Select(i => i.DeepClone())]);

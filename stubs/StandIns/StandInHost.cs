@@ -14,6 +14,7 @@ public static class StandInHost
         builder.Services.AddSingleton<SearchStandIn>();
         builder.Services.AddSingleton<CloudFlareStandIn>();
         builder.Services.AddSingleton<PlatformStandIn>();
+        builder.Services.AddSingleton<StoreFrontStandIn>();
 
         var app = builder.Build();
         app.Services.GetRequiredService<LogApiStandIn>().Map(app);
@@ -21,6 +22,7 @@ public static class StandInHost
         app.Services.GetRequiredService<SearchStandIn>().Map(app);
         app.Services.GetRequiredService<CloudFlareStandIn>().Map(app);
         app.Services.GetRequiredService<PlatformStandIn>().Map(app);
+        app.Services.GetRequiredService<StoreFrontStandIn>().Map(app);
         return app;
     }
 }

@@ -20,15 +20,7 @@ public class ContentTests(StandInServer standIns)
     private readonly long _store = Random.Shared.NextInt64(1_000, 1_000_000_000);
 
     private ServiceProvider Platform(string masterToken = StandInServer.MasterToken)
-    {
-        var configuration = Library.Configuration(
-            ("Program:UseInternalServiceUrl", "false"),
-            ("Program:ApiUrlTemplate", standIns.BaseUrl + "/{api}"),
-            ("Security:MasterToken", masterToken),
-            ("Program:RedisUri", Library.Redis),
-            ("Program:PostgresqlConnection", Library.Postgres));
-        return Library.Services(configuration, wire: services => services
-            .AddMemoryServices(configuration)
+        => standIns.Platform(masterToken, services => services
             .AddTransient<IHistoryVersionService, HistoryVersionService>()
             .AddTransient<IContentService, ContentService>()
             .AddTransient<IContentTemplateService, ContentTemplateService>()
@@ -36,7 +28,6 @@ public class ContentTests(StandInServer standIns)
             .AddTransient<IEditorialService, EditorialService>()
             .AddTransient<IPostService, PostService>()
             .AddTransient<IHomeEditionService, HomeEditionService>());
-    }
 
     [Fact]
     public async Task J22_content_blocks_are_created_read_listed_paged_updated_and_deleted()
@@ -204,7 +195,7 @@ public class ContentTests(StandInServer standIns)
     public async Task Without_a_token_the_services_throw_before_calling_the_platform()
     {
         // No token is cached and the login is refused.
-        typeof(GetKoToken).GetField("_cachedToken", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, null);
+        StandInServer.ForgetToken();
         var provider = Platform("not-the-master-token");
 
         Assert.Equal("Not authenticated", (await Assert.ThrowsAsync<HttpRequestException>(() => provider.GetRequiredService<IContentService>().GetListAsync(_store))).Message);

@@ -1,12 +1,30 @@
 using System.Net;
 using System.Security.Claims;
 using obrono.lib.helpers.Tests.Support;
+using StandIns;
 
 namespace obrono.lib.helpers.Tests;
 
-/// <summary>J6: the Razor Pages manager base.</summary>
-public class PageModelTests(ManagerApp app) : IClassFixture<ManagerApp>
+/// <summary>J6: the Razor Pages manager base; J39: its storefront cache invalidation.</summary>
+public class PageModelTests(ManagerApp app, StandInServer standIns) : IClassFixture<ManagerApp>, IClassFixture<StandInServer>
 {
+    [Fact]
+    public async Task J39_the_storefront_drops_the_features_it_knows_and_reloads_everything_otherwise()
+    {
+        var domain = new Uri(standIns.HttpsBaseUrl).Authority;
+        using var client = app.Client(ManagerApp.Token(ManagerApp.SigningKey, new Claim("account-id", "a9")));
+        await client.PostAsync("/api/gate/session/9?domain=" + domain, null);
+        var storeFront = standIns.Part<StoreFrontStandIn>();
+
+        (await client.GetAsync("/Manager?invalidate=%20Menu&invalidate=menu&invalidate=home&invalidate=")).EnsureSuccessStatusCode();
+        var invalidated = Assert.Single(storeFront.Calls);
+        Assert.Equal((domain, "invalidate", "menu,home"), (invalidated.Host, invalidated.Action, string.Join(",", invalidated.Features)));
+
+        (await client.GetAsync("/Manager?invalidate=prices")).EnsureSuccessStatusCode();
+        Assert.Equal((domain, "reload"), (storeFront.Calls.Last().Host, storeFront.Calls.Last().Action));
+        Assert.Contains(app.Logs.Entries, e => e.Message.Contains("returned non-success"));
+    }
+
     [Fact]
     public async Task Manager_page_sends_to_sign_in_then_to_store_choice_then_renders()
     {

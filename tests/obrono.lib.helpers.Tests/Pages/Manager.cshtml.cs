@@ -7,10 +7,12 @@ public class ManagerModel(IConfiguration configuration, ILogService<ManagerModel
 {
     public string? Account { get; private set; }
 
-    public void OnGet(bool fail = false)
+    public async Task OnGetAsync(bool fail = false, string[]? invalidate = null)
     {
         if (fail)
             throw new InvalidOperationException("page failed");
         Account = GetAccountId();
+        if (invalidate is { Length: > 0 })
+            await InvalidateStoreFrontCacheAsync(invalidate);
     }
 }

@@ -6,6 +6,8 @@ using Microsoft.IdentityModel.Tokens;
 using obrono.lib.helpers.Helpers.Events;
 using obrono.lib.helpers.Helpers.Filters;
 using obrono.lib.helpers.Helpers.Middleware;
+using obrono.lib.helpers.Services.Interfaces.General;
+using obrono.lib.helpers.Services.Repositories.General;
 
 namespace obrono.lib.helpers.Tests.Support;
 
@@ -62,6 +64,7 @@ public sealed class ManagerApp : IAsyncLifetime
         builder.Logging.ClearProviders().AddProvider(Logs);
 
         builder.Services.AddStructuredLoggingAndTracing(builder.Configuration);
+        builder.Services.AddHttpClient().AddTransient<IHttpClientService, HttpClientServiceV2>();
         builder.Services.AddControllers(options => options.Filters.Add<GlobalExceptionFilter>());
         builder.Services.AddRazorPages();
         builder.Services.AddDistributedMemoryCache().AddSession();

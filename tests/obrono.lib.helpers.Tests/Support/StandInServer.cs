@@ -15,15 +15,41 @@ public sealed class StandInServer : IAsyncLifetime
 
     public string BaseUrl { get; private set; } = "";
 
+    /// <summary>The HTTPS address, served with the certificate .ci/run makes and the machine trusts (see README).</summary>
+    public string HttpsBaseUrl => _app!.Urls.FirstOrDefault(u => u.StartsWith("https://"))
+        ?? throw new InvalidOperationException("OBRONO_TEST_TLS_CERT and OBRONO_TEST_TLS_KEY are not set: make the certificate as the README says.");
+
     public T Part<T>() where T : notnull => _app!.Services.GetRequiredService<T>();
+
+    /// <summary>
+    /// GetKoToken and the platform services pointed at this stand-in, the caches of AddMemoryServices
+    /// on the test Redis, then what wire adds.
+    /// </summary>
+    public ServiceProvider Platform(string masterToken, Func<IServiceCollection, IServiceCollection> wire)
+    {
+        var configuration = Library.Configuration(
+            ("Program:UseInternalServiceUrl", "false"),
+            ("Program:ApiUrlTemplate", BaseUrl + "/{api}"),
+            ("Security:MasterToken", masterToken),
+            ("Program:RedisUri", Library.Redis),
+            ("Program:PostgresqlConnection", Library.Postgres));
+        return Library.Services(configuration, wire: services => wire(services.AddMemoryServices(configuration)));
+    }
+
+    /// <summary>Drops the token GetKoToken keeps for the whole process, so the next call logs in again.</summary>
+    public static void ForgetToken()
+        => typeof(obrono.lib.helpers.Helpers.General.GetKoToken).GetField("_cachedToken", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, null);
 
     public async Task InitializeAsync()
     {
-        _app = StandInHost.Create(["--urls=http://127.0.0.1:0", $"--Security:MasterToken={MasterToken}",
-            $"--CloudFlare:Token={CloudFlareToken}", "--CloudFlare:Zones=example.test",
-            $"--Platform:FailingStoreId={FailingStoreId}", $"--Platform:ImportKey={ImportKey}", "--Logging:LogLevel:Default=Warning"]);
+        string? certificate = Environment.GetEnvironmentVariable("OBRONO_TEST_TLS_CERT"), key = Environment.GetEnvironmentVariable("OBRONO_TEST_TLS_KEY");
+        string[] https = certificate is null || key is null ? [] : [$"--Kestrel:Certificates:Default:Path={certificate}", $"--Kestrel:Certificates:Default:KeyPath={key}"];
+        _app = StandInHost.Create([https.Length > 0 ? "--urls=http://127.0.0.1:0;https://127.0.0.1:0" : "--urls=http://127.0.0.1:0", .. https,
+            $"--Security:MasterToken={MasterToken}", $"--CloudFlare:Token={CloudFlareToken}", "--CloudFlare:Zones=example.test",
+            $"--Platform:FailingStoreId={FailingStoreId}", $"--Platform:ImportKey={ImportKey}", "--Platform:Permissions=Content,Store,Users",
+            "--StoreFront:Features=menu,home", "--Logging:LogLevel:Default=Warning"]);
         await _app.StartAsync();
-        BaseUrl = _app.Urls.First();
+        BaseUrl = _app.Urls.First(u => u.StartsWith("http://"));
     }
 
     public async Task DisposeAsync()

@@ -51,9 +51,9 @@ public class GateController(IConfiguration configuration, ILogService<GateContro
 
     [KoWithoutStoreIdSession]
     [HttpPost("session/{storeId:long}")]
-    public IActionResult PostSession(long storeId)
+    public IActionResult PostSession(long storeId, string? domain = null)
     {
-        HttpContext.SetSessionStore(new StoreView { IdLoja = storeId, Dominio = "store" + storeId + ".test" });
+        HttpContext.SetSessionStore(new StoreView { IdLoja = storeId, Dominio = domain ?? "store" + storeId + ".test" });
         return Ok(new { storeId });
     }
 }

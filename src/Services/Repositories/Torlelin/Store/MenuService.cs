@@ -174,8 +174,9 @@ namespace obrono.lib.helpers.Services.Repositories.Torlelin.Store
         }
 
         /// <summary>
-        /// Same contract as GetAllMenusAsync, but against the tree path. The return type is
-        /// nullable, yet this method never returns null.
+        /// Same contract as GetAllMenusAsync, but against the tree path. The items are read as
+        /// CustomMenuView, so each keeps its Children. The return type is nullable, yet this
+        /// method never returns null.
         /// </summary>
         public async Task<List<MenuView>?> GetMenuTreeAsync(long storeId, bool overwriteCache = false)
         {
@@ -187,7 +188,7 @@ namespace obrono.lib.helpers.Services.Repositories.Torlelin.Store
 
             var url = $"{_apiUrlBase}/basic/tree/{storeId}?overwriteCache={overwriteCache}";
 
-            var (response, result, errors) = await _httpClientService.GetRequest<ApiResponse<List<MenuView>>, object>(
+            var (response, result, errors) = await _httpClientService.GetRequest<ApiResponse<List<CustomMenuView>>, object>(
                 url,
                 headers
             ).ConfigureAwait(false);
@@ -198,7 +199,7 @@ namespace obrono.lib.helpers.Services.Repositories.Torlelin.Store
                 throw new HttpRequestException("Error retrieving menu tree");
             }
 
-            return result?.Body ?? new List<MenuView>();
+            return result?.Body?.ToList<MenuView>() ?? new List<MenuView>();
         }
     }
 }

@@ -4,7 +4,6 @@ using obrono.lib.helpers.Models.Request.Torlelin;
 using obrono.lib.helpers.Models.Response;
 using obrono.lib.helpers.Services.Interfaces.General;
 using obrono.lib.helpers.Services.Interfaces.Torlelin.Store;
-using obrono.lib.helpers.Services.Interfaces.Loggers.CustomLoggins;
 using Microsoft.Extensions.Configuration;
 using System;
 using System.Collections.Generic;

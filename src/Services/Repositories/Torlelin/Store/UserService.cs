@@ -227,7 +227,17 @@ namespace obrono.lib.helpers.Services.Repositories.Torlelin.Store
                     Dictionary<string, string>{ { "enableApiResponse", "true" }
                 };
                 var url = RequestHelper.BuildUrl($"{_apiUrlBase}/user/{storeId}/{userId}", queryParams);
-                return false;
+
+                // A failed status is logged and gives false rather than throwing.
+                var (httpResponseMessage, response, errors)
+                    = await _httpClientService.DeleteRequest<ApiResponse<object>, ApiResponseErrors>(url, headers)
+                    .ConfigureAwait(false);
+                if (!httpResponseMessage.IsSuccessStatusCode)
+                {
+                    _logger.LogError("Error deleting user", httpResponseMessage);
+                    return false;
+                }
+                return true;
             }
         }
 
