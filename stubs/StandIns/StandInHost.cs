@@ -15,6 +15,8 @@ public static class StandInHost
         builder.Services.AddSingleton<CloudFlareStandIn>();
         builder.Services.AddSingleton<PlatformStandIn>();
         builder.Services.AddSingleton<StoreFrontStandIn>();
+        builder.Services.AddSingleton<EfiStandIn>();
+        builder.Services.AddSingleton<WiseStandIn>();
 
         var app = builder.Build();
         app.Services.GetRequiredService<LogApiStandIn>().Map(app);
@@ -23,6 +25,8 @@ public static class StandInHost
         app.Services.GetRequiredService<CloudFlareStandIn>().Map(app);
         app.Services.GetRequiredService<PlatformStandIn>().Map(app);
         app.Services.GetRequiredService<StoreFrontStandIn>().Map(app);
+        app.Services.GetRequiredService<EfiStandIn>().Map(app);
+        app.Services.GetRequiredService<WiseStandIn>().Map(app);
         return app;
     }
 }

@@ -73,6 +73,17 @@ public class HttpClientTests(EchoServer echo, StandInServer standIns) : IClassFi
     }
 
     [Fact]
+    public async Task A_success_carrying_another_apis_text_status_is_read_as_the_model_by_both_clients()
+    {
+        var provider = Library.Services(Library.Configuration());
+        foreach (var http in new[] { provider.GetRequiredService<IHttpClientService>(), ActivatorUtilities.CreateInstance<obrono.lib.helpers.Services.Repositories.General.HttpClientService>(provider) })
+        {
+            var (response, model, errors) = await http.PutRequest<Order, JObject, object>(echo.BaseUrl + "/provider-status", new Order());
+            Assert.Equal((201, "EM_PROCESSAMENTO", null), ((int)response!.StatusCode, (string?)model!["status"], errors));
+        }
+    }
+
+    [Fact]
     public async Task Form_and_multipart_calls_send_fields_and_the_named_upload()
     {
         var http = Client();

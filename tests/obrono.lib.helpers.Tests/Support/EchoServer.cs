@@ -28,6 +28,7 @@ public sealed class EchoServer : IAsyncLifetime
         }));
         _app.MapGet("/fail", () => Results.Json(new { version = "1", status = 422, errors = new[] { new { description = "nope" } } }, statusCode: 422));
         _app.MapPut("/soft-fail", () => Results.Json(new { version = "1", status = 409, errors = new[] { new { description = "taken" } } }));
+        _app.MapPut("/provider-status", () => Results.Json(new { idEnvio = "e1", status = "EM_PROCESSAMENTO" }, statusCode: 201));
         _app.MapPost("/form", async (HttpRequest request) =>
         {
             var form = await request.ReadFormAsync();

@@ -10,6 +10,9 @@ public sealed class StandInServer : IAsyncLifetime
     public const string CloudFlareToken = "tests-cloudflare-token";
     public const long FailingStoreId = 500;
     public const string ImportKey = "tests-import-key";
+    public const string WiseToken = "tests-wise-token";
+    public const int WiseProfileId = 7001;
+    public const string EfiClientId = "tests-efi-client", EfiSecret = "tests-efi-secret", EfiPixKey = "pix@zenvatia.test";
 
     private WebApplication? _app;
 
@@ -47,7 +50,9 @@ public sealed class StandInServer : IAsyncLifetime
         _app = StandInHost.Create([https.Length > 0 ? "--urls=http://127.0.0.1:0;https://127.0.0.1:0" : "--urls=http://127.0.0.1:0", .. https,
             $"--Security:MasterToken={MasterToken}", $"--CloudFlare:Token={CloudFlareToken}", "--CloudFlare:Zones=example.test",
             $"--Platform:FailingStoreId={FailingStoreId}", $"--Platform:ImportKey={ImportKey}", "--Platform:Permissions=Content,Store,Users",
-            "--StoreFront:Features=menu,home", "--Logging:LogLevel:Default=Warning"]);
+            "--StoreFront:Features=menu,home", $"--Wise:Token={WiseToken}", $"--Wise:ProfileId={WiseProfileId}", "--Wise:Rates=BRL-EUR=0.16",
+            "--Wise:FeePercent=1", "--Wise:IofPercent=1.1", "--Wise:Balances=BRL=1000,EUR=50", $"--Efi:ClientId={EfiClientId}", $"--Efi:Secret={EfiSecret}",
+            $"--Efi:PixKey={EfiPixKey}", "--Logging:LogLevel:Default=Warning"]);
         await _app.StartAsync();
         BaseUrl = _app.Urls.First(u => u.StartsWith("http://"));
     }

@@ -1,6 +1,6 @@
 using obrono.lib.helpers.Models.Response.ApiPix;
 using obrono.lib.helpers.Models.Response.Efi;
-using QRCoder.Base64QRCode;
+using static QRCoder.Base64QRCode;
 using System.Threading.Tasks;
 
 namespace obrono.lib.helpers.Services.Interfaces.ZenvaTia;

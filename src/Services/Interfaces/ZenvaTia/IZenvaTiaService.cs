@@ -7,10 +7,10 @@ namespace obrono.lib.helpers.Services.Interfaces.ZenvaTia;
 public interface IZenvaTiaService
 {
     /// <summary>
-    /// Returns a tuple of the order, a wait string and the HTTP status. Both currencies default to
+    /// Returns a tuple of the order, an error message and the HTTP status. Both currencies default to
     /// EUR, and the expiry defaults to 300 seconds.
     /// </summary>
-    Task<(OrderResponse Order, string Wait, HttpStatusCode Status)> WiseEfiCreate(
+    Task<(OrderResponse? quoteResponse, string? errorMessage, HttpStatusCode httpStatusCode)> WiseEfiCreate(
         string merchantId,
         decimal targetAmount,
         string targetCurrencyCode = "EUR",

@@ -463,10 +463,13 @@ public class HttpClientService : LogBaseService<HttpClientService>, IHttpClientS
         }
         
         //api
-        var apiResponse = DeserializeResponse<ApiResponseErrors>(responseBody);
         // A 2xx response whose body reports Status above 299 returns neither value, so the caller
-        // has to inspect the response itself.
-        if (apiResponse.Status > 299)
+        // has to inspect the response itself. A body whose status is not a number (another API's
+        // own status, such as "EM_PROCESSAMENTO") is not that envelope and reads as a success.
+        ApiResponseErrors? apiResponse;
+        try { apiResponse = DeserializeResponse<ApiResponseErrors>(responseBody); }
+        catch (InvalidOperationException) { apiResponse = null; }
+        if (apiResponse?.Status > 299)
         {
             return (response, default, default);
         }

@@ -133,11 +133,14 @@ public class HttpClientServiceV2(
     {
         if (headers != null)
         {
-            // Entries with a blank key or value are skipped. Remove runs first so the caller's
-            // value replaces any existing header rather than adding a second one.
+            // Entries with a blank key or value are skipped. An existing header is removed first so
+            // the caller's value replaces it rather than adding a second one. A content header such
+            // as Content-Type is never among the request headers and is left out: the content
+            // carries its own.
             foreach (var header in headers.Where(h => !string.IsNullOrWhiteSpace(h.Key) && !string.IsNullOrWhiteSpace(h.Value)))
             {
-                httpClient.DefaultRequestHeaders.Remove(header.Key);
+                if (httpClient.DefaultRequestHeaders.NonValidated.Contains(header.Key))
+                    httpClient.DefaultRequestHeaders.Remove(header.Key);
                 httpClient.DefaultRequestHeaders.TryAddWithoutValidation(header.Key, header.Value);
             }
         }

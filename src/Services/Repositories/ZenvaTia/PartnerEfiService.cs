@@ -1,6 +1,5 @@
 using obrono.lib.helpers.Models;
 using obrono.lib.helpers.Models.Request.ApiPix;
-using obrono.lib.helpers.Models.Request.Rest;
 using obrono.lib.helpers.Models.Response.ApiPix;
 using obrono.lib.helpers.Models.Response.Efi;
 using obrono.lib.helpers.Services.Interfaces.General;

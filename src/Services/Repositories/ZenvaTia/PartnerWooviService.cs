@@ -45,8 +45,8 @@ public class PartnerWooviService : LogBaseService<PartnerEfiService>, IPartnerSe
             // Every public call fetches a new token here, and nothing is cached between calls.
             var result = await _httpClientService.PostRequest<object, JObject, object>($"{_config.EfiUrlBase}/oauth/token", new JObject() { { "grant_type", "client_credentials" } }, requestHeaders, _config.EfiCertificatePath).ConfigureAwait(false);
 
-            if (result.Response.IsSuccessStatusCode)
-                return result.Model["access_token"].ToString();
+            if (result.Result.IsSuccessStatusCode)
+                return result.Ok["access_token"].ToString();
             else return null;
         }
         catch (Exception ex)
@@ -72,17 +72,17 @@ public class PartnerWooviService : LogBaseService<PartnerEfiService>, IPartnerSe
 
         // The image is attached only on success. It is built from the copy-and-paste code the
         // provider returns, and any other status yields null.
-        if (result.Response.IsSuccessStatusCode)
+        if (result.Result.IsSuccessStatusCode)
         {
             var imagem = new Models.Response.Efi.QrcodeLocationImage()
             {
-                qrcode = result.Model.pixCopiaECola,
-                qrcodeImage = GenerateQRCodeImage(result.Model.pixCopiaECola, EmvBase64ImageType)
+                qrcode = result.Ok.pixCopiaECola,
+                qrcodeImage = GenerateQRCodeImage(result.Ok.pixCopiaECola, EmvBase64ImageType)
             };
 
-            result.Model.imagem = imagem;
+            result.Ok.imagem = imagem;
 
-            return result.Model;
+            return result.Ok;
         }
         else return null;
     }
@@ -103,7 +103,7 @@ public class PartnerWooviService : LogBaseService<PartnerEfiService>, IPartnerSe
         // instead of at runtime.
         var result = await _httpClientService.PutRequest<object, PixTransaction, object>(url, (object)payment, requestHeaders, _config.EfiCertificatePath).ConfigureAwait(false);
 
-        return result.Response.IsSuccessStatusCode ? result.Model : null;
+        return result.Result.IsSuccessStatusCode ? result.Ok : null;
     }
 
     public async Task<string> SetWebhookByKey(string key, string webhookUrl)
@@ -133,11 +133,11 @@ public class PartnerWooviService : LogBaseService<PartnerEfiService>, IPartnerSe
         var body = new { webhookUrl };
         var result = await _httpClientService.PutRequest<object, object, object>(url, body, requestHeaders, _config.EfiCertificatePath).ConfigureAwait(false);
 
-        if (result.Response.IsSuccessStatusCode)
+        if (result.Result.IsSuccessStatusCode)
         {
             // The webhook body is handed back re-serialized as a JSON string, and null is returned
             // on a non-success status.
-            return JsonConvert.SerializeObject(result.Model);
+            return JsonConvert.SerializeObject(result.Ok);
         }
 
         return null;
@@ -156,9 +156,9 @@ public class PartnerWooviService : LogBaseService<PartnerEfiService>, IPartnerSe
 
         var result = await _httpClientService.GetRequest<object, object>(url, requestHeaders, false, _config.EfiCertificatePath).ConfigureAwait(false);
 
-        if (result.Response.IsSuccessStatusCode)
+        if (result.Result.IsSuccessStatusCode)
         {
-            return JsonConvert.SerializeObject(result.Model);
+            return JsonConvert.SerializeObject(result.Ok);
         }
 
         return null;

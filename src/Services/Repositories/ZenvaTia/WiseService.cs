@@ -83,9 +83,9 @@ namespace obrono.lib.helpers.Services.Repositories.ZenvaTia
                 // and reach the caller.
                 var result = await _httpClientService.PostRequest<obrono.lib.helpers.Models.Request.Wise.Quote, obrono.lib.helpers.Models.Response.Wise.Root, object>(url, body, headers).ConfigureAwait(false);
 
-                if (result.Response.IsSuccessStatusCode)
+                if (result.Result.IsSuccessStatusCode)
                 {
-                    return result.Result;
+                    return result.Ok;
                 }
                 else
                 {
@@ -122,9 +122,9 @@ namespace obrono.lib.helpers.Services.Repositories.ZenvaTia
                 {
                     var result = await _httpClientService.PostRequest<dynamic, List<TransferRequirements>, object>(url, body, headers).ConfigureAwait(false);
 
-                    if (result.Response.IsSuccessStatusCode)
+                    if (result.Result.IsSuccessStatusCode)
                     {
-                        return result.Result;
+                        return result.Ok;
                     }
 
                     return null;
@@ -183,11 +183,11 @@ namespace obrono.lib.helpers.Services.Repositories.ZenvaTia
 
                 try
                 {
-                    (HttpResponseMessage Response, Transfer Result, ErrorResponse Error) result = await _httpClientService.PostRequest<dynamic, Transfer, ErrorResponse>(url, body, headers).ConfigureAwait(false);
+                    (HttpResponseMessage Result, Transfer Ok, ErrorResponse Errors) result = await _httpClientService.PostRequest<dynamic, Transfer, ErrorResponse>(url, body, headers).ConfigureAwait(false);
 
-                    if (result.Response.IsSuccessStatusCode)
+                    if (result.Result.IsSuccessStatusCode)
                     {
-                        return result.Result;
+                        return result.Ok;
                     }
 
                     return null;
@@ -228,13 +228,13 @@ namespace obrono.lib.helpers.Services.Repositories.ZenvaTia
 
                 try
                 {
-                    (HttpResponseMessage Response, string Result, string ErrorMessage) result = await _httpClientService.PostRequest<dynamic, string, string>(url, body, headers).ConfigureAwait(false);
+                    (HttpResponseMessage Result, string Ok, string Errors) result = await _httpClientService.PostRequest<dynamic, string, string>(url, body, headers).ConfigureAwait(false);
 
                     var errorMessage = string.Empty;
-                    if (result.Response.IsSuccessStatusCode)
+                    if (result.Result.IsSuccessStatusCode)
                     {
 
-                        JObject json = JObject.Parse(result.Result);
+                        JObject json = JObject.Parse(result.Ok);
                         var type = json["type"]?.ToString();
                         var status = json["status"]?.ToString();
                         // Only a COMPLETED status counts as funded. Any other status in a
@@ -245,7 +245,7 @@ namespace obrono.lib.helpers.Services.Repositories.ZenvaTia
                     {
                         // The error body is parsed as JSON. If it is not JSON, the parse throws
                         // and the catch below returns false.
-                        var json = JObject.Parse(result.ErrorMessage);
+                        var json = JObject.Parse(result.Errors);
                         errorMessage = json["error"]?.ToString();
                         _logger.LogError("Response error from fund transfer", errorMessage);
                         isCompleted = false;
@@ -279,9 +279,9 @@ namespace obrono.lib.helpers.Services.Repositories.ZenvaTia
 
                 var result = await _httpClientService.GetRequest<dynamic, object>(url, headers).ConfigureAwait(false);
 
-                if (result.Response.IsSuccessStatusCode)
+                if (result.Result.IsSuccessStatusCode)
                 {
-                    return JsonConvert.SerializeObject(result.Result);
+                    return JsonConvert.SerializeObject(result.Ok);
                 }
                 else
                 {
@@ -325,9 +325,9 @@ namespace obrono.lib.helpers.Services.Repositories.ZenvaTia
 
                 var result = await _httpClientService.GetRequest<List<Transfer>, object>(url, headers).ConfigureAwait(false);
 
-                if (result.Response.IsSuccessStatusCode)
+                if (result.Result.IsSuccessStatusCode)
                 {
-                    return result.Result;
+                    return result.Ok;
                 }
                 else
                 {
@@ -350,9 +350,9 @@ namespace obrono.lib.helpers.Services.Repositories.ZenvaTia
 
                 var result = await _httpClientService.GetRequest<obrono.lib.helpers.Models.Response.Wise.Quote, object>(url, headers).ConfigureAwait(false);
 
-                if (result.Response.IsSuccessStatusCode)
+                if (result.Result.IsSuccessStatusCode)
                 {
-                    return result.Result;
+                    return result.Ok;
                 }
                 else
                 {
@@ -376,9 +376,9 @@ namespace obrono.lib.helpers.Services.Repositories.ZenvaTia
 
                 var result = await _httpClientService.GetRequest<obrono.lib.helpers.Models.Response.Wise.TransferDetails, object>(url, headers).ConfigureAwait(false);
 
-                if (result.Response.IsSuccessStatusCode)
+                if (result.Result.IsSuccessStatusCode)
                 {
-                    return result.Result;
+                    return result.Ok;
                 }
                 else
                 {
@@ -403,9 +403,9 @@ namespace obrono.lib.helpers.Services.Repositories.ZenvaTia
 
                 var result = await _httpClientService.GetRequest<obrono.lib.helpers.Models.Response.Wise.BankDetail, object>(url, headers).ConfigureAwait(false);
 
-                if (result.Response.IsSuccessStatusCode)
+                if (result.Result.IsSuccessStatusCode)
                 {
-                    return result.Result;
+                    return result.Ok;
                 }
                 else
                 {
@@ -426,9 +426,9 @@ namespace obrono.lib.helpers.Services.Repositories.ZenvaTia
 
                 var result = await _httpClientService.GetRequest<List<MultiCurrencyAccount>, object>(url, headers).ConfigureAwait(false);
 
-                if (result.Response.IsSuccessStatusCode)
+                if (result.Result.IsSuccessStatusCode)
                 {
-                    return result.Result;
+                    return result.Ok;
                 }
                 else
                 {
@@ -449,9 +449,9 @@ namespace obrono.lib.helpers.Services.Repositories.ZenvaTia
 
                 var result = await _httpClientService.GetRequest<List<WorkerZenvatiaProcessBrlToInternationalAccount.Models.Response.Wise.Entry>, object>(url, headers).ConfigureAwait(false);
 
-                if (result.Response.IsSuccessStatusCode)
+                if (result.Result.IsSuccessStatusCode)
                 {
-                    return result.Result;
+                    return result.Ok;
                 }
                 else
                 {
@@ -472,9 +472,9 @@ namespace obrono.lib.helpers.Services.Repositories.ZenvaTia
 
                 var result = await _httpClientService.GetRequest<Models.Response.Wise.Accounts, object>(url, headers).ConfigureAwait(false);
 
-                if (result.Response.IsSuccessStatusCode)
+                if (result.Result.IsSuccessStatusCode)
                 {
-                    return result.Result;
+                    return result.Ok;
                 }
                 else
                 {
@@ -519,9 +519,9 @@ namespace obrono.lib.helpers.Services.Repositories.ZenvaTia
                 {
                     var result = await _httpClientService.PostRequest<dynamic, obrono.lib.helpers.Models.Response.Wise.Account, object>(url, body, headers).ConfigureAwait(false);
 
-                    if (result.Response.IsSuccessStatusCode)
+                    if (result.Result.IsSuccessStatusCode)
                     {
-                        return result.Result;
+                        return result.Ok;
                     }
 
                     return null;
@@ -551,9 +551,9 @@ namespace obrono.lib.helpers.Services.Repositories.ZenvaTia
 
                 var result = await _httpClientService.GetRequest<List<BalanceAccount>, object>(url, headers).ConfigureAwait(false);
 
-                if (result.Response.IsSuccessStatusCode)
+                if (result.Result.IsSuccessStatusCode)
                 {
-                    return result.Result;
+                    return result.Ok;
                 }
                 else
                 {

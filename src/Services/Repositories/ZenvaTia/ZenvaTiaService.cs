@@ -64,11 +64,11 @@ public class ZenvaTiaService : LogBaseService<ZenvaTiaService>, IZenvaTiaService
             .CreateQuote(
                 profileId,
                 targetCurrencyCode,
-                accountId: account.WiseTargetAccountId,
+                targetAccountId: account.WiseTargetAccountId,
                 targetAmount: targetAmount,
-                sourceCurrencyCode: sourceCurrencyCode,
-                payInMethod: "PIX",
-                payOutMethod: "BALANCE"
+                sourceCurrency: sourceCurrencyCode,
+                preferredPayIn: "PIX",
+                preferredPayOut: "BALANCE"
             );
         
         // The internal quote is priced in BRL for the target amount plus the flat amount, and it
@@ -77,11 +77,11 @@ public class ZenvaTiaService : LogBaseService<ZenvaTiaService>, IZenvaTiaService
             .CreateQuote(
                 profileId,
                 targetCurrencyCode,
-                accountId: _config.WiseTargetAccountId,
+                targetAccountId: _config.WiseTargetAccountId,
                 targetAmount: targetAmount + orderData.LocalTaxAmount,
-                sourceCurrencyCode: "BRL",
-                payInMethod: "PIX",
-                payOutMethod: "BALANCE"
+                sourceCurrency: "BRL",
+                preferredPayIn: "PIX",
+                preferredPayOut: "BALANCE"
             );
         
         await Task.WhenAll(taskMerchant, taskInternal);
