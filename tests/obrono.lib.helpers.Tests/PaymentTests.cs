@@ -193,6 +193,7 @@ public class PaymentTests(StandInServer standIns) : IClassFixture<StandInServer>
         Assert.Null(await wise.CreateExternalSavedAccount(profile, "a-" + _run, "DE00370400440532013000", "Bad"));
         Assert.Contains((await wise.GetExternalSavedAccounts())!.content, a => a.id == recipient.id && a.accountHolderName == "Acme GmbH");
         var brl = Assert.Single(await wise.ListBalances(profile), b => b.Currency == "BRL").Amount.Value;
+        Assert.Equal(brl, Assert.Single(Assert.Single(await wise.GetMultiCurrencyAccount(profile))!.Balances, b => b.Currency == "BRL").Amount.Value);
 
         var quote = (await wise.CreateQuote(profile, "EUR", recipient.id, targetAmount: 20m))!;
         await Assert.ThrowsAsync<ApplicationException>(() => wise.CreateQuote(profile, "EUR", recipient.id, targetAmount: 1m, sourceAmount: 1m));
