@@ -109,9 +109,7 @@ public class PlatformStandIn(SecurityStandIn security, IConfiguration configurat
             if (literal == "options")
                 return Ok(MenuOptions(storeId, query["keyword"].FirstOrDefault() ?? ""));
             if (literal == "password")
-                return Find(inStore, resource, key) is not { } user ? Error(StatusCodes.Status404NotFound, "Not found")
-                    : !segments.Contains("replace") && (string?)user["senha"] != (string?)body!["oldPassword"] ? Error(StatusCodes.Status400BadRequest, "Wrong password")
-                    : Ok((user["senha"] = (segments.Contains("replace") ? body : body!["newPassword"])!.DeepClone()) is not null);
+                return Find(inStore, resource, key) is { } user ? SetPassword(user, body!, replace: segments.Contains("replace")) : Error(StatusCodes.Status404NotFound, "Not found");
             if (resource.Collection == "permission")
                 return method == "PUT" ? ReplacePermissions(items, storeId!.Value, positional, body!.AsArray())
                     : Ok(storeId is null ? Catalogue() : List(inStore.Where(p => p["idUsuario"]?.ToString() == key)));
@@ -276,6 +274,15 @@ public class PlatformStandIn(SecurityStandIn security, IConfiguration configurat
                     options.Add(new JsonObject { ["id"] = item[idField]?.ToString(), ["nome"] = item[nameField]?.DeepClone(), ["urlSeo"] = item["urlSeo"]?.DeepClone(), ["idLoja"] = storeId, ["tipo"] = type });
         }
         return options;
+    }
+
+    /// <summary>Sets a user's password: replace takes the new one as the whole body; a change checks the old one first.</summary>
+    private static IResult SetPassword(JsonObject user, JsonNode body, bool replace)
+    {
+        if (!replace && (string?)user["senha"] != (string?)body["oldPassword"])
+            return Error(StatusCodes.Status400BadRequest, "Wrong password");
+        user["senha"] = (replace ? body : body["newPassword"])!.DeepClone();
+        return Ok(true);
     }
 
     /// <summary>The permission catalogue: Platform:Permissions, ids from 1.</summary>

@@ -20,9 +20,10 @@ public class WiseStandIn(IConfiguration configuration)
     private readonly ConcurrentDictionary<int, JsonObject> _transfers = new();
     private readonly ConcurrentDictionary<int, JsonObject> _payments = new();
     private readonly ConcurrentDictionary<int, JsonObject> _recipients = new();
-    private readonly ConcurrentDictionary<string, decimal> _balances = new();
+    private readonly ConcurrentDictionary<string, decimal> _balances = new((configuration["Wise:Balances"] ?? "")
+        .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(b => b.Split('='))
+        .ToDictionary(b => b[0], b => decimal.Parse(b[1], CultureInfo.InvariantCulture)));
     private int _lastId = 50_000;
-    private bool _balancesRead;
 
     private int ProfileId => int.Parse(configuration["Wise:ProfileId"] ?? "0");
 
@@ -51,12 +52,12 @@ public class WiseStandIn(IConfiguration configuration)
         wise.MapGet("/v1/borderless-accounts", (int profileId) => Profile(profileId) ?? Results.Json(new[]
         {
             new { id = ProfileId + 1, profileId, recipientId = ProfileId + 2, active = true, eligible = true, creationTime = DateTime.UtcNow, modificationTime = DateTime.UtcNow,
-                  balances = Balances().Select((b, i) => new { id = i + 1, balanceType = "AVAILABLE", currency = b.Key, amount = new { value = b.Value, currency = b.Key }, reservedAmount = new { value = 0m, currency = b.Key } }).ToArray() }
+                  balances = _balances.Select((b, i) => new { id = i + 1, balanceType = "AVAILABLE", currency = b.Key, amount = new { value = b.Value, currency = b.Key }, reservedAmount = new { value = 0m, currency = b.Key } }).ToArray() }
         }));
         wise.MapGet("/v1/profiles", () => Results.Json(new[] { new { id = ProfileId, type = "business", details = new { name = "Stand-in business" } } }));
         wise.MapGet("/v2/accounts", () => Results.Json(new JsonObject { ["content"] = new JsonArray([.. _recipients.Values.OrderBy(r => (int)r["id"]!).Select(r => r.DeepClone())]) }));
         wise.MapPost("/v1/accounts", (JsonObject body) => CreateRecipient(body));
-        wise.MapGet("/v4/profiles/{profileId:int}/balances", (int profileId) => Profile(profileId) ?? Results.Json(Balances().Select((b, i) => new
+        wise.MapGet("/v4/profiles/{profileId:int}/balances", (int profileId) => Profile(profileId) ?? Results.Json(_balances.Select((b, i) => new
         {
             id = i + 1, currency = b.Key, type = "STANDARD", amount = new { value = b.Value, currency = b.Key }, reservedAmount = new { value = 0m, currency = b.Key },
             cashAmount = new { value = b.Value, currency = b.Key }, totalWorth = new { value = b.Value, currency = b.Key }, visible = true, primary = i == 0,
@@ -183,14 +184,13 @@ public class WiseStandIn(IConfiguration configuration)
             return Results.Json(new { error = "Only BALANCE payments are supported" }, statusCode: 400);
         lock (_balances)
         {
-            var balances = Balances();
             string currency = (string)transfer["sourceCurrency"]!;
             decimal amount = (decimal)transfer["sourceValue"]!;
             if ((string?)transfer["status"] != "incoming_payment_waiting")
                 return Results.Json(new { error = "Transfer is already funded" }, statusCode: 409);
-            if (balances.GetValueOrDefault(currency) < amount)
+            if (_balances.GetValueOrDefault(currency) < amount)
                 return Results.Json(new { type = "BALANCE", status = "REJECTED", errorCode = "balance.payment-option-unavailable" });
-            _balances[currency] = balances[currency] - amount;
+            _balances[currency] -= amount;
             transfer["status"] = "processing";
             var payment = _payments[id] = new JsonObject { ["type"] = "BALANCE", ["status"] = "COMPLETED", ["balanceTransactionId"] = Interlocked.Increment(ref _lastId), ["amount"] = amount, ["currency"] = currency };
             return Results.Json(payment);
@@ -233,16 +233,4 @@ public class WiseStandIn(IConfiguration configuration)
         return Results.Json(recipient);
     }
 
-    /// <summary>The balances by currency, starting from Wise:Balances.</summary>
-    private ConcurrentDictionary<string, decimal> Balances()
-    {
-        lock (_balances)
-        {
-            if (!_balancesRead)
-                foreach (var balance in (configuration["Wise:Balances"] ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(b => b.Split('=')))
-                    _balances[balance[0]] = decimal.Parse(balance[1], CultureInfo.InvariantCulture);
-            _balancesRead = true;
-            return _balances;
-        }
-    }
 }

@@ -16,7 +16,7 @@ public class AnalyticsTests(StandInServer standIns) : IClassFixture<StandInServe
     {
         long store = Random.Shared.NextInt64(1_000, 1_000_000_000), other = store + 1, post = store;
         foreach (var schema in new[] { "dbo.sql", "analytics.sql" })
-            await Library.PostgresScalar(await System.IO.File.ReadAllTextAsync(Path.Combine(AppContext.BaseDirectory, "Sql", schema)));
+            await Library.LoadSchema(schema);
         await Library.PostgresScalar($"INSERT INTO dbo.post (idpost, titulo) VALUES ({post}, 'Opening night')");
         await Library.PostgresScalar($@"INSERT INTO analytics.vlogacesso
             (idloja, data, elapsedtimeinmiliseconds, area, controller, ""action"", httpstatuscode, browser, mobile, contenttype, usuariologado, iphost, ambiente, idpost, url) VALUES

@@ -144,7 +144,7 @@ public class ContentTests(StandInServer standIns)
     {
         var provider = Platform();
         var home = provider.GetRequiredService<IHomeEditionService>();
-        await Library.PostgresScalar(await System.IO.File.ReadAllTextAsync(Path.Combine(AppContext.BaseDirectory, "Sql", "dbo.sql")));
+        await Library.LoadSchema("dbo.sql");
         await Library.PostgresScalar($"INSERT INTO dbo.editoria (ideditoria, idloja) VALUES ({_store}, {_store})");
 
         var created = await home.CreateAsync(new EdicaoHomeView { IdLoja = _store, IdLocal = 1, Partial = "_Banner", Nome = "Top", Ativo = true });

@@ -24,7 +24,7 @@ public class PaymentTests(StandInServer standIns) : IClassFixture<StandInServer>
 
     private async Task<ServiceProvider> Payments()
     {
-        await Library.PostgresScalar(await System.IO.File.ReadAllTextAsync(Path.Combine(AppContext.BaseDirectory, "Sql", "zenvatia.sql")));
+        await Library.LoadSchema("zenvatia.sql");
         var configuration = Library.Configuration(
             ("Program:PostgresqlConnection", Library.Postgres),
             ("Program:EnvironmentName", "Development"),
@@ -166,7 +166,8 @@ public class PaymentTests(StandInServer standIns) : IClassFixture<StandInServer>
         var recorded = await pixOuts.AddPixOutAsync(new PixOutResponse { ClientRequestId = "p" + _run, Emv = charge.pixCopiaECola, SourceCurrency = "BRL", SourceAmount = paid.Valor, E2eId = paid.E2eId, PixProvider = efi.ProviderName });
         Assert.Equal("PROCESSING", recorded.Status);
         Assert.True(await pixOuts.UpdateCallbackAsync("COMPLETED", DateTime.UtcNow, null!, null!, "p" + _run));
-        Assert.Equal(("COMPLETED", paid.E2eId, 12.30m), ((await pixOuts.GetPixOutByIdAsync("p" + _run)).Status, (await pixOuts.GetPixOutByIdAsync("p" + _run)).E2eId, (await pixOuts.GetPixOutByIdAsync("p" + _run)).SourceAmount));
+        var completed = await pixOuts.GetPixOutByIdAsync("p" + _run);
+        Assert.Equal(("COMPLETED", paid.E2eId, 12.30m), (completed.Status, completed.E2eId, completed.SourceAmount));
 
         Assert.Contains("https://hooks.test/pix?ignorar=", await efi.SetWebhookByKey(StandInServer.EfiPixKey, "https://hooks.test/pix"));
         Assert.Contains("https://hooks.test/pix?ignorar=", await efi.GetWebhookByKey(StandInServer.EfiPixKey));
@@ -240,6 +241,7 @@ public class PaymentTests(StandInServer standIns) : IClassFixture<StandInServer>
 
         Assert.Equal("No account found", (await Assert.ThrowsAsync<ApplicationException>(() => payments.WiseEfiCreate("missing-" + _run, 10m))).Message);
         Assert.Equal("Account not configured", (await Assert.ThrowsAsync<ApplicationException>(() => payments.WiseEfiCreate(account.AccountId, 10m))).Message);
-        Assert.Equal((null, HttpStatusCode.BadRequest), ((await payments.WiseEfiCreate(account.AccountId, 10m, "BRL")).quoteResponse, (await payments.WiseEfiCreate(account.AccountId, 10m, "BRL")).httpStatusCode));
+        var toBrl = await payments.WiseEfiCreate(account.AccountId, 10m, "BRL");
+        Assert.Equal((null, HttpStatusCode.BadRequest), (toBrl.quoteResponse, toBrl.httpStatusCode));
     }
 }

@@ -30,6 +30,10 @@ public static class Library
     public static string Redis => Environment.GetEnvironmentVariable("OBRONO_TEST_REDIS")
         ?? throw new InvalidOperationException("OBRONO_TEST_REDIS is not set: start Redis as the README says.");
 
+    /// <summary>Creates, if missing, the tables of one schema file that ships beside the library (src/Sql).</summary>
+    public static async Task LoadSchema(string file)
+        => await PostgresScalar(await System.IO.File.ReadAllTextAsync(Path.Combine(AppContext.BaseDirectory, "Sql", file)));
+
     /// <summary>Runs one statement on the test PostgreSQL and gives its first value, to set up or check what the library wrote.</summary>
     public static async Task<object?> PostgresScalar(string sql)
     {

@@ -153,9 +153,10 @@ namespace obrono.lib.helpers.Services.Repositories.Torlelin.General
             FileHelperService.CheckPath(path);
             // newPath names a file that does not exist yet, so its folder is the one checked and
             // resolved, and the new name is kept.
-            FileHelperService.CheckPath(Path.GetDirectoryName(newPath));
+            string newFolder = Path.GetDirectoryName(newPath);
+            FileHelperService.CheckPath(newFolder);
             string fixedPath = FileHelperService.FixPath(path);
-            string fixedNewPath = Path.Combine(FileHelperService.FixPath(Path.GetDirectoryName(newPath)), Path.GetFileName(newPath));
+            string fixedNewPath = Path.Combine(FileHelperService.FixPath(newFolder), Path.GetFileName(newPath));
 
             if (!File.Exists(fixedPath))
             {
