@@ -111,9 +111,11 @@ public class CustomSerilogSink : ILogEventSink, IDisposable
                 var elapsed = (DateTime.UtcNow - lastFlush).TotalMilliseconds;
                 // Sends at 20 entries, or when anything is pending and 5000 ms have passed since
                 // the last send, e.g. 3 entries after 5 s.
+                // The send does not take the loop's token, so a batch in flight when Dispose
+                // cancels the loop still arrives before Dispose returns.
                 if (buffer.Count >= BatchSize || (buffer.Count > 0 && elapsed >= FlushIntervalMs))
                 {
-                    await SendBatchAsync(buffer, token);
+                    await SendBatchAsync(buffer, CancellationToken.None);
                     buffer.Clear();
                     lastFlush = DateTime.UtcNow;
                 }

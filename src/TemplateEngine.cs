@@ -66,7 +66,7 @@ public class TemplateEngine
     private string ProcessIf(string template, Dictionary<string, object> context)
     {
         // {{ if condition }} ... {{ elseif condition }} ... {{ else }} ... {{ endif }}
-        var ifRegex = new Regex(@"{{ if (.*?) }}(.*?){{ (elseif|else|endif) }}", RegexOptions.Singleline);
+        var ifRegex = new Regex(@"{{ if (.*?) }}(.*?){{ (elseif .*?|else|endif) }}", RegexOptions.Singleline);
         
         // The lazy body stops at the first branch tag, so a true condition keeps only the text up
         // to that tag.
@@ -75,33 +75,23 @@ public class TemplateEngine
             string condition = match.Groups[1].Value.Trim();
             string content = match.Groups[2].Value;
             string nextPart = match.Groups[3].Value;
-            // An else branch is the text after this match up to the first endif.
-            var elseMatch = nextPart == "else"
+            // An elseif or else branch is the text after this match up to the first endif.
+            var elseMatch = nextPart != "endif"
                 ? new Regex(Regex.Escape(match.Value) + @"(.*?){{ endif }}", RegexOptions.Singleline).Match(template)
                 : null;
 
             if (EvaluateCondition(condition, context))
             {
-                // A true condition keeps its body and drops the else branch with its endif.
+                // A true condition keeps its body and drops the other branches with their endif.
                 template = template.Replace(elseMatch?.Success == true ? elseMatch.Value : match.Value, content);
             }
-            else if (nextPart == "elseif")
+            else if (nextPart.StartsWith("elseif"))
             {
-                var nextRegex = new Regex(@"{{ elseif (.*?) }}(.*?){{ (else|endif) }}", RegexOptions.Singleline);
-                var nextMatch = nextRegex.Match(template);
-                if (nextMatch.Success)
+                // The elseif and what follows it are rendered as an if of their own, e.g.
+                // {{ elseif b }}x{{ else }}y{{ endif }} as {{ if b }}x{{ else }}y{{ endif }}.
+                if (elseMatch.Success)
                 {
-                    string elseifCondition = nextMatch.Groups[1].Value.Trim();
-                    string elseifContent = nextMatch.Groups[2].Value;
-                    if (EvaluateCondition(elseifCondition, context))
-                    {
-                        template = template.Replace(match.Value + nextMatch.Value, elseifContent);
-                    }
-                    else
-                    {
-                        // Remove this elseif block and continue
-                        template = template.Replace(match.Value + nextMatch.Value, "");
-                    }
+                    template = template.Replace(elseMatch.Value, ProcessIf("{{ if" + nextPart.Substring(6) + " }}" + elseMatch.Groups[1].Value + "{{ endif }}", context));
                 }
             }
             else if (nextPart == "else")

@@ -62,7 +62,7 @@ public abstract class KoApiController<T> : KoApiActionResult<T>
 
     _logger.LogCustomAsync(new LogResult
     {
-      AdditionalData = new { headerCookies, queryStringCookies, formCookies, Path = context.HttpContext.Request.Path.ToString(), context.HttpContext.Request.Method, fullUrl },
+      AdditionalData = new { headers = headerCookies, query = queryStringCookies, form = formCookies, Path = context.HttpContext.Request.Path.ToString(), context.HttpContext.Request.Method, fullUrl },
       StartTime = _startTime,
       LogLevel = LogLevel.Information,
       Type = "request",

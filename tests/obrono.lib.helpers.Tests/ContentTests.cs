@@ -126,6 +126,7 @@ public class ContentTests(StandInServer standIns)
         Assert.Equal(new DateTime(2026, 12, 2, 0, 0, 0), Assert.Single(page.Items).DataPublicacao);
         Assert.Equal(2, (await posts.ListAsync(_store)).Count);
         Assert.Contains(await posts.GetMostVisitedPosts(_store, timeZoneId: "Asia/Tokyo"), p => p.DataPublicacao == new DateTime(2026, 12, 3, 0, 0, 0));
+        Assert.Equal("Opening day", Assert.Single(await posts.GetMostVisitedPosts(_store, top: 1)).Titulo);
 
         created.Titulo = "Opening night";
         Assert.Equal("Opening night", (await posts.UpdatePostAsync(_store, created.IdPost, created)).Titulo);

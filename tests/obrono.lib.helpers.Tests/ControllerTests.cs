@@ -32,6 +32,22 @@ public class ControllerTests(ManagerApp app) : IClassFixture<ManagerApp>
     }
 
     [Fact]
+    public async Task Request_log_carries_the_headers_query_and_form_fields_but_not_the_password()
+    {
+        using var client = app.Client();
+        using var json = new HttpRequestMessage(HttpMethod.Post, "/api/envelope/ok?ref=7") { Content = JsonContent.Create(new { item = 1 }) };
+        json.Headers.Add("X-Shop-Note", "gift wrap");
+        await client.SendAsync(json);
+        await client.PostAsync("/api/envelope/ok", new FormUrlEncodedContent(new Dictionary<string, string> { ["user"] = "ana", ["password"] = "hunter2", ["remember"] = "on" }));
+
+        var logged = app.Logs.Entries.Where(e => e.Scope.GetValueOrDefault("EventCategory") == "request" && e.Message == "POST /api/envelope/ok")
+            .Select(e => e.Scope["AdditionalData"]!).ToList();
+        Assert.Contains(logged, d => d.Contains("\"X-Shop-Note\":\"gift wrap\"") && d.Contains("\"query\":{\"ref\":\"7\"}"));
+        Assert.Contains(logged, d => d.Contains("\"form\":{\"user\":\"ana\",\"remember\":\"on\"}"));
+        Assert.All(logged, d => Assert.DoesNotContain("password", d));
+    }
+
+    [Fact]
     public async Task Envelope_carries_errors_any_status_and_can_be_turned_off_per_request()
     {
         using var client = app.Client();

@@ -100,11 +100,13 @@ public class LoggingTests(StandInServer standIns) : IClassFixture<StandInServer>
     [Fact]
     public void Flat_dictionary_uses_dotted_and_indexed_keys()
     {
-        var flat = HelperLogService.ToFlatDictionary(new { A = new { B = 1 }, L = new[] { "x", "y" }, N = (string?)null });
+        var flat = HelperLogService.ToFlatDictionary(new { A = new { B = 1 }, L = new[] { "x", "y" }, N = (string?)null, Prices = new List<decimal> { 9.5m, 3m }, Ids = new[] { 1, 2 } });
 
         Assert.Equal("1", flat["A.B"]);
         Assert.Equal("y", flat["L[1]"]);
         Assert.Null(flat["N"]);
+        Assert.Equal(("9.5", "3", "2"), (flat["Prices[0]"], flat["Prices[1]"], flat["Ids[1]"]));
+        Assert.DoesNotContain("Prices.Count", flat.Keys);
     }
 
     [Fact]
@@ -134,6 +136,33 @@ public class LoggingTests(StandInServer standIns) : IClassFixture<StandInServer>
         Assert.Equal("error", failed["log.level"]!.GetValue<string>());
         Assert.Equal("broke", failed["error"]!["message"]!.GetValue<string>());
         Assert.Equal("billing", failed["Tags"]!.GetValue<string>());
+    }
+
+    [Fact]
+    public async Task Serilog_sink_dispose_waits_for_the_batch_in_flight()
+    {
+        var received = 0;
+        var builder = WebApplication.CreateBuilder();
+        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        builder.Logging.ClearProviders();
+        await using var slowLogApi = builder.Build();
+        slowLogApi.MapPost("/internal/save", async (HttpContext context) =>
+        {
+            var batch = (await JsonNode.ParseAsync(context.Request.Body))!.AsArray();
+            await Task.Delay(800, context.RequestAborted);
+            Interlocked.Add(ref received, batch.Count);
+        });
+        await slowLogApi.StartAsync();
+
+        using (var logger = new LoggerConfiguration().WriteTo.Sink(new CustomSerilogSink(slowLogApi.Urls.First())).CreateLogger())
+        {
+            for (var i = 0; i < 25; i++)
+                logger.Information("line {Index}", i);
+            // Long enough for the first 20 to be taken and sent, not for the answer to come back.
+            await Task.Delay(400);
+        }
+
+        Assert.Equal(25, received);
     }
 
     [Fact]

@@ -41,6 +41,7 @@ public class PostgresqlTests
 
         var selected = await postgres.GetSelectedFieldsAsync<Item>(x => new { x.name, x.qty }, _table, x => x.qty > 5);
         Assert.Equal(("pen", 8), (Assert.Single(selected).name, Assert.Single(selected).qty));
+        Assert.Equal(8, Assert.Single(await postgres.GetSelectedFieldsAsync<Item>(x => x.qty, _table, x => x.qty > 5)).qty);
 
         Assert.True(await postgres.DeleteAsync($"DELETE FROM {_table} WHERE id = @id", new { id }));
         Assert.False(await postgres.DeleteAsync($"DELETE FROM {_table} WHERE id = @id", new { id }));

@@ -33,6 +33,17 @@ public class UtilityTests
     }
 
     [Fact]
+    public void Template_engine_takes_the_first_if_or_elseif_that_holds()
+    {
+        var engine = new TemplateEngine();
+        string Render(string template, int items) => engine.Render(template, new() { ["items"] = items });
+        const string withElse = "{{ if items > 5 }}many{{ elseif items >= 3 }}some{{ else }}few{{ endif }}";
+
+        Assert.Equal(new[] { "many", "some", "few" }, new[] { 9, 3, 1 }.Select(items => Render(withElse, items)));
+        Assert.Equal("<>", Render("<{{ if items > 5 }}many{{ elseif items >= 3 }}some{{ endif }}>", 1));
+    }
+
+    [Fact]
     public void Slugs_passwords_and_unique_numbers_follow_their_rules()
     {
         Assert.Equal("Ola-Mundo-Cafe", NormalizeUrl.Replace("Olá Mundo: Café!"));

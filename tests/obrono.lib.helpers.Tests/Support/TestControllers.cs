@@ -12,6 +12,7 @@ public class EnvelopeController(IConfiguration configuration, ILogService<Envelo
     : KoApiController<EnvelopeController>(configuration, logger)
 {
     [HttpGet("ok")]
+    [HttpPost("ok")]
     public IActionResult GetOk() => Ok(new { name = "first" });
 
     [HttpGet("bad")]

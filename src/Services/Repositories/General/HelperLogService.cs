@@ -34,7 +34,7 @@ public static class HelperLogService
             return;
         }
 
-        if (obj is IEnumerable<object> list && obj is not string)
+        if (obj is IEnumerable list && obj is not string)
         {
             int i = 0;
             foreach (var item in list)

@@ -133,8 +133,9 @@ public class PostgresqlClientService : IPostgresqlClientService
                 }
             }
         }
-        // Check for MemberExpression for a single property selection
-        else if (fieldSelector.Body is MemberExpression singleMember)
+        // Check for MemberExpression for a single property selection; a value type comes wrapped
+        // in a conversion to object.
+        else if ((fieldSelector.Body is UnaryExpression unary ? unary.Operand : fieldSelector.Body) is MemberExpression singleMember)
         {
             fieldNames.Add(singleMember.Member.Name);
         }

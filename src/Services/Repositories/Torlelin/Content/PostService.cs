@@ -601,7 +601,7 @@ public class PostService(
                     destinationTimeZone = TimeZoneInfo.Utc;
                 }
 
-                var posts = result?.Body?.ToList();
+                var posts = result?.Body?.Take(top).ToList();
 
                 // A null body leaves posts null, which falls into the null return below.
                 posts?.ForEach(i =>
