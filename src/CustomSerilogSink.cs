@@ -111,11 +111,11 @@ public class CustomSerilogSink : ILogEventSink, IDisposable
                 var elapsed = (DateTime.UtcNow - lastFlush).TotalMilliseconds;
                 // Sends at 20 entries, or when anything is pending and 5000 ms have passed since
                 // the last send, e.g. 3 entries after 5 s.
-                // The send does not take the loop's token, so a batch in flight when Dispose
-                // cancels the loop still arrives before Dispose returns.
+                // The send takes no token, so a batch in flight when Dispose cancels the loop
+                // still arrives before Dispose returns.
                 if (buffer.Count >= BatchSize || (buffer.Count > 0 && elapsed >= FlushIntervalMs))
                 {
-                    await SendBatchAsync(buffer, CancellationToken.None);
+                    await SendBatchAsync(buffer);
                     buffer.Clear();
                     lastFlush = DateTime.UtcNow;
                 }
@@ -130,12 +130,12 @@ public class CustomSerilogSink : ILogEventSink, IDisposable
         }
 
         // After cancellation the lines still in the queue join the buffer, and all of it is sent
-        // once more without the cancelled token.
+        // in one last batch.
         while (_queue.TryTake(out var pending))
             AddToBatch(buffer, pending);
 
         if (buffer.Count > 0)
-            await SendBatchAsync(buffer, CancellationToken.None);
+            await SendBatchAsync(buffer);
     }
 
     private static void AddToBatch(System.Collections.Generic.List<CustomLog> buffer, string line)
@@ -154,7 +154,7 @@ public class CustomSerilogSink : ILogEventSink, IDisposable
         }
     }
 
-    private async Task SendBatchAsync(System.Collections.Generic.List<CustomLog> logs, CancellationToken token)
+    private async Task SendBatchAsync(System.Collections.Generic.List<CustomLog> logs)
     {
         int attempt = 0;
         // Only exceptions are retried, up to 3 attempts with 1, 2 and 3 s waits; a non-success
@@ -168,7 +168,7 @@ public class CustomSerilogSink : ILogEventSink, IDisposable
                     Encoding.UTF8,
                     "application/json");
 
-                var response = await _httpClient.PostAsync(_endpoint, content, token);
+                var response = await _httpClient.PostAsync(_endpoint, content);
                 if (!response.IsSuccessStatusCode)
                 {
                     var body = await response.Content.ReadAsStringAsync();

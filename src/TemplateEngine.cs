@@ -66,7 +66,7 @@ public class TemplateEngine
     private string ProcessIf(string template, Dictionary<string, object> context)
     {
         // {{ if condition }} ... {{ elseif condition }} ... {{ else }} ... {{ endif }}
-        var ifRegex = new Regex(@"{{ if (.*?) }}(.*?){{ (elseif .*?|else|endif) }}", RegexOptions.Singleline);
+        var ifRegex = new Regex(@"{{ if (.*?) }}(.*?){{ (elseif (.*?)|else|endif) }}", RegexOptions.Singleline);
         
         // The lazy body stops at the first branch tag, so a true condition keeps only the text up
         // to that tag.
@@ -91,7 +91,7 @@ public class TemplateEngine
                 // {{ elseif b }}x{{ else }}y{{ endif }} as {{ if b }}x{{ else }}y{{ endif }}.
                 if (elseMatch.Success)
                 {
-                    template = template.Replace(elseMatch.Value, ProcessIf("{{ if" + nextPart.Substring(6) + " }}" + elseMatch.Groups[1].Value + "{{ endif }}", context));
+                    template = template.Replace(elseMatch.Value, ProcessIf("{{ if " + match.Groups[4].Value + " }}" + elseMatch.Groups[1].Value + "{{ endif }}", context));
                 }
             }
             else if (nextPart == "else")
