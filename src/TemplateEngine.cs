@@ -117,9 +117,12 @@ public class TemplateEngine
     private bool EvaluateCondition(string condition, Dictionary<string, object> context)
     {
         // Simple evaluation: key == "string", key != "string", numeric comparison or not empty
-        // Also support contains; every part split by && or || must hold
-        
-        var parts = condition.Split(new[] { "&&", "||" }, StringSplitOptions.None);
+        // Also support contains; the condition holds when one of its || alternatives does, and an
+        // alternative when every part split by && holds
+        if (condition.Contains("||"))
+            return condition.Split("||").Any(alternative => EvaluateCondition(alternative, context));
+
+        var parts = condition.Split(new[] { "&&" }, StringSplitOptions.None);
         foreach (var part in parts)
         {
             string p = part.Trim();
@@ -206,8 +209,8 @@ public class TemplateEngine
 
     private string ProcessVariables(string template, Dictionary<string, object> context)
     {
-        // Only two-level placeholders like {{ %user.Name% }} are replaced; an unknown object or a
-        // property name not found by GetProperty becomes an empty string.
+        // Only two-level placeholders like {{ %user.Name% }} are replaced; an unknown or null object
+        // or a property name not found by GetProperty becomes an empty string.
         var varRegex = new Regex(@"{{ %(\w+)\.(\w+)% }}");
         return varRegex.Replace(template, match =>
         {
@@ -217,7 +220,7 @@ public class TemplateEngine
             if (context.ContainsKey(objName))
             {
                 var obj = context[objName];
-                var prop = obj.GetType().GetProperty(propName);
+                var prop = obj?.GetType().GetProperty(propName);
                 if (prop != null)
                 {
                     var val = prop.GetValue(obj)?.ToString() ?? "";

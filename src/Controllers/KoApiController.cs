@@ -6,6 +6,7 @@ using obrono.lib.helpers.Models.Log;
 using Microsoft.AspNetCore.Http.Extensions;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
+using Microsoft.AspNetCore.Mvc.Infrastructure;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 
@@ -76,9 +77,9 @@ public abstract class KoApiController<T> : KoApiActionResult<T>
   public override void OnActionExecuted(ActionExecutedContext context)
   {
     var fullUrl = $"{context.HttpContext.Request.Scheme}://{context.HttpContext.Request.Host}{context.HttpContext.Request.Path}{context.HttpContext.Request.QueryString}";
-    // The ObjectResult status comes first, because the response status may not be set yet when the
-    // action returns.
-    var statusCode = (context.Result as ObjectResult)?.StatusCode ?? context.HttpContext.Response.StatusCode;
+    // The result's own status comes first (an ObjectResult's, or a status-only result's such as
+    // NotFound), because the response status may not be set yet when the action returns.
+    var statusCode = (context.Result as IStatusCodeActionResult)?.StatusCode ?? context.HttpContext.Response.StatusCode;
 
     var headers = context.HttpContext.Request.Headers
     .Where(h => !h.Key.ToLower().Contains("auth") && !h.Key.ToLower().Contains("cookie"))

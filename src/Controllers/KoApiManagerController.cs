@@ -87,6 +87,8 @@ public abstract class KoApiManagerController<T>(IConfiguration configuration, IL
         if (!allowAnonymous.hasAction && !allowAnonymous.hasClass && !isAuthenticated)
         {
             context.Result = Forbidden("Not authenticated");
+            // OnActionExecuted does not run for a refused call, so the timing ends here.
+            _requestTimer?.Dispose();
 
             return;
         }
@@ -98,6 +100,7 @@ public abstract class KoApiManagerController<T>(IConfiguration configuration, IL
         if (!koWithoutStoreId.hasAction && !koWithoutStoreId.hasClass && context.HttpContext.GetSessionStore() == null)
         {
             context.Result = BadRequest(new List<Error> { new("Missing session parameters") });
+            _requestTimer?.Dispose();
 
             return;
         }

@@ -21,34 +21,36 @@ using SixLabors.ImageSharp.Formats.Webp;
 
 namespace obrono.lib.helpers.File {
     public static class FileHelperService {
-        private static long _storeId;
-        private static string _rootFolderCustomer;
-        private static string _rootPathApplication;
-        private static Dictionary<string, string> _settings;
+        // Kept per async flow, such as one request, so that services made for two stores at the
+        // same time each keep their own store's settings.
+        private static readonly AsyncLocal<long> _storeId = new();
+        private static readonly AsyncLocal<string> _rootFolderCustomer = new();
+        private static readonly AsyncLocal<string> _rootPathApplication = new();
+        private static readonly AsyncLocal<Dictionary<string, string>> _settings = new();
 
         public static void Initialize(long storeId,string fileManagerConfigFile, string rootPathApplication) {
-            _rootPathApplication = rootPathApplication;
-            _settings = ParseJSON(fileManagerConfigFile);
-            _storeId = storeId;
-            _rootFolderCustomer = RootFolderCustomer;
+            _rootPathApplication.Value = rootPathApplication;
+            _settings.Value = ParseJSON(fileManagerConfigFile);
+            _storeId.Value = storeId;
+            _rootFolderCustomer.Value = RootFolderCustomer;
         }
         public static Dictionary<string, string> Settings {
-            get { return _settings; }
+            get { return _settings.Value; }
         }
         public static string RootFolderCustomer {
             get {
                 return GetSetting("FILES_ROOT")
-                    .Replace("{storeId}", _storeId.ToString());
+                    .Replace("{storeId}", _storeId.Value.ToString());
             }
         }
         public static string GetSetting(string name) {
             LogHelper<object>.LogInformation("File manager settings variable is null");
-            if (!_settings.ContainsKey(name)) {
+            if (!_settings.Value.ContainsKey(name)) {
                 LogHelper<object>.LogError("File manager settings variable is null");
                 Console.WriteLine("File manager settings variable is null");
                 return null!;
             }
-            return _settings[name];
+            return _settings.Value[name];
         }
         public static void VerifyAction(string action) {
             if (string.IsNullOrEmpty(GetSetting(action))) {
@@ -76,6 +78,15 @@ namespace obrono.lib.helpers.File {
             if (extension == ".gif")
                 return new GifEncoder();
 
+            if (extension == ".webp")
+                return new WebpEncoder();
+
+            if (extension == ".tif" || extension == ".tiff")
+                return new TiffEncoder();
+
+            if (extension == ".tga")
+                return new TgaEncoder();
+
             return new JpegEncoder();
         }
         public static bool CanHandleFile(string filename) {
@@ -84,14 +95,18 @@ namespace obrono.lib.helpers.File {
             return extensions.Split(' ').Contains(fileExtension.Trim().Replace(".", ""));
         }
         public static void CheckPath(string path) {
-            FixPath(path);
+            // The path must resolve to the store's files root or to something inside it.
+            var root = Path.GetFullPath(GetFilesRoot()).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            if (!(FixPath(path).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar).StartsWith(root, StringComparison.Ordinal)) {
+                throw new FileNotFoundException("O caminho '" + path + "' não foi encontrado em nenhuma das pastas permitidas.");
+            }
         }
         public static string FixPath(string path) {
             var allPossibleRoots = new[] { "~/", "/" }.Any(a => a == path);
             if (allPossibleRoots) {
-                path = "wwwroot/" + _rootFolderCustomer.TrimStart(['~', '/']);
+                path = "wwwroot/" + _rootFolderCustomer.Value.TrimStart(['~', '/']);
             }
-            var wwwfilesPath = Path.Combine(_rootPathApplication, _rootFolderCustomer.TrimStart(['~', '/']));
+            var wwwfilesPath = Path.Combine(_rootPathApplication.Value, _rootFolderCustomer.Value.TrimStart(['~', '/']));
     
             if (string.IsNullOrWhiteSpace(path)) {
                 throw new ArgumentException("O caminho não pode ser nulo ou vazio.");
@@ -107,7 +122,7 @@ namespace obrono.lib.helpers.File {
                 Directory.Exists(relativePathToAppRoot)) {
                 return relativePathToAppRoot;
             }
-            var fixedPath = Path.GetFullPath(Path.Combine(_rootPathApplication, path.TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)));
+            var fixedPath = Path.GetFullPath(Path.Combine(_rootPathApplication.Value, path.TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)));
             if (!isFile) {
                 if (!Directory.Exists(fixedPath)) {
                     Directory.CreateDirectory(fixedPath);
@@ -145,7 +160,7 @@ namespace obrono.lib.helpers.File {
             return files;
         }
         public static string GetFilesRoot() {
-            return Path.Combine(_rootPathApplication, _rootFolderCustomer.TrimStart(['~', '/']));
+            return Path.Combine(_rootPathApplication.Value, _rootFolderCustomer.Value.TrimStart(['~', '/']));
         }
         public static string MakeUniqueFilename(string dir, string filename) {
             var newFilename = filename;

@@ -15,6 +15,8 @@ namespace obrono.lib.helpers.General {
         public static async Task<RequestDetails> GetRequestDetails( HttpContext context) {
             var request = context.Request;
             var details = new RequestDetails();
+            // Buffered before the form is read, so the body can still be read below.
+            request.EnableBuffering();
     
             // Capturar cabeçalhos
             foreach (var header in request.Headers) {
@@ -34,7 +36,6 @@ namespace obrono.lib.helpers.General {
             }
     
             // Capturar o corpo da requisição (para qualquer tipo de conteúdo, como JSON, XML, etc.)
-            request.EnableBuffering();
             using (var reader = new StreamReader(request.Body, Encoding.UTF8, true, 1024, leaveOpen: true)) {
                 request.Body.Position = 0;
                 details.Body = await reader.ReadToEndAsync();
@@ -49,7 +50,7 @@ namespace obrono.lib.helpers.General {
             url.Append(endpoint);
             foreach (var param in parameters.Where(kv => !string.IsNullOrWhiteSpace(kv.Value))) {
                 url.Append(url.ToString().Contains("?") ? "&" : "?");
-                url.Append($"{param.Key}={param.Value}");
+                url.Append($"{Uri.EscapeDataString(param.Key)}={Uri.EscapeDataString(param.Value)}");
             }
             return url.ToString();
         }

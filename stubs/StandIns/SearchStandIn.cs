@@ -7,7 +7,7 @@ namespace StandIns;
 /// <summary>
 /// Stands in for the search engine that the document indexing calls reach, under /elastic:
 /// POST /{index}/{type} stores a document under a new id, PUT /{index}/{type}/{id} stores or
-/// replaces it, GET /{index}/{type}/{id} reads it, and GET /{index}/search lists the index.
+/// replaces it, GET /{index}/{type}/{id} reads it, and GET /{index}/_search lists the index.
 /// Documents are kept in memory.
 /// </summary>
 public class SearchStandIn
@@ -29,7 +29,7 @@ public class SearchStandIn
                 ? Results.Json(new { _index = index, _type = type, _id = id, found = true, _source = source })
                 : Results.Json(new { _index = index, _type = type, _id = id, found = false }, statusCode: StatusCodes.Status404NotFound));
 
-        search.MapGet("/{index}/search", (string index) =>
+        search.MapGet("/{index}/_search", (string index) =>
         {
             var hits = _documents
                 .Where(d => d.Key.Index == index)

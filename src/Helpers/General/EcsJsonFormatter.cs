@@ -19,8 +19,9 @@ public class EcsJsonFormatter : ITextFormatter
 
     public void Format(LogEvent logEvent, TextWriter output)
     {
-        // Formatting.None keeps each event on one line.
-        using var writer = new JsonTextWriter(output) { Formatting = Formatting.None };
+        // Formatting.None keeps each event on one line. The writer leaves the output open, for the
+        // sink's next event.
+        using var writer = new JsonTextWriter(output) { Formatting = Formatting.None, CloseOutput = false };
         writer.WriteStartObject();
 
         // @timestamp
@@ -61,6 +62,8 @@ public class EcsJsonFormatter : ITextFormatter
 
         writer.WriteEndObject();
         writer.Flush();
+        // One event per line.
+        output.WriteLine();
     }
 
     /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Text.Json;
 
 namespace MvcManagerKo.Controllers
 {
@@ -25,9 +26,10 @@ namespace MvcManagerKo.Controllers
 
         private string GetResultStr(string type, string msg)
         {
-            // Hand-built JSON; backslashes and double quotes in msg are escaped, e.g. say "hi" is
-            // written as say \"hi\" and C:\x as C:\\x.
-            return $"{{\"res\":\"{type}\",\"msg\":\"{msg.Replace("\\", "\\\\").Replace("\"", "\\\"")}\"}}";
+            // Hand-built JSON; msg is written as a JSON string, so quotes, backslashes, line breaks
+            // and control characters are escaped, e.g. say "hi" is written as say \u0022hi\u0022,
+            // and a null msg as null.
+            return $"{{\"res\":\"{type}\",\"msg\":{JsonSerializer.Serialize(msg)}}}";
         }
     }
 }

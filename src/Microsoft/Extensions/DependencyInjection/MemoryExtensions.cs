@@ -214,7 +214,7 @@ public static class MemoryExtensions
             options.Cookie.SecurePolicy = CookieSecurePolicy.Always;
             // Colons become dashes, e.g. "prod:Api.Session" -> "prod-Api.Session".
             options.Cookie.Name = (clientName + ".Session").Replace(":", "-");
-            options.Cookie.HttpOnly = false;
+            options.Cookie.HttpOnly = true;
             // A non-numeric value throws when the session options are built.
             options.IdleTimeout = TimeSpan.FromMinutes(Convert.ToInt32(configuration["Program:UserSessionTimeInMinutes"] ?? "60"));
             options.Cookie.IsEssential = true;

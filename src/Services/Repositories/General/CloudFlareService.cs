@@ -61,10 +61,14 @@ namespace obrono.lib.helpers.Services.Repositories.General
 
             // Only one page is read, up to 1000 zones by default. Each zone likewise yields only
             // its first page of records.
+            // A failed zone or record listing fails the whole listing with null, as the calls
+            // below report it.
             var zones = await Zones();
+            if (zones == null) return null;
             foreach (Zone zone in zones)
             {
                 var dns = await GetDnsByZoneId(zone.id);
+                if (dns == null) return null;
                 foreach (Models.Response.CloudFlare.Dns domainName in dns)
                 {
                     dnses.Add(domainName);

@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Collections.Immutable;
 using System.Reflection;
 
 namespace obrono.lib.helpers.Services.Repositories.General;
@@ -19,18 +20,38 @@ public static class HelperLogService
         return result;
     }
 
-    public static void Flatten(object? obj, string? prefix, Dictionary<string, string> result)
+    /// <summary>
+    /// walking holds the objects on the way down, so an object met again inside itself, such as a
+    /// child's link back to its parent, is left out there.
+    /// </summary>
+    public static void Flatten(object? obj, string? prefix, Dictionary<string, string> result, ImmutableHashSet<object>? walking = null)
     {
+        prefix ??= "";
         if (obj == null)
         {
             result[prefix] = null;
             return;
         }
 
+        walking ??= ImmutableHashSet.Create<object>(ReferenceEqualityComparer.Instance);
+        if (!obj.GetType().IsValueType)
+        {
+            if (walking.Contains(obj))
+                return;
+            walking = walking.Add(obj);
+        }
+
         if (obj is IDictionary<string, object> dict)
         {
             foreach (var kvp in dict)
-                Flatten(kvp.Value, $"{prefix}.{kvp.Key}".Trim('.'), result);
+                Flatten(kvp.Value, $"{prefix}.{kvp.Key}".Trim('.'), result, walking);
+            return;
+        }
+
+        if (obj is IDictionary map)
+        {
+            foreach (DictionaryEntry entry in map)
+                Flatten(entry.Value, $"{prefix}.{entry.Key}".Trim('.'), result, walking);
             return;
         }
 
@@ -39,7 +60,7 @@ public static class HelperLogService
             int i = 0;
             foreach (var item in list)
             {
-                Flatten(item, $"{prefix}[{i}]", result);
+                Flatten(item, $"{prefix}[{i}]", result, walking);
                 i++;
             }
             return;
@@ -60,7 +81,7 @@ public static class HelperLogService
         {
             // Indexers are skipped because reading them would need index arguments.
             if (prop.GetIndexParameters().Length == 0)
-                Flatten(prop.GetValue(obj), $"{prefix}.{prop.Name}".Trim('.'), result);
+                Flatten(prop.GetValue(obj), $"{prefix}.{prop.Name}".Trim('.'), result, walking);
         }
     }
 }

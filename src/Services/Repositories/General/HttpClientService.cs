@@ -375,8 +375,8 @@ public class HttpClientService : LogBaseService<HttpClientService>, IHttpClientS
             Content = multipartContent
         };
 
-        // Send the request
-        using var response = await httpClient.SendAsync(httpRequestMessage).ConfigureAwait(false);
+        // Send the request; the response is handed back undisposed, as the other methods do.
+        var response = await httpClient.SendAsync(httpRequestMessage).ConfigureAwait(false);
 
         // Read the response content
         var responseBody = await response.Content.ReadAsStringAsync();
@@ -612,7 +612,7 @@ public class HttpClientService : LogBaseService<HttpClientService>, IHttpClientS
         index = _indexPrefix + "-" + DateTime.UtcNow.ToString(_indexSuffix);
         
         // dev-obrono-log-api-2023-01-01-00/eventinfo/{id}
-        var finalUri = $"{uri}/{index}/{type.ToLower()}/{id}";
+        var finalUri = $"{uri}/{index.ToLower()}/{type.ToLower()}/{id}";
         
         using HttpClient httpClient = CreateHttpClient(certificatePath);
         AddHeaders(httpClient, headers); // Assuming this method adds headers to the HttpClient
@@ -634,7 +634,7 @@ public class HttpClientService : LogBaseService<HttpClientService>, IHttpClientS
     {
         index = _indexPrefix + "-" + DateTime.UtcNow.ToString(_indexSuffix);
         // The search runs only against the current hour's index.
-        var finalUri = uri + "/" + index + "/search";
+        var finalUri = uri + "/" + index.ToLower() + "/_search";
         
         using HttpClient httpClient = CreateHttpClient(certificatePath);
         AddHeaders(httpClient, headers); // Assuming this method adds headers to the HttpClient

@@ -503,7 +503,7 @@ public class HttpClientServiceV2(
     {
         var resolvedIndex = ResolveElasticIndex(index).ToLowerInvariant();
         // This is a GET with no body, so the search carries no query.
-        var requestUri = $"{uri}/{resolvedIndex}/search";
+        var requestUri = $"{uri}/{resolvedIndex}/_search";
 
         var (response, model, _) = await SendJsonAsync<object, TOut, ApiResponseErrors>(HttpMethod.Get, requestUri, null, headers, false, certificatePath, username, password).ConfigureAwait(false);
 

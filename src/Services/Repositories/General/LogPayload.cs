@@ -304,9 +304,9 @@ namespace obrono.lib.helpers.Services.Repositories.General
         }
 
         /// <summary>
-        /// A URI without its query. Absolute URIs keep scheme, host and path, and a
-        /// marker shows that a query was omitted. Relative URIs keep everything before
-        /// the first question mark.
+        /// A URI without its query. Absolute URIs keep scheme, host, port and path, but
+        /// not a user name and password, and a marker shows that a query was omitted.
+        /// Relative URIs keep everything before the first question mark.
         /// </summary>
         private static string SafeUri( Uri uri ) {
             if( uri == null ) {
@@ -317,7 +317,7 @@ namespace obrono.lib.helpers.Services.Repositories.General
                 // first question mark.
                 return uri.OriginalString.Split( '?' )[ 0 ];
             }
-            return uri.GetLeftPart( UriPartial.Path ) + ( string.IsNullOrEmpty( uri.Query ) ? string.Empty : "?[query omitted]" );
+            return uri.GetComponents( UriComponents.SchemeAndServer | UriComponents.Path, UriFormat.UriEscaped ) + ( string.IsNullOrEmpty( uri.Query ) ? string.Empty : "?[query omitted]" );
         }
     }
 }

@@ -76,6 +76,8 @@ public class LogService<T> : ILogService<T>
             serviceVersion: _appVersion,
             logLevel: level,
             exception: ex,
+            traceId: activity?.TraceId.ToString(),
+            spanId: activity?.SpanId.ToString(),
             tags: tags,
             additionalData: additionalData
         );
@@ -121,8 +123,8 @@ public class LogService<T> : ILogService<T>
             logLevel: logResult.LogLevel,
             exception: logResult.Exception,
             duration: Convert.ToInt64(logResult.ElapsedMilliseconds ?? 0),
-            traceId: null,
-            spanId: null,
+            traceId: traceId,
+            spanId: spanId,
             tags: logResult.Tags,
             additionalData: logResult.AdditionalData);
 

@@ -30,15 +30,15 @@ public class RedisQueueService : LogBaseService<RedisQueueService>, IRedisQueueS
         var messageHash = GetMessageHash(serializedMessage);
         var (queueName, uniqueListKey) = GetQueueName(queueType, isDlq);
 
-        // A duplicate is dropped without any signal to the caller.
-        if (await _db.SetContainsAsync(uniqueListKey, messageHash).ConfigureAwait(false))
+        // A duplicate is dropped without any signal to the caller. Adding the hash tells in one
+        // step whether it was already there, so of two producers of one message only one pushes.
+        if (!await _db.SetAddAsync(uniqueListKey, messageHash).ConfigureAwait(false))
         {
             return;
         }
 
         // Messages go on the tail and leave from the head, so each queue is first in, first out.
         await _db.ListRightPushAsync(queueName, serializedMessage).ConfigureAwait(false); 
-        await _db.SetAddAsync(uniqueListKey, messageHash).ConfigureAwait(false);
     }
 
     public async Task<string?> DequeueMessageAsync(QueueType queueType, bool isDlq = false)
@@ -93,12 +93,8 @@ public class RedisQueueService : LogBaseService<RedisQueueService>, IRedisQueueS
         var (queueName, uniqueListKey) = GetQueueName(queueType);
 
         await _db.KeyDeleteAsync(queueName).ConfigureAwait(false);
-        // The hash set is deleted only for the Normal queue; for InFlight only the list is
-        // removed.
-        if (queueType == QueueType.Normal)
-        {
-            await _db.KeyDeleteAsync(uniqueListKey).ConfigureAwait(false);
-        }
+        // The hash set goes with the list, so a cleared message can be queued again.
+        await _db.KeyDeleteAsync(uniqueListKey).ConfigureAwait(false);
     }
 
     public async Task ClearDlqAsync()
@@ -136,7 +132,7 @@ public class RedisQueueService : LogBaseService<RedisQueueService>, IRedisQueueS
             if (processed)
             {
                 // Remove a mensagem da fila InFlight após processamento bem-sucedido
-                await DequeueMessageAsync(QueueType.InFlight).ConfigureAwait(false);
+                await RemoveFromInFlightAsync(message).ConfigureAwait(false);
                 break;
             }
 
@@ -150,10 +146,21 @@ public class RedisQueueService : LogBaseService<RedisQueueService>, IRedisQueueS
         {
             // The DLQ has its own hash set, so a message already parked there is not added twice.
             await MoveToDlqAsync(message).ConfigureAwait(false);
-            await DequeueMessageAsync(QueueType.InFlight).ConfigureAwait(false);
+            await RemoveFromInFlightAsync(message).ConfigureAwait(false);
         }
 
         return processed;
+    }
+
+    /// <summary>
+    /// Takes this message, not whichever is at the head, out of InFlight, where other workers keep
+    /// theirs at the same time.
+    /// </summary>
+    private async Task RemoveFromInFlightAsync(string message)
+    {
+        var (queueName, uniqueListKey) = GetQueueName(QueueType.InFlight);
+        await _db.ListRemoveAsync(queueName, message, 1).ConfigureAwait(false);
+        await _db.SetRemoveAsync(uniqueListKey, GetMessageHash(message)).ConfigureAwait(false);
     }
 
     public async Task MoveFromDlqToMainQueueAsync(QueueType queueType = QueueType.Normal)

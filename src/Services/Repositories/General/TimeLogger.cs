@@ -55,8 +55,9 @@ public class TimeLogger : IDisposable
                 logLevel: LogLevel.Information,
                 exception: null,
                 duration: duration,
-                traceId: null,
-                spanId: null,
+                // The trace given or current at the start wins over the one current now.
+                traceId: _traceId ?? traceId,
+                spanId: spanId,
                 tags: _tags,
                 additionalData: null);
 

@@ -87,9 +87,9 @@ public class ZenvaTiaService : LogBaseService<ZenvaTiaService>, IZenvaTiaService
         await Task.WhenAll(taskMerchant, taskInternal);
         var quoteMerchant = await taskMerchant;
         var quoteInternal = await taskInternal;
-        // Every BRL figure below comes from the internal quote, so the order cannot be priced
-        // without it.
-        if (quoteInternal == null)
+        // Every BRL figure below comes from the internal quote and the order keeps the merchant
+        // quote's id, so the order cannot be made without both.
+        if (quoteInternal == null || quoteMerchant == null)
             return(null, "Quote can't be calculated.", HttpStatusCode.InternalServerError);
 
         LogInformation("Quotes from wise. for Internal and for Merchant.", new

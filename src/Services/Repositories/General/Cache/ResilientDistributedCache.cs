@@ -42,25 +42,25 @@ public sealed class ResilientDistributedCache : IDistributedCache
         Execute(() => _inner.Get(key), fallback: null);
 
     public Task<byte[]?> GetAsync(string key, CancellationToken token = default) =>
-        ExecuteAsync(() => _inner.GetAsync(key, token), fallback: null);
+        ExecuteAsync(() => _inner.GetAsync(key, token), fallback: null, token);
 
     public void Set(string key, byte[] value, DistributedCacheEntryOptions options) =>
         Execute<object?>(() => { _inner.Set(key, value, options); return null; }, fallback: null);
 
     public Task SetAsync(string key, byte[] value, DistributedCacheEntryOptions options, CancellationToken token = default) =>
-        ExecuteAsync<object?>(async () => { await _inner.SetAsync(key, value, options, token).ConfigureAwait(false); return null; }, fallback: null);
+        ExecuteAsync<object?>(async () => { await _inner.SetAsync(key, value, options, token).ConfigureAwait(false); return null; }, fallback: null, token);
 
     public void Refresh(string key) =>
         Execute<object?>(() => { _inner.Refresh(key); return null; }, fallback: null);
 
     public Task RefreshAsync(string key, CancellationToken token = default) =>
-        ExecuteAsync<object?>(async () => { await _inner.RefreshAsync(key, token).ConfigureAwait(false); return null; }, fallback: null);
+        ExecuteAsync<object?>(async () => { await _inner.RefreshAsync(key, token).ConfigureAwait(false); return null; }, fallback: null, token);
 
     public void Remove(string key) =>
         Execute<object?>(() => { _inner.Remove(key); return null; }, fallback: null);
 
     public Task RemoveAsync(string key, CancellationToken token = default) =>
-        ExecuteAsync<object?>(async () => { await _inner.RemoveAsync(key, token).ConfigureAwait(false); return null; }, fallback: null);
+        ExecuteAsync<object?>(async () => { await _inner.RemoveAsync(key, token).ConfigureAwait(false); return null; }, fallback: null, token);
 
     private T? Execute<T>(Func<T?> action, T? fallback)
     {
@@ -92,7 +92,7 @@ public sealed class ResilientDistributedCache : IDistributedCache
         }
     }
 
-    private async Task<T?> ExecuteAsync<T>(Func<Task<T?>> action, T? fallback)
+    private async Task<T?> ExecuteAsync<T>(Func<Task<T?>> action, T? fallback, CancellationToken token)
     {
         if (IsOpen)
         {
@@ -116,6 +116,11 @@ public sealed class ResilientDistributedCache : IDistributedCache
             // Awaiting rethrows the original exception rather than an AggregateException, so Trip
             // logs the real cause.
             return await task.ConfigureAwait(false);
+        }
+        catch (OperationCanceledException) when (token.IsCancellationRequested)
+        {
+            // The caller gave up, the store did not fail: the circuit stays as it is.
+            throw;
         }
         catch (Exception ex)
         {

@@ -163,6 +163,9 @@ public class ContentService : IContentService
                 return null;
             }
 
+            // A success without a body gives null too.
+            if (getResource.Ok?.Body == null) return null;
+
             // After getting the result, convert timestamps to the user's timezone
             TimeZoneInfo timeZone;
             // An unknown or invalid zone is logged and replaced by UTC, so the timestamps are left

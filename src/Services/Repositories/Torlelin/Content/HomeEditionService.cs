@@ -390,8 +390,8 @@ namespace obrono.lib.helpers.Services.Repositories.Torlelin.Content
             };
             if (!string.IsNullOrWhiteSpace(partial))
             {
-                // The partial text is escaped before it is handed to BuildUrl.
-                queryParams.Add("partial", Uri.EscapeDataString(partial));
+                // BuildUrl escapes the partial text.
+                queryParams.Add("partial", partial);
             }
 
             var separatePath = "";

@@ -499,7 +499,7 @@ public class PageService : IPageService
             _logger.LogError(new Exception("Error on Get Page Seo Async"), "Error on Get Page Seo Async", response);
             return [];
         }
-        return apiResponse.Body;
+        return apiResponse?.Body ?? [];
     }
 
     /// <summary>

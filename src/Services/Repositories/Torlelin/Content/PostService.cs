@@ -316,6 +316,9 @@ public class PostService(
             destinationTimeZone = TimeZoneInfo.Utc;
         }
 
+        // A success without a body gives null, as a failure does.
+        if (result?.Body == null) return null;
+
         // Here the publish date is converted from the payload's own value, together with both
         // timestamps.
         result!.Body!.DataPublicacao = TimeZoneInfo.ConvertTimeFromUtc(result.Body.DataPublicacao, destinationTimeZone);
@@ -386,6 +389,9 @@ public class PostService(
             destinationTimeZone = TimeZoneInfo.Utc;
         }
 
+        // A success without a body gives null, as a failure does.
+        if (result?.Body == null) return null;
+
         result!.Body!.DataPublicacao = TimeZoneInfo.ConvertTimeFromUtc(result.Body.DataPublicacao, destinationTimeZone);
         result.Body.CreateTimestamp = TimeZoneInfo.ConvertTimeFromUtc(result.Body.CreateTimestamp, destinationTimeZone);
         result.Body.UpdateTimestamp = TimeZoneInfo.ConvertTimeFromUtc(result.Body.UpdateTimestamp, destinationTimeZone);
@@ -449,6 +455,9 @@ public class PostService(
             _logger.LogError(invalidTimeZoneException, $"Invalid TimeZone '{timeZoneId}'. Defaulting to UTC.");
             destinationTimeZone = TimeZoneInfo.Utc;
         }
+
+        // A success without a body gives null, as a failure does.
+        if (result?.Body == null) return null;
 
         result!.Body!.DataPublicacao = TimeZoneInfo.ConvertTimeFromUtc(result.Body.DataPublicacao, destinationTimeZone);
         result.Body.CreateTimestamp = TimeZoneInfo.ConvertTimeFromUtc(result.Body.CreateTimestamp, destinationTimeZone);
@@ -560,7 +569,8 @@ public class PostService(
 
     public async Task<List<PostView>> GetMostVisitedPosts(long storeId, int top = 5, string timeZoneId = "UTC") 
         => await _memoryCacheService.GetFromCacheOrDbAsync(
-            $"ListPost-{storeId}-{top}",
+            // The zone is part of the key: the cached posts carry times already shifted into it.
+            $"ListPost-{storeId}-{top}-{timeZoneId}",
             async () =>
             {
                 var token = await GetToken();

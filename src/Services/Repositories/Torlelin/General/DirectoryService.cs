@@ -208,6 +208,12 @@ public class DirectoryService : Interfaces.Torlelin.General.IDirectoryService
             throw new Exception("E_RenameDirInvalidPath");
         }
 
+        // As in DeleteDir, the files root itself stays where it is.
+        if (newPath == obrono.lib.helpers.File.FileHelperService.GetFilesRoot())
+        {
+            throw new Exception("E_RenameDirInvalidPath");
+        }
+
         if (dirNewNameFull == null)
         {
             throw new Exception("E_RenameDirInvalidPath");

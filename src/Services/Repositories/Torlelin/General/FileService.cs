@@ -48,7 +48,7 @@ namespace obrono.lib.helpers.Services.Repositories.Torlelin.General
         {
             _logger = logger;
             // Initialization goes through the static FileHelperService, so each new FileService
-            // sets that shared state to this store's id and config.
+            // sets its state, kept per async flow, to this store's id and config.
             FileHelperService.Initialize(
                 storeId,
                 fileManagerConfigFile,
@@ -114,6 +114,7 @@ namespace obrono.lib.helpers.Services.Repositories.Torlelin.General
         /// </summary>
         public Image GetInfo(string path)
         {
+            FileHelperService.CheckPath(path);
             return Image.Load(FileHelperService.FixPath(path));
         }
 
@@ -531,9 +532,9 @@ namespace obrono.lib.helpers.Services.Repositories.Torlelin.General
         /// </summary>
         private void ImageResize(string path, string dest, int width, int height)
         {
-            // The temp file sits in the system temp folder under dest's file name, so two resizes
-            // of the same name at once share it.
-            string tempFile = Path.Combine(Path.GetTempPath(), Path.GetFileName(dest));
+            // The temp file sits in the system temp folder under dest's file name with a unique
+            // prefix, so two resizes of the same name at once each have their own.
+            string tempFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + "-" + Path.GetFileName(dest));
 
             try
             {
@@ -541,9 +542,9 @@ namespace obrono.lib.helpers.Services.Repositories.Torlelin.General
                 {
                     float ratio = (float)image.Width / (float)image.Height;
 
-                    // Images already within both limits, or with both limits at 0, are left
-                    // untouched. The early return skips the temp file entirely.
-                    if ((image.Width <= width && image.Height <= height) || (width == 0 && height == 0))
+                    // Images already within both limits are left untouched; a limit of 0 is no
+                    // limit on that side. The early return skips the temp file entirely.
+                    if ((width == 0 || image.Width <= width) && (height == 0 || image.Height <= height))
                     {
                         return;
                     }

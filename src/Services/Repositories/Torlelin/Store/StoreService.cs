@@ -173,11 +173,14 @@ namespace obrono.lib.helpers.Services.Repositories.Torlelin.Store
                 }
 
                 // The body is converted in place before the return below. The conversion runs
-                // whenever the call succeeded.
-                result.Body.CreateTimestamp = TimeZoneInfo.ConvertTimeFromUtc(
-                    result.Body.CreateTimestamp, destinationTimeZone);
-                result.Body.UpdateTimestamp = TimeZoneInfo.ConvertTimeFromUtc(
-                    result.Body.UpdateTimestamp, destinationTimeZone);
+                // whenever the call succeeded with a body.
+                if (result?.Body != null)
+                {
+                    result.Body.CreateTimestamp = TimeZoneInfo.ConvertTimeFromUtc(
+                        result.Body.CreateTimestamp, destinationTimeZone);
+                    result.Body.UpdateTimestamp = TimeZoneInfo.ConvertTimeFromUtc(
+                        result.Body.UpdateTimestamp, destinationTimeZone);
+                }
 
                 // A missing body yields an empty StoreView rather than null.
                 return result?.Body ?? new StoreView();
@@ -359,8 +362,8 @@ namespace obrono.lib.helpers.Services.Repositories.Torlelin.Store
         {
             { "pageSize", pageSize.ToString() },
             { "pageNumber", pageNumber.ToString() },
-            { "orderBy", Uri.EscapeDataString(orderByField) },
-            { "orderDirection", Uri.EscapeDataString(orderByDirection) },
+            { "orderBy", Uri.EscapeDataString(orderByField ?? "") },
+            { "orderDirection", Uri.EscapeDataString(orderByDirection ?? "") },
             { "enableApiResponse", "true" }
         };
             if (!string.IsNullOrWhiteSpace(keyword))

@@ -292,7 +292,7 @@ namespace obrono.lib.helpers.Services.Repositories.Torlelin.Store
                     CurrentPage = pageNumber,
                     Items = new List<UserView>(),
                     PageSize = pageSize,
-                    PagesPerSet = 5,
+                    PagesPerSet = pagesPerSet,
                     TotalItems = 0
                 };
             }
@@ -306,7 +306,7 @@ namespace obrono.lib.helpers.Services.Repositories.Torlelin.Store
                     CurrentPage = pageNumber,
                     Items = new List<UserView>(),
                     PageSize = pageSize,
-                    PagesPerSet = 5,
+                    PagesPerSet = pagesPerSet,
                     TotalItems = 0
                 };
             }
@@ -393,7 +393,7 @@ namespace obrono.lib.helpers.Services.Repositories.Torlelin.Store
                     CurrentPage = pageNumber,
                     Items = new List<UserView>(),
                     PageSize = pageSize,
-                    PagesPerSet = 5,
+                    PagesPerSet = pagesPerSet,
                     TotalItems = 0
                 };
             }
@@ -405,7 +405,7 @@ namespace obrono.lib.helpers.Services.Repositories.Torlelin.Store
                     CurrentPage = pageNumber,
                     Items = new List<UserView>(),
                     PageSize = pageSize,
-                    PagesPerSet = 5,
+                    PagesPerSet = pagesPerSet,
                     TotalItems = 0
                 };
             }
