@@ -101,14 +101,18 @@ public class CacheTests
     {
         using var provider = OnRedis();
 
-        Assert.IsType<ResilientDistributedCache>(provider.GetRequiredService<IDistributedCache>());
+        var distributed = Assert.IsType<ResilientDistributedCache>(provider.GetRequiredService<IDistributedCache>());
+        // A caller that gives up gets its cancellation, and the cache stays in use for the next one.
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => distributed.GetAsync("k", new CancellationToken(canceled: true)));
+        await distributed.SetStringAsync("k", "kept");
+        Assert.Equal("kept", await distributed.GetStringAsync("k"));
         Assert.IsType<CacheService>(provider.GetRequiredService<IMemoryCacheService>());
         var protector = provider.GetDataProtector("tests");
         Assert.Equal("secret", protector.Unprotect(protector.Protect("secret")));
         Assert.True(await Redis().KeyExistsAsync($"dev:{_service}:DataProtection-Keys"));
 
         var session = provider.GetRequiredService<IOptions<SessionOptions>>().Value;
-        Assert.Equal(($"dev-{_service}.Session", TimeSpan.FromMinutes(60)), (session.Cookie.Name, session.IdleTimeout));
+        Assert.Equal(($"dev-{_service}.Session", TimeSpan.FromMinutes(60), true), (session.Cookie.Name, session.IdleTimeout, session.Cookie.HttpOnly));
     }
 
     [Fact]

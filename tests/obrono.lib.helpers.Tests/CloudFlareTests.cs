@@ -51,6 +51,7 @@ public class CloudFlareTests(StandInServer standIns) : IClassFixture<StandInServ
         Assert.Equal("Authentication error", verify.Errors[0].Message);
         Assert.Null(await cloudFlare.Zones());
         Assert.Null(await cloudFlare.GetDnsByZoneId("any"));
+        Assert.Null(await cloudFlare.GetAllDns());
         Assert.False((await cloudFlare.DnsSave("any", null, new RecordRequest { Type = "A", Name = "x", Content = "10.0.0.3" })).Success);
         Assert.False(await cloudFlare.DnsDelete("any", "any"));
     }

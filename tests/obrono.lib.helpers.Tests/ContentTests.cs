@@ -6,15 +6,17 @@ using obrono.lib.helpers.Models.Response.Torlelin.HomeEdition;
 using obrono.lib.helpers.Services.Interfaces.General;
 using obrono.lib.helpers.Services.Interfaces.Torlelin.Content;
 using obrono.lib.helpers.Services.Interfaces.Torlelin.General;
+using obrono.lib.helpers.Services.Interfaces.Torlelin.Store;
 using obrono.lib.helpers.Services.Repositories.Torlelin.Content;
 using obrono.lib.helpers.Services.Repositories.Torlelin.General;
+using obrono.lib.helpers.Services.Repositories.Torlelin.Store;
 using obrono.lib.helpers.Tests.Support;
 
 namespace obrono.lib.helpers.Tests;
 
 /// <summary>J22-J28: the content services against the platform stand-in (J27's blocks also against PostgreSQL).</summary>
 [Collection(PlatformCollection.Name)]
-public class ContentTests(StandInServer standIns)
+public class ContentTests(StandInServer standIns, EchoServer echo) : IClassFixture<EchoServer>
 {
     private static readonly TimeZoneInfo Tokyo = TimeZoneInfo.FindSystemTimeZoneById("Asia/Tokyo");
     private readonly long _store = Random.Shared.NextInt64(1_000, 1_000_000_000);
@@ -126,6 +128,7 @@ public class ContentTests(StandInServer standIns)
         Assert.Equal(new DateTime(2026, 12, 2, 0, 0, 0), Assert.Single(page.Items).DataPublicacao);
         Assert.Equal(2, (await posts.ListAsync(_store)).Count);
         Assert.Contains(await posts.GetMostVisitedPosts(_store, timeZoneId: "Asia/Tokyo"), p => p.DataPublicacao == new DateTime(2026, 12, 3, 0, 0, 0));
+        Assert.Contains(await posts.GetMostVisitedPosts(_store), p => p.DataPublicacao == published.AddDays(1));
         Assert.Equal("Opening day", Assert.Single(await posts.GetMostVisitedPosts(_store, top: 1)).Titulo);
 
         created.Titulo = "Opening night";
@@ -203,6 +206,29 @@ public class ContentTests(StandInServer standIns)
         await Assert.ThrowsAsync<HttpRequestException>(() => provider.GetRequiredService<IPostService>().GetById(_store, 1));
         await Assert.ThrowsAsync<HttpRequestException>(() => provider.GetRequiredService<IHomeEditionService>().GetAllAsync());
         await Assert.ThrowsAsync<HttpRequestException>(() => provider.GetRequiredService<IHistoryVersionService>().GetAsync(_store, "PAGE", 1));
+    }
+
+    [Fact]
+    public async Task A_success_without_a_body_gives_null_or_an_empty_store()
+    {
+        // The login token of the bodiless platform is forgotten again afterwards, for the other tests.
+        StandInServer.ForgetToken();
+        try
+        {
+            var provider = standIns.Platform("any", services => services
+                .AddTransient<IHistoryVersionService, HistoryVersionService>()
+                .AddTransient<IContentService, ContentService>()
+                .AddTransient<IPostService, PostService>()
+                .AddTransient<IStoreService, StoreService>(), echo.BaseUrl + "/bodiless");
+
+            Assert.Null(await provider.GetRequiredService<IContentService>().GetByIdAsync(_store, 1));
+            Assert.Null(await provider.GetRequiredService<IPostService>().GetById(_store, 1));
+            Assert.Equal(0, (await provider.GetRequiredService<IStoreService>().GetStoreByIdAsync(_store))!.IdLoja);
+        }
+        finally
+        {
+            StandInServer.ForgetToken();
+        }
     }
 
     [Fact]

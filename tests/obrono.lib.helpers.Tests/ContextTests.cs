@@ -70,6 +70,7 @@ public class ContextTests
     public async Task Request_helper_builds_urls_and_reads_every_part_of_a_request()
     {
         Assert.Equal("/list?a=1&c=3", RequestHelper.BuildUrl("/list", new() { ["a"] = "1", ["b"] = " ", ["c"] = "3" }));
+        Assert.Equal("/find?q=tea%20%26%20cake&tag=a%3Db%23c", RequestHelper.BuildUrl("/find", new() { ["q"] = "tea & cake", ["tag"] = "a=b#c" }));
 
         var context = new DefaultHttpContext();
         context.Request.Path = "/items";

@@ -29,6 +29,10 @@ public class ControllerTests(ManagerApp app) : IClassFixture<ManagerApp>
 
         Assert.Contains(app.Logs.Entries, e => e.Scope.GetValueOrDefault("EventCategory") == "request" && e.Message == "GET /api/envelope/ok");
         Assert.Contains(app.Logs.Entries, e => e.Scope.GetValueOrDefault("EventCategory") == "response" && e.Message == "GET /api/envelope/ok 200");
+
+        // Outside the envelope a status-only result is logged with its own status.
+        Assert.Equal(HttpStatusCode.Gone, (await client.GetAsync("/api/envelope/gone?enableApiResponse=false")).StatusCode);
+        Assert.Contains(app.Logs.Entries, e => e.Message == "GET /api/envelope/gone 410" && e.Level == LogLevel.Warning);
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -10,6 +11,8 @@ using obrono.lib.helpers.Tests.Support;
 using OpenTelemetry.Logs;
 using OpenTelemetry.Trace;
 using Serilog;
+using Serilog.Events;
+using Serilog.Parsing;
 using StandIns;
 using ExecutionContext = obrono.lib.helpers.Logging.ExecutionContext;
 
@@ -43,6 +46,9 @@ public class LoggingTests(StandInServer standIns) : IClassFixture<StandInServer>
 
         log.LogInformation("order saved", new { orderId = 5 }, ["orders"]);
         using (log.MeasureTime("slow step", "perf")) { }
+        var request = new Activity("request").Start();
+        using (log.MeasureTime("traced step")) { }
+        request.Stop();
         await log.LogCustomAsync(new LogResult { OperationName = "custom op", LogLevel = LogLevel.Warning, ElapsedMilliseconds = 12 });
         log.LogError(new InvalidOperationException("bad"), "failed op");
         new Worker(provider.GetRequiredService<ILogService<Worker>>()).Run();
@@ -57,6 +63,8 @@ public class LoggingTests(StandInServer standIns) : IClassFixture<StandInServer>
         var timing = logs.Entries.Single(e => e.Message == "slow step");
         Assert.Equal("performance", timing.Scope["EventCategory"]);
         Assert.True(timing.Scope.ContainsKey("EventDuration"));
+        var traced = logs.Entries.Single(e => e.Message == "traced step");
+        Assert.Equal((request.TraceId.ToString(), request.SpanId.ToString()), (traced.Scope["TraceId"], traced.Scope["SpanId"]));
 
         var custom = logs.Entries.Single(e => e.Message == "custom op");
         Assert.Equal(LogLevel.Warning, custom.Level);
@@ -85,6 +93,7 @@ public class LoggingTests(StandInServer standIns) : IClassFixture<StandInServer>
             headers = new Dictionary<string, string> { ["Authorization"] = "Bearer abc", ["Accept"] = "json" }
         });
         log.LogInformation("big", new { text = new string('x', 10_000) });
+        log.LogInformation("call", new HttpRequestMessage(HttpMethod.Get, "https://ana:hunter3@shop.test:8443/orders?page=2"));
 
         var login = logs.Entries.Single(e => e.Message == "login").Scope["AdditionalData"]!;
         Assert.Contains("\"user\":\"ana\"", login);
@@ -95,18 +104,51 @@ public class LoggingTests(StandInServer standIns) : IClassFixture<StandInServer>
         var big = logs.Entries.Single(e => e.Message == "big").Scope["AdditionalData"]!;
         Assert.EndsWith("...[truncated]", big);
         Assert.True(big.Length < 8_100);
+
+        var call = logs.Entries.Single(e => e.Message == "call").Scope["AdditionalData"]!;
+        Assert.Equal("{\"method\":\"GET\",\"uri\":\"https://shop.test:8443/orders?[query omitted]\"}", call);
+    }
+
+    private sealed class Node
+    {
+        public string? Name { get; set; }
+        public Node? Parent { get; set; }
+        public Node? Child { get; set; }
     }
 
     [Fact]
     public void Flat_dictionary_uses_dotted_and_indexed_keys()
     {
-        var flat = HelperLogService.ToFlatDictionary(new { A = new { B = 1 }, L = new[] { "x", "y" }, N = (string?)null, Prices = new List<decimal> { 9.5m, 3m }, Ids = new[] { 1, 2 } });
+        var parent = new Node { Name = "p" };
+        parent.Child = new Node { Name = "c", Parent = parent };
+        var flat = HelperLogService.ToFlatDictionary(new
+        {
+            A = new { B = 1 }, L = new[] { "x", "y" }, N = (string?)null, Prices = new List<decimal> { 9.5m, 3m }, Ids = new[] { 1, 2 },
+            Stock = new Dictionary<string, int> { ["pen"] = 4 }, Tree = parent
+        });
 
         Assert.Equal("1", flat["A.B"]);
         Assert.Equal("y", flat["L[1]"]);
         Assert.Null(flat["N"]);
         Assert.Equal(("9.5", "3", "2"), (flat["Prices[0]"], flat["Prices[1]"], flat["Ids[1]"]));
         Assert.DoesNotContain("Prices.Count", flat.Keys);
+        Assert.Equal("4", flat["Stock.pen"]);
+        Assert.Equal(("p", "c", null), (flat["Tree.Name"], flat["Tree.Child.Name"], flat["Tree.Child.Child"]));
+        Assert.DoesNotContain("Tree.Child.Parent.Name", flat.Keys);
+        Assert.Equal("5", HelperLogService.ToFlatDictionary(5, null)[""]);
+    }
+
+    [Fact]
+    public void Ecs_formatter_writes_one_json_line_per_event_to_the_same_writer()
+    {
+        var output = new StringWriter();
+        var formatter = new EcsJsonFormatter();
+        foreach (var name in new[] { "ana", "bea" })
+            formatter.Format(new LogEvent(DateTimeOffset.UtcNow, LogEventLevel.Information, null, new MessageTemplateParser().Parse("Hi {Name}"),
+                [new LogEventProperty("Name", new ScalarValue(name))]), output);
+
+        var lines = output.ToString().Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries);
+        Assert.Equal(["Hi ana", "Hi bea"], lines.Select(line => JsonNode.Parse(line)!["message"]!.GetValue<string>()));
     }
 
     [Fact]

@@ -8,7 +8,7 @@ using SixLabors.ImageSharp.PixelFormats;
 
 namespace obrono.lib.helpers.Tests;
 
-/// <summary>FileHelperService keeps the store and settings of the last service made, so its users run one at a time.</summary>
+/// <summary>FileHelperService keeps the store and settings of the last service made in a flow, so its users run one at a time.</summary>
 [CollectionDefinition(Name)]
 public class FileManagerCollection
 {
@@ -142,6 +142,7 @@ public class MediaTests
         Assert.Equal("E_RenameDirInvalidPath", Refused(() => folders.RenameDir("/files/7/docs", "..")).Message);
         Assert.Equal("E_CannotMoveDirToChild", Refused(() => folders.MoveDir("/files/7/docs", "/files/7/docs/inner")).Message);
         Assert.Equal("E_CannotDeleteRoot", Refused(() => folders.DeleteDir("/files/7")).Message);
+        Assert.Equal("E_RenameDirInvalidPath", Refused(() => folders.RenameDir("/files/7", "elsewhere")).Message);
         Assert.Equal("E_DeleteNonEmpty", Refused(() => folders.DeleteDir("/files/7/docs")).Message);
         Assert.Equal("E_DirAlreadyExists", Refused(() => folders.CreateDir("/files/7", "docs")).Message);
         folders.CopyDir("/files/7/docs", "/files/7/copy");
@@ -150,5 +151,27 @@ public class MediaTests
         Assert.Throws<FileNotFoundException>(() => files.DeleteFile("/files/7/docs/missing.txt"));
         Assert.Throws<FileNotFoundException>(() => files.CopyFile("/files/7/docs/missing.txt", "/files/7/copy"));
         Assert.False(Directory.Exists(Path.Combine(_root, "files", "escape")));
+        System.IO.File.WriteAllBytes(Path.Combine(_root, "outside.png"), Png(4, 4));
+        Assert.Throws<FileNotFoundException>(() => files.GetInfo("/files/7/../../outside.png"));
+    }
+
+    [Fact]
+    public async Task Services_made_for_two_stores_at_once_each_keep_their_own_root()
+    {
+        var made = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var otherMade = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var seven = Task.Run(async () =>
+        {
+            var folders = new DirectoryService(Store, Settings, _root);
+            made.SetResult();
+            await otherMade.Task;
+            return folders.ListDirTree("")[0].P;
+        });
+        await made.Task;
+        var eight = new DirectoryService(8, Settings, _root);
+        otherMade.SetResult();
+
+        Assert.Equal("/files/7", await seven);
+        Assert.Equal("/files/8", eight.ListDirTree("")[0].P);
     }
 }

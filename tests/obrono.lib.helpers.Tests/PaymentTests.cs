@@ -127,6 +127,10 @@ public class PaymentTests(StandInServer standIns) : IClassFixture<StandInServer>
         Assert.Contains("br.gov.bcb.pix", stored.Emv);
         Assert.Contains(pix.sourceAmount.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture), stored.Emv);
         Assert.Equal("89504E47", Png(order.EmvBase64Image));
+
+        // No rate from USD: the merchant's quote fails while the internal one, from BRL, is priced.
+        var (none, unpriced, unpricedStatus) = await provider.GetRequiredService<IZenvaTiaService>().WiseEfiCreate(account.AccountId, 100m, "EUR", sourceCurrencyCode: "USD");
+        Assert.Equal((null, "Quote can't be calculated.", HttpStatusCode.InternalServerError), (none, unpriced, unpricedStatus));
     }
 
     [Fact]

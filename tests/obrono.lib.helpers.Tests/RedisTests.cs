@@ -63,6 +63,26 @@ public class RedisTests
     }
 
     [Fact]
+    public async Task A_worker_that_finishes_first_takes_only_its_own_message_out_of_in_flight()
+    {
+        using var provider = Services();
+        var queue = provider.GetRequiredService<IRedisQueueServiceFactory>().CreateService(_prefix);
+        await queue.EnqueueMessageAsync("slow");
+        await queue.EnqueueMessageAsync("fast");
+
+        var started = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var release = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var slow = queue.ProcessMessageAsync(_ => { started.SetResult(); return release.Task; }, 3);
+        await started.Task;
+        Assert.True(await queue.ProcessMessageAsync(_ => Task.FromResult(true), 3));
+
+        Assert.Equal("slow", await queue.PeekMessageAsync(QueueType.InFlight));
+        release.SetResult(true);
+        Assert.True(await slow);
+        Assert.Equal(0, await queue.GetQueueLengthAsync(QueueType.InFlight));
+    }
+
+    [Fact]
     public async Task A_message_that_keeps_failing_is_retried_then_parked_in_the_dead_letter_queue_and_can_be_moved_back()
     {
         using var provider = Services();

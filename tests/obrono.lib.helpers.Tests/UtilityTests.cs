@@ -30,6 +30,10 @@ public class UtilityTests
         var engine = new TemplateEngine();
         Assert.Equal("[pen][ink]A|big", engine.Render(template, Context("a", 11)));
         Assert.Equal("[pen][ink]B|", engine.Render(template, Context("b", 5)));
+
+        var either = Context("b", 11);
+        either["user"] = null!;
+        Assert.Equal("yes[]", engine.Render("{{ if mode == \"a\" || total > 10 }}yes{{ endif }}[{{ %user.Name% }}]", either));
     }
 
     [Fact]
@@ -53,9 +57,11 @@ public class UtilityTests
         Assert.Equal(5, ValidatePassword.GetPasswordErrors("weak pass").Count);
         Assert.Contains("Password must contain at least one special character.", ValidatePassword.GetPasswordErrors("NoSpecial123"));
 
+        var before = DateTime.UtcNow.Ticks / TimeSpan.TicksPerMillisecond;
         var numbers = Enumerable.Range(0, 5000).Select(_ => UniqueNumberGenerator.GenerateUniqueSequentialLong()).ToList();
         Assert.Equal(numbers.Count, numbers.Distinct().Count());
-        Assert.All(numbers, n => Assert.True(n > 0));
+        // The time leads each number whole, so numbers of later days stay larger.
+        Assert.All(numbers, n => Assert.InRange(n >> 16, before, DateTime.UtcNow.Ticks / TimeSpan.TicksPerMillisecond));
     }
 
     [Fact]
@@ -130,6 +136,8 @@ public class UtilityTests
         var error = JsonDocument.Parse(service.GetErrorRes("C:\\media \"x\"")).RootElement;
         Assert.Equal("error", error.GetProperty("res").GetString());
         Assert.Equal("C:\\media \"x\"", error.GetProperty("msg").GetString());
+        Assert.Equal("line\n\tnext", JsonDocument.Parse(service.GetErrorRes("line\n\tnext")).RootElement.GetProperty("msg").GetString());
+        Assert.Equal(JsonValueKind.Null, JsonDocument.Parse(service.GetErrorRes(null!)).RootElement.GetProperty("msg").ValueKind);
         Assert.Equal("ok", JsonDocument.Parse(service.GetSuccessRes()).RootElement.GetProperty("res").GetString());
     }
 }

@@ -4,7 +4,7 @@ namespace obrono.lib.helpers.Tests.Support;
 
 /// <summary>
 /// A loopback HTTP server for the typed HTTP calls: it echoes what it received, or answers with
-/// the error envelopes the platform APIs use.
+/// the error envelopes the platform APIs use, or their envelope without a body.
 /// </summary>
 public sealed class EchoServer : IAsyncLifetime
 {
@@ -29,6 +29,9 @@ public sealed class EchoServer : IAsyncLifetime
         _app.MapGet("/fail", () => Results.Json(new { version = "1", status = 422, errors = new[] { new { description = "nope" } } }, statusCode: 422));
         _app.MapPut("/soft-fail", () => Results.Json(new { version = "1", status = 409, errors = new[] { new { description = "taken" } } }));
         _app.MapPut("/provider-status", () => Results.Json(new { idEnvio = "e1", status = "EM_PROCESSAMENTO" }, statusCode: 201));
+        // A platform that grants the service login and answers every other call with an envelope without a body.
+        _app.MapPost("/bodiless/api-security/basic/authentication", () => Results.Json(new { token = "bodiless", expires_in = 600 }));
+        _app.Map("/bodiless/{**path}", () => Results.Json(new { version = "1", status = 200 }));
         _app.MapPost("/form", async (HttpRequest request) =>
         {
             var form = await request.ReadFormAsync();

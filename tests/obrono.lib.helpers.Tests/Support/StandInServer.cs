@@ -25,14 +25,14 @@ public sealed class StandInServer : IAsyncLifetime
     public T Part<T>() where T : notnull => _app!.Services.GetRequiredService<T>();
 
     /// <summary>
-    /// GetKoToken and the platform services pointed at this stand-in, the caches of AddMemoryServices
-    /// on the test Redis, then what wire adds.
+    /// GetKoToken and the platform services pointed at this stand-in (or at apiBase), the caches of
+    /// AddMemoryServices on the test Redis, then what wire adds.
     /// </summary>
-    public ServiceProvider Platform(string masterToken, Func<IServiceCollection, IServiceCollection> wire)
+    public ServiceProvider Platform(string masterToken, Func<IServiceCollection, IServiceCollection> wire, string? apiBase = null)
     {
         var configuration = Library.Configuration(
             ("Program:UseInternalServiceUrl", "false"),
-            ("Program:ApiUrlTemplate", BaseUrl + "/{api}"),
+            ("Program:ApiUrlTemplate", (apiBase ?? BaseUrl) + "/{api}"),
             ("Security:MasterToken", masterToken),
             ("Program:RedisUri", Library.Redis),
             ("Program:PostgresqlConnection", Library.Postgres));

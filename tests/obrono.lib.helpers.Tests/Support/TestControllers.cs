@@ -21,6 +21,9 @@ public class EnvelopeController(IConfiguration configuration, ILogService<Envelo
     [HttpGet("teapot")]
     public IActionResult GetTeapot() => StatusCode(418, "short and stout");
 
+    [HttpGet("gone")]
+    public IActionResult GetGone() => StatusCode(410);
+
     [HttpGet("claims")]
     public IActionResult GetClaims() => Ok(new { account = GetAccountId(), client = GetClientId(), timezone = GetTimezoneId() });
 
