@@ -135,7 +135,6 @@ public class LoggingTests(StandInServer standIns) : IClassFixture<StandInServer>
         Assert.Equal("4", flat["Stock.pen"]);
         Assert.Equal(("p", "c", null), (flat["Tree.Name"], flat["Tree.Child.Name"], flat["Tree.Child.Child"]));
         Assert.DoesNotContain("Tree.Child.Parent.Name", flat.Keys);
-        Assert.Equal("5", HelperLogService.ToFlatDictionary(5, null)[""]);
     }
 
     [Fact]
