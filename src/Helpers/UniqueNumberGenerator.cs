@@ -8,9 +8,9 @@ public class UniqueNumberGenerator
     {
         var counter = Interlocked.Increment(ref _counter);
         
-        // The high bits hold the time in milliseconds, which leaves room for it in a long until
-        // long after year 4000; the low 16 bits hold the counter, so ids made within one
-        // millisecond still differ, for up to 65,536 calls.
+        // The high bits hold the time in whole milliseconds, which fits in a long beside the
+        // counter until the year 4000 and beyond, so ids keep growing; the low 16 bits hold the
+        // counter, so ids made within one millisecond still differ, for up to 65,536 calls.
         return Math.Abs(((DateTime.UtcNow.Ticks / TimeSpan.TicksPerMillisecond) << 16) | (counter & 0xFFFF));
     }
 }
