@@ -50,7 +50,7 @@ namespace obrono.lib.helpers.Services.Repositories.General
             var result = await _httpClientService.GetRequest<Response<List<Zone>>, Response<JObject>>(url, _headers);
             if (result.Ok?.Success == true)
             {
-                return result.Item2.Result;
+                return result.Ok.Result;
             }
             // Callers receive null, not an empty list, when the API reports failure.
             return null;
@@ -84,7 +84,7 @@ namespace obrono.lib.helpers.Services.Repositories.General
             var result = await _httpClientService.GetRequest<Response<List<Models.Response.CloudFlare.Dns>>, Response<JObject>>(url, _headers);
             if (result.Ok?.Success == true)
             {
-                return result.Item2.Result;
+                return result.Ok.Result;
             }
             return null;
         }

@@ -44,14 +44,14 @@ public class HttpClientService : LogBaseService<HttpClientService>, IHttpClientS
         // The short environment name comes from the first setting present. If neither is set, it
         // is "prod" only when ASPNETCORE_ENVIRONMENT equals "production" in any case, and "dev"
         // otherwise, including when it is missing.
-        string s = configuration["ShortEnvironmentName"]?? 
+        string shortEnvironmentName = configuration["ShortEnvironmentName"]?? 
                    configuration["Program:ShortEnvironmentName"] ??
                    (configuration["ASPNETCORE_ENVIRONMENT"]?.ToLower() == "production" ? "prod" : "dev");
         _logger = logger;
         
         //dev-obrono-log-api
         
-        _indexPrefix = s + "-obrono-log-api";
+        _indexPrefix = shortEnvironmentName + "-obrono-log-api";
     }
 
     /// <summary>
@@ -78,9 +78,9 @@ public class HttpClientService : LogBaseService<HttpClientService>, IHttpClientS
             }
             else
             {
-                var f = cert.Directory.EnumerateFiles().Select(s=>s.FullName);
+                var files = cert.Directory.EnumerateFiles().Select(file => file.FullName);
                 
-                _logger.LogWarning("Certificate path settled but file not found", new {Files = f.ToList()});
+                _logger.LogWarning("Certificate path settled but file not found", new {Files = files.ToList()});
             }
         }
 
@@ -99,13 +99,13 @@ public class HttpClientService : LogBaseService<HttpClientService>, IHttpClientS
             }
         }
 
-        var heId = _configuration["Program:XTraceIdName"];
+        var xTraceIdName = _configuration["Program:XTraceIdName"];
         // The trace header is added only when its name is configured and the caller has not
         // already supplied it, so a value passed in headers wins.
-        if (!string.IsNullOrEmpty(heId) && !httpClient.DefaultRequestHeaders.Contains(heId))
+        if (!string.IsNullOrEmpty(xTraceIdName) && !httpClient.DefaultRequestHeaders.Contains(xTraceIdName))
         {
             // When there is no trace identifier, the header is still sent with an empty value.
-            httpClient.DefaultRequestHeaders.TryAddWithoutValidation(heId, ExecutionContext.TraceIdentifier ?? "");
+            httpClient.DefaultRequestHeaders.TryAddWithoutValidation(xTraceIdName, ExecutionContext.TraceIdentifier ?? "");
         }
     }
     
@@ -431,9 +431,8 @@ public class HttpClientService : LogBaseService<HttpClientService>, IHttpClientS
         using HttpClient httpClient = CreateHttpClient(certificatePath);
         AddHeaders(httpClient, headers);
 
-        // The content is cast to object before serializing, so the runtime type's properties are
-        // written, not only those of TIn.
-        var stringContent = new StringContent(JsonConvert.SerializeObject((object)content, _jsonWriter), Encoding.UTF8, "application/json");
+        // SerializeObject writes the runtime type's properties, not only those of TIn.
+        var stringContent = new StringContent(JsonConvert.SerializeObject(content, _jsonWriter), Encoding.UTF8, "application/json");
 
         HttpResponseMessage response;
         try
@@ -489,7 +488,7 @@ public class HttpClientService : LogBaseService<HttpClientService>, IHttpClientS
         using HttpClient httpClient = CreateHttpClient(certificatePath);
         AddHeaders(httpClient, headers);
 
-        var stringContent = new StringContent(JsonConvert.SerializeObject((object)content, _jsonWriter), Encoding.UTF8, "application/json");
+        var stringContent = new StringContent(JsonConvert.SerializeObject(content, _jsonWriter), Encoding.UTF8, "application/json");
 
         HttpResponseMessage response;
         try

@@ -21,17 +21,17 @@ public class SqlServerClientService : ISqlServerClientService
 
     public async Task<IEnumerable<TEntity>> ExecuteQueryList<TEntity>(string sql, object sqlParams, string? sqlServerConnection = null)
     {
-        using IDbConnection _db = new SqlConnection(sqlServerConnection ?? _configuration["Program:SqlServerConnection"]);
+        using IDbConnection db = new SqlConnection(sqlServerConnection ?? _configuration["Program:SqlServerConnection"]);
 
         try
         {
             // Dapper opens the closed connection itself and buffers the rows by default, so they
             // are fully read before the connection is closed.
-            return await _db.QueryAsync<TEntity>(sql ?? "", sqlParams).ConfigureAwait(false);
+            return await db.QueryAsync<TEntity>(sql ?? "", sqlParams).ConfigureAwait(false);
         }
         finally
         {
-            _db?.Close();
+            db?.Close();
         }
     }
 
@@ -48,31 +48,31 @@ public class SqlServerClientService : ISqlServerClientService
 
     public async Task<long> ExecuteScalar(string sql, object sqlParams, string? sqlServerConnection = null)
     {
-        using IDbConnection _db = new SqlConnection(sqlServerConnection ?? _configuration["Program:SqlServerConnection"]);
+        using IDbConnection db = new SqlConnection(sqlServerConnection ?? _configuration["Program:SqlServerConnection"]);
 
         try
         {
             // A null scalar becomes -1, so callers cannot tell "no value" from a real -1.
-            return Convert.ToInt64(await _db.ExecuteScalarAsync(sql ?? "", sqlParams).ConfigureAwait(false) ?? -1);
+            return Convert.ToInt64(await db.ExecuteScalarAsync(sql ?? "", sqlParams).ConfigureAwait(false) ?? -1);
         }
         finally
         {
-            _db?.Close();
+            db?.Close();
         }
     }
 
     public async Task<int> Execute(string sql, object sqlParams, string? sqlServerConnection = null)
     {
-        using IDbConnection _db = new SqlConnection(sqlServerConnection ?? _configuration["Program:SqlServerConnection"]);
+        using IDbConnection db = new SqlConnection(sqlServerConnection ?? _configuration["Program:SqlServerConnection"]);
 
         try
         {
             // Returns the affected-row count reported by the server.
-            return await _db.ExecuteAsync(sql ?? "", sqlParams).ConfigureAwait(false);
+            return await db.ExecuteAsync(sql ?? "", sqlParams).ConfigureAwait(false);
         }
         finally
         {
-            _db?.Close();
+            db?.Close();
         }
     }
 }
