@@ -47,12 +47,12 @@ public class MemoryCacheService : IMemoryCacheService
         {
             throw new ArgumentException("Key cannot be null or empty.", nameof(key));
         }
-        var aspEnviroment = _configuration["ASPNETCORE_ENVIRONMENT"] ?? "Local";
-        var nameofthisapp = _configuration["LOGGING:PRODUCTINFORMATION:PRODUCTNAME"] ?? Assembly.GetEntryAssembly()?.GetName().Name;
+        var aspEnvironment = _configuration["ASPNETCORE_ENVIRONMENT"] ?? "Local";
+        var appName = _configuration["LOGGING:PRODUCTINFORMATION:PRODUCTNAME"] ?? Assembly.GetEntryAssembly()?.GetName().Name;
         // Keys are prefixed with product name and environment so apps and environments sharing one
         // store do not collide, e.g. "shop-Production-user:5". If both settings and the entry
         // assembly name are missing, the prefix starts with an empty segment.
-        key = $"{nameofthisapp}-{aspEnviroment}-{key}";
+        key = $"{appName}-{aspEnvironment}-{key}";
 
         if (cacheMemoryType == CacheMemoryType.Redis)
         {
@@ -159,16 +159,16 @@ public class MemoryCacheService : IMemoryCacheService
         // Abre a conexão com o Redis e obtém a interface IDatabase para interagir com o cache.
         using var redisConnection = ConnectionMultiplexer.Connect(_configuration["Program:RedisConnection"]!);
         // All entries live in logical database 11.
-        var _redisCache = redisConnection.GetDatabase(db: 11);
+        var redisCache = redisConnection.GetDatabase(db: 11);
 
         // Se 'overwrite' for verdadeiro, deleta qualquer valor existente no cache.
         if (overwrite)
         {
-            await _redisCache.KeyDeleteAsync(key);
+            await redisCache.KeyDeleteAsync(key);
         }
 
         // Busca o valor no cache Redis.
-        var value = await _redisCache.StringGetAsync(key);
+        var value = await redisCache.StringGetAsync(key);
         // A missing key and an empty string are both treated as a miss.
         if (!value.IsNullOrEmpty)
         {
@@ -187,7 +187,7 @@ public class MemoryCacheService : IMemoryCacheService
             var json = JsonConvert.SerializeObject(dbvalue);
 
             // Armazena o valor no cache com o prazo de expiração definido em 'expiration'.
-            await _redisCache.StringSetAsync(key, json, TimeSpan.FromSeconds(expiration));
+            await redisCache.StringSetAsync(key, json, TimeSpan.FromSeconds(expiration));
         }
 
         // Retorna o valor do banco de dados.

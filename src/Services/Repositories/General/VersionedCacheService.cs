@@ -89,7 +89,7 @@ public class VersionedCacheService : IVersionedCacheService
         {
             // The outer flag says the call reached Redis without error; the inner flag says the
             // entry matched the database version.
-            var (rHitAttempted, (rHitIsCacheValid, rHitValue)) =
+            var (attempted, (isCacheValid, cachedValue)) =
                 await TryRedisAsync(async ct =>
                 {
                     var gz = await _distributedCache.GetAsync(cacheKey, ct).ConfigureAwait(false);
@@ -108,8 +108,8 @@ public class VersionedCacheService : IVersionedCacheService
                     return (false, default(T));
                 }, redisTimeoutMs, failureThreshold, breakDurationSeconds).ConfigureAwait(false);
 
-            if (rHitAttempted && rHitIsCacheValid)
-                return rHitValue;
+            if (attempted && isCacheValid)
+                return cachedValue;
         }
         else
         {
@@ -200,7 +200,7 @@ public class VersionedCacheService : IVersionedCacheService
 
         if (!IsCircuitOpen())
         {
-            var (rHitAttempted, (rHitIsCacheValid, rHitValue)) =
+            var (attempted, (isCacheValid, cachedValue)) =
             await TryRedisAsync(async ct =>
             {
                 var cachedJson = await _distributedCache.GetStringAsync(cacheKey, ct).ConfigureAwait(false);
@@ -214,8 +214,8 @@ public class VersionedCacheService : IVersionedCacheService
                 return (false, default(T));
             }, redisTimeoutMs, failureThreshold, breakDurationSeconds).ConfigureAwait(false);
 
-            if (rHitAttempted && rHitIsCacheValid)
-                return rHitValue;
+            if (attempted && isCacheValid)
+                return cachedValue;
         }
         else
         {

@@ -37,7 +37,7 @@ public sealed class PostgresDistributedCache : IDistributedCache, IDisposable
         _qualifiedTable = QuoteIdentifier(options.SchemaName) + '.' + QuoteIdentifier(options.TableName);
 
         // A sliding entry is only touched when the new expiration moves past the threshold.
-        var case3 = "t.sliding_seconds IS NOT NULL AND t.expiration IS NOT NULL AND t.expiration > now() AND "
+        var slidingTouchDue = "t.sliding_seconds IS NOT NULL AND t.expiration IS NOT NULL AND t.expiration > now() AND "
             + "LEAST(now() + make_interval(secs => t.sliding_seconds), t.absolute_expiration) > "
             + "t.expiration + make_interval(secs => @threshold_seconds)";
         // LEAST ignores NULL, so a row without an absolute expiration simply gets now plus its
@@ -54,14 +54,14 @@ WITH hit AS (
     WHERE t.key = @key AND (t.expiration IS NULL OR t.expiration > now())
 ), touch AS (
     UPDATE {_qualifiedTable} t SET expiration = {touchExpiration}
-    FROM hit WHERE t.key = hit.key AND {case3}
+    FROM hit WHERE t.key = hit.key AND {slidingTouchDue}
 )
 SELECT value FROM hit";
 
         // With a threshold of 60 s and a sliding period of 600 s, a row expiring at now+590 is
         // left untouched, because now+600 is not past now+650. A row expiring at now+500 is moved
         // to now+600. Rows that have already expired are never revived.
-        _refreshSql = $"UPDATE {_qualifiedTable} t SET expiration = {touchExpiration} WHERE t.key = @key AND {case3}";
+        _refreshSql = $"UPDATE {_qualifiedTable} t SET expiration = {touchExpiration} WHERE t.key = @key AND {slidingTouchDue}";
 
         // A repeated Set replaces the value and the whole expiration policy of an existing key.
         _setSql = @"
@@ -327,9 +327,9 @@ SELECT EXISTS (
 
         // The sliding period is rounded up to whole seconds, so 1.2 s is stored as 2.
         slidingSeconds = sliding is null ? null : (long)Math.Ceiling(sliding.Value.TotalSeconds);
-        if (sliding is { } slidingValue2)
+        if (sliding is { } slidingPeriod)
         {
-            var candidate = now.Add(slidingValue2);
+            var candidate = now.Add(slidingPeriod);
             // The first expiration is the earlier of now plus sliding and the absolute cap. With
             // now at 12:00, sliding of 20 min and an absolute of 12:10, the result is 12:10.
             expiration = (absoluteExpiration is { } cap && cap < candidate) ? absoluteExpiration : candidate;
@@ -428,8 +428,8 @@ ALTER TABLE {_qualifiedTable} ADD COLUMN IF NOT EXISTS absolute_expiration times
     {
         // A blank schema or table name falls back to public. Quoting keeps the name case-sensitive
         // exactly as written.
-        var s = string.IsNullOrWhiteSpace(value) ? "public" : value.Trim();
-        return '"' + s.Replace("\"", "\"\"") + '"';
+        var unquoted = string.IsNullOrWhiteSpace(value) ? "public" : value.Trim();
+        return '"' + unquoted.Replace("\"", "\"\"") + '"';
     }
 
     /// <summary>
