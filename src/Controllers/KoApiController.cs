@@ -46,16 +46,16 @@ public abstract class KoApiController<T> : KoApiActionResult<T>
 
     // Leaves out any header whose name contains "auth" or "cookie" in any case, such as
     // Authorization or Set-Cookie.
-    var headerCookies = context.HttpContext.Request.Headers
+    var headers = context.HttpContext.Request.Headers
       .Where(h => !h.Key.ToLower().Contains("auth") && !h.Key.ToLower().Contains("cookie"))
       .ToDictionary(h => h.Key, h => h.Value.ToString());
 
-    var queryStringCookies = context.HttpContext.Request.Query
+    var query = context.HttpContext.Request.Query
       .ToDictionary(q => q.Key, q => q.Value.ToString());
 
     // Leaves out form fields whose name contains "pass". Requests without form content log an
     // empty dictionary.
-    var formCookies = context.HttpContext.Request.HasFormContentType
+    var form = context.HttpContext.Request.HasFormContentType
       ? context.HttpContext.Request.Form
           .Where(f => !f.Key.ToLower().Contains("pass"))
           .ToDictionary(f => f.Key, f => f.Value.ToString())
@@ -63,7 +63,7 @@ public abstract class KoApiController<T> : KoApiActionResult<T>
 
     _logger.LogCustomAsync(new LogResult
     {
-      AdditionalData = new { headers = headerCookies, query = queryStringCookies, form = formCookies, Path = context.HttpContext.Request.Path.ToString(), context.HttpContext.Request.Method, fullUrl },
+      AdditionalData = new { headers, query, form, Path = context.HttpContext.Request.Path.ToString(), context.HttpContext.Request.Method, fullUrl },
       StartTime = _startTime,
       LogLevel = LogLevel.Information,
       Type = "request",

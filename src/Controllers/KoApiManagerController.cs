@@ -119,7 +119,7 @@ public abstract class KoApiManagerController<T>(IConfiguration configuration, IL
                 w.Key.ToLower().Contains("cookie") == false)
             .ToDictionary(h => h.Key, h => h.Value.ToString());
 
-        _logger.LogInformation($"End of operation",
+        _logger.LogInformation("End of operation",
             new
             {
                 headers = requestHeaders,

@@ -32,7 +32,7 @@ namespace obrono.lib.helpers.Helpers.Controllers
         {
             // A query value "enableApiResponse" overrides the configured default per request. An
             // empty, unparsable or repeated value falls back to that default.
-            var inParam = Request.Query.TryGetValue("enableApiResponse", out var value);
+            Request.Query.TryGetValue("enableApiResponse", out var value);
 
             try
             {
@@ -162,8 +162,7 @@ namespace obrono.lib.helpers.Helpers.Controllers
             {
                 // The result type needs a type argument, so string is used. Configuration is the
                 // only constructor argument.
-                var bodyType = "".GetType(); // string type as default payload type
-                return (IActionResult)Activator.CreateInstance(typeof(CustomNoContentResult<>).MakeGenericType(bodyType), _configuration);
+                return (IActionResult)Activator.CreateInstance(typeof(CustomNoContentResult<>).MakeGenericType(typeof(string)), _configuration);
             }
             return base.NoContent();
         }

@@ -71,11 +71,11 @@ public class KoManagerPageModel<T> : PageModel
         /// Returns (found on the page model class, found on the handler method), in that order.
         /// Callers skip a check when either one is true. Inherited attributes count on both.
         /// </summary>
-        private (bool ok, bool isAttributePresent) CheckAttribute<TAttribute>(PageHandlerExecutingContext context) where TAttribute : Attribute
+        private (bool onModel, bool onHandler) CheckAttribute<TAttribute>(PageHandlerExecutingContext context) where TAttribute : Attribute
         {
-            var attributeOnPage = context.HandlerMethod?.MethodInfo.GetCustomAttributes(typeof(TAttribute), true).Any() == true;
+            var attributeOnHandler = context.HandlerMethod?.MethodInfo.GetCustomAttributes(typeof(TAttribute), true).Any() == true;
             var attributeOnModel = GetType().GetCustomAttributes(typeof(TAttribute), true).Any();
-            return (attributeOnModel, attributeOnPage);
+            return (attributeOnModel, attributeOnHandler);
         }
 
         public override void OnPageHandlerExecuting(PageHandlerExecutingContext context)

@@ -26,7 +26,7 @@ namespace obrono.lib.helpers.Helpers.Events
         /// </summary>
         public override async Task Challenge(JwtBearerChallengeContext context)
         {
-            string traceId = (ExecutionContext.TraceIdentifier != null) ? ExecutionContext.TraceIdentifier : context.HttpContext.TraceIdentifier;
+            string traceId = ExecutionContext.TraceIdentifier ?? context.HttpContext.TraceIdentifier;
 
             string url = context.HttpContext.Request.GetDisplayUrl();
 

@@ -18,10 +18,10 @@ namespace obrono.lib.helpers.Helpers.Extensions
                 { "pageNumber", pageNumber.ToString() }
             };
 
-            var _queryStrings = context.Request.Query.Select(q => q).ToDictionary(q => q.Key, q => q.Value.ToString());
+            var currentQuery = context.Request.Query.ToDictionary(q => q.Key, q => q.Value.ToString());
 
-            if (_queryStrings != null)
-                foreach (var item in _queryStrings)
+            if (currentQuery != null)
+                foreach (var item in currentQuery)
                     if (item.Key != "pageNumber")
                         queryStrings[item.Key] = item.Value;
 
