@@ -36,17 +36,17 @@ public static class ContextExtensions
 
   static ContextExtensions()
   {
-    var _environment = Environment.GetEnvironmentVariable("ASPNETCORE_ENVIRONMENT");
-    var _currentDirectory = Environment.CurrentDirectory;
+    var environment = Environment.GetEnvironmentVariable("ASPNETCORE_ENVIRONMENT");
+    var currentDirectory = Environment.CurrentDirectory;
 
     // Later sources override earlier ones: environment variables beat
     // appsettings.{environment}.json, which beats appsettings.json. Both files are optional, so a
     // missing file gives no error. An unset ASPNETCORE_ENVIRONMENT gives the name
     // "appsettings..json", which is simply skipped.
     var builder = new ConfigurationBuilder()
-        .SetBasePath(_currentDirectory)
+        .SetBasePath(currentDirectory)
         .AddJsonFile("appsettings.json", optional: true, reloadOnChange: false)
-        .AddJsonFile($"appsettings.{_environment}.json", optional: true, reloadOnChange: false)
+        .AddJsonFile($"appsettings.{environment}.json", optional: true, reloadOnChange: false)
         .AddEnvironmentVariables();
 
     var configuration = builder.Build();
@@ -250,16 +250,16 @@ public static class ContextExtensions
     {
       // With no store in the session, the lookup becomes "store-id-0".
       var storeId = context.GetSessionStore()?.IdLoja ?? 0;
-      var calimStoreDataJson = user
+      var storeClaim = user
         ?.Claims
         ?.FirstOrDefault(c => c.Type == $"store-id-{storeId}");
 
-      if (calimStoreDataJson == null)
+      if (storeClaim == null)
         return false;
 
-      var calimStoreData = calimStoreDataJson.Value.Split(',').Select(long.Parse).ToList();
+      var storePermissions = storeClaim.Value.Split(',').Select(long.Parse).ToList();
 
-      var hasPermission = permissions.Any(rp => calimStoreData.Contains(rp));
+      var hasPermission = permissions.Any(rp => storePermissions.Contains(rp));
 
       if (!hasPermission)
         return false;

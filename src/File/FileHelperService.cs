@@ -58,7 +58,7 @@ namespace obrono.lib.helpers.File {
             }
         }
         public static Dictionary<string, string> ParseJSON(string file) {
-            return (Dictionary<string, string>)JsonConvert.DeserializeObject<Dictionary<string, string>>(System.IO.File.ReadAllText(file))!;
+            return JsonConvert.DeserializeObject<Dictionary<string, string>>(System.IO.File.ReadAllText(file))!;
         }
         public static double LinuxTimestampForImage(DateTime d) {
             DateTime epoch = new(1970, 1, 1);

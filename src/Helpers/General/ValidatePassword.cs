@@ -18,7 +18,7 @@ namespace obrono.lib.helpers.Helpers.General
             }
             if (password.Length < 10)
             {
-                erros.Add($"Password must be at least {10} characters long.");
+                erros.Add("Password must be at least 10 characters long.");
             }
             if (!Regex.IsMatch(password, "[A-Z]"))
             {

@@ -114,8 +114,7 @@ public static class MemoryExtensions
 
         if (string.Equals(cacheProvider, "Postgres", StringComparison.OrdinalIgnoreCase))
         {
-            var connectionString = postgresConnectionString;
-            if (string.IsNullOrWhiteSpace(connectionString))
+            if (string.IsNullOrWhiteSpace(postgresConnectionString))
             {
                 throw new InvalidOperationException("PostgreSQL cache provider selected but no PostgreSQL connection string was configured.");
             }
@@ -124,7 +123,7 @@ public static class MemoryExtensions
 
             var postgresOptions = new PostgresDistributedCacheOptions
             {
-                ConnectionString = connectionString,
+                ConnectionString = postgresConnectionString,
                 SchemaName = schemaName,
                 TableName = configuration["Program:PostgresqlCache:TableName"] ?? "Cache"
             };
@@ -158,7 +157,7 @@ public static class MemoryExtensions
             var keyTable = configuration["Program:PostgresqlCache:DataProtectionTable"] ?? "DataProtectionKeys";
 
             services.AddSingleton<Microsoft.AspNetCore.DataProtection.Repositories.IXmlRepository>(_ =>
-                new PostgresXmlRepository(connectionString, keySchema, keyTable));
+                new PostgresXmlRepository(postgresConnectionString, keySchema, keyTable));
 
             // Makes key management read and write keys through the PostgreSQL repository
             // registered above.
@@ -172,7 +171,7 @@ public static class MemoryExtensions
         {
             // ConnectTimeout takes the smaller of the two settings: 8000 and 3000 give 3000.
             // Non-numeric values make Convert.ToInt32 throw.
-            var csr = new ConfigurationOptions
+            var redisOptions = new ConfigurationOptions
             {
                 KeepAlive = 120,
                 ConnectTimeout = Math.Min(
@@ -185,10 +184,9 @@ public static class MemoryExtensions
                 ConnectRetry = 1,
                 ClientName = clientName
             };
-            csr.EndPoints.Add(redisHost);
-            csr.Password = configuration["Program:RedisPassword"];
+            redisOptions.EndPoints.Add(redisHost);
+            redisOptions.Password = configuration["Program:RedisPassword"];
 
-            var redisOptions = csr;
             // Lazy, so the data protection connection opens on first key access. It is a separate
             // connection from the multiplexer registered below.
             var dataProtectionRedis = new Lazy<IConnectionMultiplexer>(() => ConnectionMultiplexer.Connect(redisOptions));
