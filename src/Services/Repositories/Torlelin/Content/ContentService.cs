@@ -342,28 +342,26 @@ public class ContentService : IContentService
                 _logger.LogError(new Exception("Error on Get Content List Async"), "Error on Get Content List Async", getResource.Result);
                 // A failed request and an empty page give the same result, so callers cannot tell
                 // them apart.
-                var emptyResult = CreateEmptyResult(pageNumber, pageSize, pagesPerSet);
-                return emptyResult;
+                return CreateEmptyResult(pageNumber, pageSize, pagesPerSet);
             }
 
-            var content2Save = getResource.Ok?.Body?.Items ?? [];
+            var items = getResource.Ok?.Body?.Items ?? [];
 
-            if (!content2Save.Any())
+            if (!items.Any())
             {
-                var emptyResult = CreateEmptyResult(pageNumber, pageSize, pagesPerSet);
-                return emptyResult;
+                return CreateEmptyResult(pageNumber, pageSize, pagesPerSet);
             }
 
             // There is no UTC fallback here; an unknown zone id throws.
             var timeZone = TimeZoneInfo.FindSystemTimeZoneById(timeZoneId);
             
-            foreach (var item in content2Save)
+            foreach (var item in items)
             {
                 item.CreateTimestamp = TimeZoneInfo.ConvertTimeFromUtc(item.CreateTimestamp, timeZone);
                 item.UpdateTimestamp = TimeZoneInfo.ConvertTimeFromUtc(item.UpdateTimestamp, timeZone);
             }
 
-            getResource.Ok.Body.Items = content2Save;
+            getResource.Ok.Body.Items = items;
             
             return getResource.Ok.Body;
         }

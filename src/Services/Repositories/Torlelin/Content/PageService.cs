@@ -143,12 +143,12 @@ public class PageService : IPageService
                 { "name", name }
             };
         var url = RequestHelper.BuildUrl($"{_urlBase}/page/byName/{storeId}", queryParameters);
-        var (responseUpdateUser, apiResponse, _errors) = await _httpClientService.GetRequest<ApiResponse<PageView>, ApiResponseErrors>(url, headers).ConfigureAwait(false);
+        var (response, apiResponse, _) = await _httpClientService.GetRequest<ApiResponse<PageView>, ApiResponseErrors>(url, headers).ConfigureAwait(false);
 
         // Any non-success status, including not found, is logged and returned as null.
-        if (!responseUpdateUser.IsSuccessStatusCode)
+        if (!response.IsSuccessStatusCode)
         {
-            _logger.LogError(new Exception($"Error on Get Page By Name"), "Error on Get Page By Name", responseUpdateUser);
+            _logger.LogError(new Exception($"Error on Get Page By Name"), "Error on Get Page By Name", response);
             return null;
         }
 
@@ -202,13 +202,13 @@ public class PageService : IPageService
                 { "enableApiResponse", "true" }
             };
         var url = RequestHelper.BuildUrl($"{_urlBase}/page/{storeId}/{pageId}", queryParameters);
-        var (responseUpdateUser, apiResponse, _errors) = await _httpClientService.GetRequest<ApiResponse<PageView>, ApiResponseErrors>(url, headers).ConfigureAwait(false);
+        var (response, apiResponse, _) = await _httpClientService.GetRequest<ApiResponse<PageView>, ApiResponseErrors>(url, headers).ConfigureAwait(false);
 
         // Any non-success status is logged and returned as null, the same as a missing body.
-        if (!responseUpdateUser.IsSuccessStatusCode)
+        if (!response.IsSuccessStatusCode)
         {
             // Log error
-            _logger.LogError(new Exception($"Error on Get Page By Id"), "Error on Get Page By Id", responseUpdateUser);
+            _logger.LogError(new Exception($"Error on Get Page By Id"), "Error on Get Page By Id", response);
             return null;
         }
 
@@ -265,11 +265,11 @@ public class PageService : IPageService
         // This route has the same shape as the id lookup, so a purely numeric urlSeo yields the
         // same URL as ByIdAsync with that number.
         var url = RequestHelper.BuildUrl($"{_urlBase}/page/{storeId}/{urlSeo}", queryParameters);
-        var (responseUpdateUser, apiResponse, _errors) = await _httpClientService.GetRequest<ApiResponse<PageView>, ApiResponseErrors>(url, headers).ConfigureAwait(false);
+        var (response, apiResponse, _) = await _httpClientService.GetRequest<ApiResponse<PageView>, ApiResponseErrors>(url, headers).ConfigureAwait(false);
 
-        if (!responseUpdateUser.IsSuccessStatusCode)
+        if (!response.IsSuccessStatusCode)
         {
-            _logger.LogError(new Exception($"Error on Get Page By Name"), "Error on Get Page By Name", responseUpdateUser);
+            _logger.LogError(new Exception($"Error on Get Page By Name"), "Error on Get Page By Name", response);
             return null;
         }
 
@@ -312,33 +312,33 @@ public class PageService : IPageService
 
         // The target store is taken from the page itself, so page.IdLoja must be set before
         // saving.
-        var (res, r, _responseErros) = await _httpClientService.PostRequest<PageView, ApiResponse<PageView>, ApiResponseErrors>($"{_urlBase}/page/{page.IdLoja}", page, headers).ConfigureAwait(false);
+        var (response, apiResponse, errors) = await _httpClientService.PostRequest<PageView, ApiResponse<PageView>, ApiResponseErrors>($"{_urlBase}/page/{page.IdLoja}", page, headers).ConfigureAwait(false);
 
         // Saving throws on failure, while the lookups return null or empty.
-        if (!res.IsSuccessStatusCode)
+        if (!response.IsSuccessStatusCode)
         {
-            _logger.LogError($"Error Save Page Async", res);
+            _logger.LogError("Error Save Page Async", response);
             // The message joins the API's error descriptions with commas, or uses "Undefined" when
             // no error body was parsed.
-            throw new HttpRequestException("Error Save Page Async: " + res.ReasonPhrase + ":" + (_responseErros?.Errors != null ? string.Join(",", _responseErros.Errors.Select(s => s.Description)) : "Undefined"));
+            throw new HttpRequestException("Error Save Page Async: " + response.ReasonPhrase + ":" + (errors?.Errors != null ? string.Join(",", errors.Errors.Select(s => s.Description)) : "Undefined"));
         }
 
-        var p = r?.Body;
+        var savedPage = apiResponse?.Body;
 
-        if (p == null)
+        if (savedPage == null)
             return null;
 
         // The zone is resolved only after a successful save; an unknown or invalid id throws here
         // even though the page is already stored remotely.
         var siteTimeZone = TimeZoneInfo.FindSystemTimeZoneById(timeZoneId);
-        p.CreateTimestamp = TimeZoneInfo.ConvertTimeFromUtc(p.CreateTimestamp, siteTimeZone);
-        p.UpdateTimestamp = TimeZoneInfo.ConvertTimeFromUtc(p.UpdateTimestamp, siteTimeZone);
+        savedPage.CreateTimestamp = TimeZoneInfo.ConvertTimeFromUtc(savedPage.CreateTimestamp, siteTimeZone);
+        savedPage.UpdateTimestamp = TimeZoneInfo.ConvertTimeFromUtc(savedPage.UpdateTimestamp, siteTimeZone);
 
         // History is recorded from the converted page, so the stored version carries shop-local
         // timestamps rather than the UTC values the API returned.
-        _historyVersionService.SaveAsync(p.IdLoja, 0, "PAGE", p.IdPagina, p).ConfigureAwait(false);
+        _historyVersionService.SaveAsync(savedPage.IdLoja, 0, "PAGE", savedPage.IdPagina, savedPage).ConfigureAwait(false);
 
-        return p;
+        return savedPage;
     }
     #endregion
 
@@ -352,17 +352,14 @@ public class PageService : IPageService
         var headers = new Dictionary<string, string>() { { "Authorization", $"Bearer {token}" } };
 
         // The SEO entries are posted as one list for the page identified by pageIdOriginal.
-        var (res, r, _responseErros) = await _httpClientService.PostRequest<List<PageSeoRequest>, ApiResponse<object>, ApiResponseErrors>($"{_urlBase}/page/{storeId}/{pageIdOriginal}", pagesSeoRequest, headers).ConfigureAwait(false);
+        var (response, _, errors) = await _httpClientService.PostRequest<List<PageSeoRequest>, ApiResponse<object>, ApiResponseErrors>($"{_urlBase}/page/{storeId}/{pageIdOriginal}", pagesSeoRequest, headers).ConfigureAwait(false);
 
         // A failure throws with the same message format as SaveAsync.
-        if (!res.IsSuccessStatusCode)
+        if (!response.IsSuccessStatusCode)
         {
-            _logger.LogError($"Error Save Page Seo Async", res);
-            throw new HttpRequestException("Error Save Page Seo Async: " + res.ReasonPhrase + ":" + (_responseErros?.Errors != null ? string.Join(",", _responseErros.Errors.Select(s => s.Description)) : "Undefined"));
+            _logger.LogError("Error Save Page Seo Async", response);
+            throw new HttpRequestException("Error Save Page Seo Async: " + response.ReasonPhrase + ":" + (errors?.Errors != null ? string.Join(",", errors.Errors.Select(s => s.Description)) : "Undefined"));
         }
-
-        var p = r?.Body;
-
     }
     #endregion
 

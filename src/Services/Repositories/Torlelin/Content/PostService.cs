@@ -65,7 +65,7 @@ public class PostService(
             { "Authorization", $"Bearer {token}" }
         };
 
-        var querys = new Dictionary<string, string>
+        var queryParams = new Dictionary<string, string>
         {
             { "editorialId", editorialId.HasValue && editorialId > 0 ? editorialId.ToString()! : "0" },
             { "pageSize", pageSize.ToString() },
@@ -80,15 +80,15 @@ public class PostService(
         // server's defaults apply otherwise.
         if (!string.IsNullOrWhiteSpace(keyword))
         {
-            querys.Add("searchTerm", keyword);
+            queryParams.Add("searchTerm", keyword);
         }
 
         if (!string.IsNullOrWhiteSpace(statuses))
         {
-            querys.Add("statuses", statuses);
+            queryParams.Add("statuses", statuses);
         }
 
-        string url = RequestHelper.BuildUrl($"{_urlBase}/post/{storeId}", querys);
+        string url = RequestHelper.BuildUrl($"{_urlBase}/post/{storeId}", queryParams);
 
         var (response, result, _) = await _httpClientService
             .GetRequest<ApiResponse<PagedResult<PostView>>, ApiResponseErrors>(url, headers)
@@ -183,7 +183,7 @@ public class PostService(
             { "Authorization", $"Bearer {token}" }
         };
 
-        var querys = new Dictionary<string, string>
+        var queryParams = new Dictionary<string, string>
         {
             { "editorialId", editorialId > 0 ? $"{editorialId}" : "0" },
             { "pageSize", $"{top}" },
@@ -197,15 +197,15 @@ public class PostService(
 
         if (!string.IsNullOrWhiteSpace(keyword))
         {
-            querys.Add("searchTerm", keyword);
+            queryParams.Add("searchTerm", keyword);
         }
 
         if (!string.IsNullOrWhiteSpace(statuses))
         {
-            querys.Add("statuses", statuses);
+            queryParams.Add("statuses", statuses);
         }
 
-        var url = RequestHelper.BuildUrl($"{_urlBase}/post/{storeId}", querys);
+        var url = RequestHelper.BuildUrl($"{_urlBase}/post/{storeId}", queryParams);
 
         var (response, result, _) = await _httpClientService
             .GetRequest<ApiResponse<PagedResult<PostView>>, ApiResponseErrors>(url, headers)
@@ -276,7 +276,7 @@ public class PostService(
             { "Authorization", $"Bearer {token}" }
         };
 
-        var querys = new Dictionary<string, string>
+        var queryParams = new Dictionary<string, string>
         {
             { "overwriteCache", $"{overwriteCache}" },
             { "enableApiResponse", "true" }
@@ -284,10 +284,10 @@ public class PostService(
 
         if (!string.IsNullOrWhiteSpace(statuses))
         {
-            querys.Add("statuses", statuses);
+            queryParams.Add("statuses", statuses);
         }
 
-        var url = RequestHelper.BuildUrl($"{_urlBase}/post/{storeId}/{postId}", querys);
+        var url = RequestHelper.BuildUrl($"{_urlBase}/post/{storeId}/{postId}", queryParams);
 
         var (response, result, _) = await _httpClientService
             .GetRequest<ApiResponse<PostView>, ApiResponseErrors>(url, headers)
@@ -347,7 +347,7 @@ public class PostService(
             { "Authorization", $"Bearer {token}" }
         };
 
-        var querys = new Dictionary<string, string>
+        var queryParams = new Dictionary<string, string>
         {
             { "overwriteCache", $"{overwriteCache}" },
             { "enableApiResponse", "true" }
@@ -355,11 +355,11 @@ public class PostService(
 
         if (!string.IsNullOrWhiteSpace(statuses))
         {
-            querys.Add("statuses", statuses);
+            queryParams.Add("statuses", statuses);
         }
 
         // The SEO slug goes straight into the path, so it must already be URL-safe.
-        var url = RequestHelper.BuildUrl($"{_urlBase}/post/{storeId}/{urlSeo}", querys);
+        var url = RequestHelper.BuildUrl($"{_urlBase}/post/{storeId}/{urlSeo}", queryParams);
 
         var (response, result, _) = await _httpClientService
             .GetRequest<ApiResponse<PostView>, ApiResponseErrors>(url, headers)
@@ -417,7 +417,7 @@ public class PostService(
             { "Authorization", $"Bearer {token}" }
         };
 
-        var querys = new Dictionary<string, string>
+        var queryParams = new Dictionary<string, string>
         {
             { "enableApiResponse", "true" },
             { "urlVideo", urlVideo }
@@ -425,10 +425,10 @@ public class PostService(
 
         if (!string.IsNullOrWhiteSpace(statuses))
         {
-            querys.Add("statuses", statuses);
+            queryParams.Add("statuses", statuses);
         }
 
-        var url = RequestHelper.BuildUrl($"{_urlBase}/post/video/{storeId}", querys);
+        var url = RequestHelper.BuildUrl($"{_urlBase}/post/video/{storeId}", queryParams);
 
         var (response, result, _) = await _httpClientService
             .GetRequest<ApiResponse<PostView>, ApiResponseErrors>(url, headers)
@@ -483,13 +483,13 @@ public class PostService(
             { "Authorization", $"Bearer {token}" }
         };
 
-            var querys = new Dictionary<string, string>
+            var queryParams = new Dictionary<string, string>
         {
             { "enableApiResponse", "true" },
             { "key", key }
         };
 
-            var url = RequestHelper.BuildUrl($"{_urlBase}/post/import/{storeId}", querys);
+            var url = RequestHelper.BuildUrl($"{_urlBase}/post/import/{storeId}", queryParams);
 
             var (response, result, _) = await _httpClientService
                 .GetRequest<ApiResponse<bool>, ApiResponseErrors>(url, headers)

@@ -21,11 +21,11 @@ public class ElasticSearchLogAnalyticsService : Interfaces.Torlelin.General.IEla
 
     public ElasticSearchLogAnalyticsService(IConfiguration configuration, IHttpClientService httpClientService)
     {
-        lib.helpers.General.CommandLineArgs cmd = new lib.helpers.General.CommandLineArgs(System.Environment.GetCommandLineArgs());
+        CommandLineArgs commandLineArgs = new CommandLineArgs(System.Environment.GetCommandLineArgs());
 
         // A command-line argument wins over the environment variable. A non-blank
         // Program:LogApiBaseUrl in configuration then overrides both.
-        _logApiBaseUrl = (cmd["LogApiBaseUrl"] ?? System.Environment.GetEnvironmentVariable("LogApiBaseUrl"));
+        _logApiBaseUrl = commandLineArgs["LogApiBaseUrl"] ?? System.Environment.GetEnvironmentVariable("LogApiBaseUrl");
 
         if (configuration != null && !string.IsNullOrWhiteSpace(configuration["Program:LogApiBaseUrl"]))
         {

@@ -60,19 +60,19 @@ namespace obrono.lib.helpers.Services.Repositories.Torlelin.General
                     {"Authorization", $"Bearer {token}"}
                 };
 
-                var querys = new Dictionary<string, string>
+                var queryParams = new Dictionary<string, string>
                 {
                     {"enableApiResponse", "true"}
                 };
 
-                var url = RequestHelper.BuildUrl($"{_urlBase}/version/{storeId}/{itemType}/{itemId}", querys);
+                var url = RequestHelper.BuildUrl($"{_urlBase}/version/{storeId}/{itemType}/{itemId}", queryParams);
 
                 // The reply is read as an ApiResponse envelope whose Body holds the versions.
-                var (m, result, errors) = await _httpClientService.GetRequest<ApiResponse<List<HistoryVersionView>>, ApiResponseErrors>(url, headers).ConfigureAwait(false);
+                var (response, result, _) = await _httpClientService.GetRequest<ApiResponse<List<HistoryVersionView>>, ApiResponseErrors>(url, headers).ConfigureAwait(false);
 
-                if (!m.IsSuccessStatusCode)
+                if (!response.IsSuccessStatusCode)
                 {
-                    _logger.LogError(new Exception("Error on get version"), "Error on get version", m);
+                    _logger.LogError(new Exception("Error on get version"), "Error on get version", response);
                     return null;
                 }
 
@@ -112,14 +112,14 @@ namespace obrono.lib.helpers.Services.Repositories.Torlelin.General
                     UserId = userId
                 };
 
-                var (m, result, errors) = await _httpClientService.PostRequest<HistoryVersionRequest, ApiResponse<long>, ApiResponseErrors>($"{_urlBase}/version/{storeId}/{itemType}/{itemId}", request, headers).ConfigureAwait(false);
+                var (response, result, errors) = await _httpClientService.PostRequest<HistoryVersionRequest, ApiResponse<long>, ApiResponseErrors>($"{_urlBase}/version/{storeId}/{itemType}/{itemId}", request, headers).ConfigureAwait(false);
 
-                if (!m.IsSuccessStatusCode)
+                if (!response.IsSuccessStatusCode)
                 {
-                    _logger.LogError("Error creating post", m);
+                    _logger.LogError("Error creating post", response);
                     // Error descriptions from the reply are joined with commas into the message,
                     // or "Undefined" when there are none.
-                    throw new HttpRequestException("Error creating post: " + m.ReasonPhrase + ":" + (errors?.Errors != null ? string.Join(",", errors.Errors.Select(s => s.Description)) : "Undefined"));
+                    throw new HttpRequestException("Error creating post: " + response.ReasonPhrase + ":" + (errors?.Errors != null ? string.Join(",", errors.Errors.Select(s => s.Description)) : "Undefined"));
                 }
 
                 return result?.Body ?? 0;

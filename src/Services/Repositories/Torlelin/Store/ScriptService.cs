@@ -62,17 +62,17 @@ namespace obrono.lib.helpers.Services.Repositories.Torlelin.Store
                     queryParams.Add("cache", DateTime.Now.ToString());
                 }
                 string url = RequestHelper.BuildUrl($"{_apiUrlBase}/script/{scriptId}", queryParams);
-                (HttpResponseMessage, ApiResponse<IEnumerable<ScriptView>>, ApiResponseErrors) result =
+                var result =
                     await _httpClientService.GetRequest<ApiResponse<IEnumerable<ScriptView>>, ApiResponseErrors>(url, headers).ConfigureAwait(false);
-                if (!result.Item1.IsSuccessStatusCode)
+                if (!result.Result.IsSuccessStatusCode)
                 {
-                    _logger.LogError("Error retrieving Scripts", result.Item1);
+                    _logger.LogError("Error retrieving Scripts", result.Result);
                     throw new HttpRequestException("Error retrieving Scripts");
                 }
 
                 // ToList gives a mutable list for the in-place date conversion. A missing or empty
                 // body returns an empty list instead of throwing.
-                List<ScriptView>? data = result.Item2?.Body?.ToList();
+                List<ScriptView>? data = result.Ok?.Body?.ToList();
                 if (data == null || data.Count < 1)
                     return new List<ScriptView>();
 
@@ -130,11 +130,11 @@ namespace obrono.lib.helpers.Services.Repositories.Torlelin.Store
                     queryParams.Add("cache", DateTime.Now.ToString());
                 }
                 string url = RequestHelper.BuildUrl($"{_apiUrlBase}/script/{storeId}/{scriptId}", queryParams);
-                (HttpResponseMessage, ApiResponse<ScriptView>, ApiResponseErrors) result =
+                var result =
                     await _httpClientService.GetRequest<ApiResponse<ScriptView>, ApiResponseErrors>(url, headers).ConfigureAwait(false);
-                if (!result.Item1.IsSuccessStatusCode)
+                if (!result.Result.IsSuccessStatusCode)
                 {
-                    _logger.LogError("Error retrieving Stores", result.Item1);
+                    _logger.LogError("Error retrieving Stores", result.Result);
                     throw new HttpRequestException("Error retrieving Script");
                 }
 
@@ -157,12 +157,12 @@ namespace obrono.lib.helpers.Services.Repositories.Torlelin.Store
                 }
 
                 // Convert from UTC to the specified time zone
-                if (result.Item2?.Body != null)
+                if (result.Ok?.Body != null)
                 {
-                    result.Item2.Body.Data = TimeZoneInfo.ConvertTimeFromUtc(result.Item2.Body.Data, destinationTimeZone);
+                    result.Ok.Body.Data = TimeZoneInfo.ConvertTimeFromUtc(result.Ok.Body.Data, destinationTimeZone);
                 }
 
-                return result.Item2?.Body ?? new ScriptView();
+                return result.Ok?.Body ?? new ScriptView();
             }
         }
 
@@ -179,15 +179,15 @@ namespace obrono.lib.helpers.Services.Repositories.Torlelin.Store
                 string url = RequestHelper.BuildUrl($"{_apiUrlBase}/script/{storeId}", new Dictionary<string, string> { 
                     { "enableApiResponse", "true" }
                 });
-                (HttpResponseMessage, ApiResponse<ScriptView>, ApiResponseErrors) result =
+                var result =
                     await _httpClientService.PostRequest<ScriptRequest, ApiResponse<ScriptView>, ApiResponseErrors>(url, request, headers).ConfigureAwait(false);
-                if (!result.Item1.IsSuccessStatusCode)
+                if (!result.Result.IsSuccessStatusCode)
                 {
-                    _logger.LogError("Error creating Script", result.Item1);
+                    _logger.LogError("Error creating Script", result.Result);
                     throw new HttpRequestException("Error creating script");
                 }
                 // Unlike GetScriptByIdAsync, this returns null when the response carries no body.
-                return result.Item2?.Body;
+                return result.Ok?.Body;
             }
         }
         public async Task<ScriptView> UpdateScriptAsync(long storeId, long scriptId, ScriptRequest request)
@@ -203,15 +203,15 @@ namespace obrono.lib.helpers.Services.Repositories.Torlelin.Store
                 string url = RequestHelper.BuildUrl($"{_apiUrlBase}/script/{storeId}/{scriptId}", new Dictionary<string, string> { 
                     { "enableApiResponse", "true" }
                 });
-                (HttpResponseMessage, ApiResponse<ScriptView>, ApiResponseErrors) result =
+                var result =
                     await _httpClientService.PutRequest<ScriptRequest, ApiResponse<ScriptView>, ApiResponseErrors>(url, request, headers).ConfigureAwait(false);
-                if (!result.Item1.IsSuccessStatusCode)
+                if (!result.Result.IsSuccessStatusCode)
                 {
-                    _logger.LogError("Error updating Script", result.Item1);
+                    _logger.LogError("Error updating Script", result.Result);
                     throw new HttpRequestException("Error updating script");
                 }
                 // This also returns null when the response carries no body.
-                return result.Item2?.Body;
+                return result.Ok?.Body;
             }
         }
 
@@ -232,14 +232,14 @@ namespace obrono.lib.helpers.Services.Repositories.Torlelin.Store
                 string url = RequestHelper.BuildUrl($"{_apiUrlBase}/script/{storeId}/{scriptId}", new Dictionary<string, string> { 
                     { "enableApiResponse", "true" }
                 });
-                (HttpResponseMessage, ApiResponse<object>, ApiResponseErrors) result =
+                var result =
                     await _httpClientService.DeleteRequest<ApiResponse<object>, ApiResponseErrors>(url, headers).ConfigureAwait(false);
-                if (!result.Item1.IsSuccessStatusCode)
+                if (!result.Result.IsSuccessStatusCode)
                 {
-                    _logger.LogError("Error updating Home Edition", result.Item1);
+                    _logger.LogError("Error updating Home Edition", result.Result);
                     return false;
                 }
-                return result.Item1.IsSuccessStatusCode;
+                return result.Result.IsSuccessStatusCode;
             }
         }
         /// <summary>
@@ -288,11 +288,11 @@ namespace obrono.lib.helpers.Services.Repositories.Torlelin.Store
                 stringBuilderUrl.Append($"{setting.Key}={setting.Value}");
             }
             string url = stringBuilderUrl.ToString();
-            (HttpResponseMessage, ApiResponse<PagedResult<ScriptView>>, ApiResponseErrors) result =
+            var result =
                 await _httpClientService.GetRequest<ApiResponse<PagedResult<ScriptView>>, ApiResponseErrors>(url, headers).ConfigureAwait(false);
-            if (!result.Item1.IsSuccessStatusCode)
+            if (!result.Result.IsSuccessStatusCode)
             {
-                _logger.LogError(new Exception("Error on GetPaginatedScripts"), "Error on GetPaginatedScripts", result.Item1);
+                _logger.LogError(new Exception("Error on GetPaginatedScripts"), "Error on GetPaginatedScripts", result.Result);
                 // PagesPerSet is fixed at 5 in both empty-page results, and TotalItems is 0 so
                 // callers see no further pages.
                 return new PagedResult<ScriptView>
@@ -304,7 +304,7 @@ namespace obrono.lib.helpers.Services.Repositories.Torlelin.Store
                     TotalItems = 0
                 };
             }
-            List<ScriptView>? data = result.Item2?.Body?.Items;
+            List<ScriptView>? data = result.Ok?.Body?.Items;
             if (data == null)
             {
                 return new PagedResult<ScriptView>
@@ -342,10 +342,10 @@ namespace obrono.lib.helpers.Services.Repositories.Torlelin.Store
                 i.Data = TimeZoneInfo.ConvertTimeFromUtc(i.Data, destinationTimeZone);
             });
 
-            result.Item2.Body.Items = data;
+            result.Ok.Body.Items = data;
             // The server's own paging fields are returned unchanged; only item dates are
             // converted.
-            return result.Item2.Body;
+            return result.Ok.Body;
         }
 
     }
