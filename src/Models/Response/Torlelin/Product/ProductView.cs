@@ -81,9 +81,9 @@ namespace obrono.lib.helpers.Models.Response.Torlelin.Product
         {
             get
             {
-                var d1 = (Peso > 0 && Altura >= 2 && Largura >= 11 && Profundidade >= 16);
-                var d2 = (Peso <= 10 && Altura <= 105 && Largura <= 105 && Profundidade <= 105);
-                if (d1 && d2) return true;
+                var atLeastMinimum = (Peso > 0 && Altura >= 2 && Largura >= 11 && Profundidade >= 16);
+                var atMostMaximum = (Peso <= 10 && Altura <= 105 && Largura <= 105 && Profundidade <= 105);
+                if (atLeastMinimum && atMostMaximum) return true;
                 return false;
             }
         }

@@ -219,13 +219,13 @@ namespace obrono.lib.helpers.Services.Repositories.Torlelin.General
                 int cropX = 0;
                 int cropY = 0;
 
-                double ratio = (double)originalWidth / (double)originalHeight;
+                double ratio = (double)originalWidth / originalHeight;
 
                 // Height 0 means keep the source aspect. For example, a 1000x500 source with width
                 // 300 gives ratio 2 and height 150.
                 if (height == 0)
                 {
-                    height = (int)Math.Floor((double)width / ratio); // maintain aspect ratio
+                    height = (int)Math.Floor(width / ratio); // maintain aspect ratio
                 }
 
                 if (width > originalWidth)
@@ -240,27 +240,27 @@ namespace obrono.lib.helpers.Services.Repositories.Torlelin.General
 
                 // Width and height both 0 gives NaN, and width 0 alone gives 0. Both fall back to
                 // a square crop.
-                double cwish = (double)width / (double)height;
-                if (double.IsNaN(cwish) || cwish == 0)
+                double cropRatio = (double)width / height;
+                if (double.IsNaN(cropRatio) || cropRatio == 0)
                 {
-                    cwish = 1;
+                    cropRatio = 1;
                 }
 
-                // The crop is the largest box of ratio cwish that fits the source. For example,
-                // 1000x500 with 200x200 requested gives cwish 1 and a 500x500 crop.
-                cropWidth = (int)Math.Floor((double)originalHeight * cwish);
-                cropHeight = (int)Math.Floor((double)cropWidth / cwish);
+                // The crop is the largest box of ratio cropRatio that fits the source. For
+                // example, 1000x500 with 200x200 requested gives cropRatio 1 and a 500x500 crop.
+                cropWidth = (int)Math.Floor(originalHeight * cropRatio);
+                cropHeight = (int)Math.Floor(cropWidth / cropRatio);
 
                 if (cropWidth > originalWidth)
                 {
                     cropWidth = originalWidth;
-                    cropHeight = (int)Math.Floor((double)cropWidth / cwish);
+                    cropHeight = (int)Math.Floor(cropWidth / cropRatio);
                 }
 
                 if (cropHeight > originalHeight)
                 {
                     cropHeight = originalHeight;
-                    cropWidth = (int)Math.Floor(cropHeight * cwish);
+                    cropWidth = (int)Math.Floor(cropHeight * cropRatio);
                 }
 
                 // The crop is centred. In the 1000x500 example cropX is (1000 - 500) / 2 = 250 and
@@ -387,7 +387,7 @@ namespace obrono.lib.helpers.Services.Repositories.Torlelin.General
             // An empty path argument falls back to the "d" form field.
             if (string.IsNullOrWhiteSpace(path))
             {
-                path = (string)request.Form["d"];
+                path = request.Form["d"];
             }
             FileHelperService.CheckPath(path);
             path = FileHelperService.FixPath(path);
@@ -463,7 +463,7 @@ namespace obrono.lib.helpers.Services.Repositories.Torlelin.General
         {
             if (string.IsNullOrWhiteSpace(path))
             {
-                path = (string)request.Form["d"];
+                path = request.Form["d"];
             }
             FileHelperService.CheckPath(path);
             path = FileHelperService.FixPath(path);
@@ -476,8 +476,8 @@ namespace obrono.lib.helpers.Services.Repositories.Torlelin.General
                 {
                     if (FileHelperService.CanHandleFile(file.FileName))
                     {
-                        string _newFileName = FileHelperService.MakeUniqueFilename(path, file.FileName);
-                        string newFilePath = Path.Combine(path, _newFileName);
+                        string savedFileName = FileHelperService.MakeUniqueFilename(path, file.FileName);
+                        string newFilePath = Path.Combine(path, savedFileName);
 
                         DirectoryInfo directoryInfo = new DirectoryInfo(path);
                         if (!directoryInfo.Exists)
@@ -490,7 +490,7 @@ namespace obrono.lib.helpers.Services.Repositories.Torlelin.General
                             file.CopyTo(stream);
                         }
 
-                        if (FileHelperService.GetFileType(new FileInfo(_newFileName).Extension) == "image")
+                        if (FileHelperService.GetFileType(new FileInfo(savedFileName).Extension) == "image")
                         {
                             int width = 0;
                             int height = 0;
@@ -508,7 +508,7 @@ namespace obrono.lib.helpers.Services.Repositories.Torlelin.General
                             }
                             // Only image files set the name, so the last image saved is returned.
                             // Non-image files and errors give "".
-                            newFileName = _newFileName;
+                            newFileName = savedFileName;
                         }
 
                     }
@@ -540,7 +540,7 @@ namespace obrono.lib.helpers.Services.Repositories.Torlelin.General
             {
                 using (var image = Image.Load(path))
                 {
-                    float ratio = (float)image.Width / (float)image.Height;
+                    float ratio = (float)image.Width / image.Height;
 
                     // Images already within both limits are left untouched; a limit of 0 is no
                     // limit on that side. The early return skips the temp file entirely.
@@ -552,7 +552,7 @@ namespace obrono.lib.helpers.Services.Repositories.Torlelin.General
                     // Width drives first. For example, 2400x1600 with a 1200x1200 limit has ratio
                     // 1.5 and gives 1200x800.
                     int newWidth = width;
-                    int newHeight = (int)Math.Floor((double)(newWidth / ratio)); // Use ratio as float
+                    int newHeight = (int)Math.Floor(newWidth / ratio); // Use ratio as float
                     
                     // If the height overshoots, height drives instead. For example, 1600x2400
                     // first gives 1200x1800, which becomes 800x1200. Width 0 always takes this
@@ -560,7 +560,7 @@ namespace obrono.lib.helpers.Services.Repositories.Torlelin.General
                     if (height > 0 && newHeight > height || width == 0)
                     {
                         newHeight = height;
-                        newWidth = (int)Math.Floor((double)(newHeight * ratio)); // Use ratio as float
+                        newWidth = (int)Math.Floor(newHeight * ratio); // Use ratio as float
                     }
 
                     image.Mutate(x => x.Resize(newWidth, newHeight));
