@@ -55,11 +55,11 @@ namespace obrono.lib.helpers.Services.Repositories.ZenvaTia
                 new JProperty("grant_type", "client_credentials")
             );
 
-            var (response, accesTokenResponse, _) = await _httpClientService.PostRequest<object, JObject, object>(_config.EfiUrlBase + "/oauth/token", jsonData, headerAdditional, _config.EfiCertificatePath).ConfigureAwait(false);
+            var (response, accessTokenResponse, _) = await _httpClientService.PostRequest<object, JObject, object>(_config.EfiUrlBase + "/oauth/token", jsonData, headerAdditional, _config.EfiCertificatePath).ConfigureAwait(false);
 
             if (response.IsSuccessStatusCode)
             {
-                return accesTokenResponse["access_token"].ToString();
+                return accessTokenResponse["access_token"].ToString();
             }
 
             return null;
@@ -102,14 +102,14 @@ namespace obrono.lib.helpers.Services.Repositories.ZenvaTia
         {
             using (MeasureTime("Create qrcode"))
             {
-                var url = _config.EfiUrlBase + $"/v2/cob";
+                var url = _config.EfiUrlBase + "/v2/cob";
 
                 var token = await GetAccessTokenAsync();
 
                 Dictionary<string, string> headerAdditional = new()
                 {
                     { "Authorization", $"Bearer {token}" },
-                    { "Content-Type", $"application/json" }
+                    { "Content-Type", "application/json" }
                 };
 
                 var (response, result, error) = await _httpClientService.PostRequest<Models.Request.ApiPix.Root, Models.Response.ApiPix.Root, object>(url, qrcodeRequest, headerAdditional, _config.EfiCertificatePath).ConfigureAwait(false);
@@ -138,7 +138,7 @@ namespace obrono.lib.helpers.Services.Repositories.ZenvaTia
         {
             using (MeasureTime("Pay qrcode"))
             {
-                var url = _config.EfiUrlBase + $"/v2/webhook/" + key;
+                var url = _config.EfiUrlBase + "/v2/webhook/" + key;
                 var token = await GetAccessTokenAsync();
 
                 Dictionary<string, string> headerAdditional = new()
@@ -152,11 +152,11 @@ namespace obrono.lib.helpers.Services.Repositories.ZenvaTia
                 // webhookUrl throws here.
                 if (webhookUrl.IndexOf('?') > -1)
                 {
-                    webhookUrl += $@"&ignorar=";
+                    webhookUrl += "&ignorar=";
                 }
                 else
                 {
-                    webhookUrl += $@"?ignorar=";
+                    webhookUrl += "?ignorar=";
                 }
 
                 var bodyWebhook = new
@@ -183,7 +183,7 @@ namespace obrono.lib.helpers.Services.Repositories.ZenvaTia
         {
             using (MeasureTime("Get transfer details"))
             {
-                var url = _config.EfiUrlBase + $"/v2/webhook/" + key;
+                var url = _config.EfiUrlBase + "/v2/webhook/" + key;
                 var headerAdditional = new Dictionary<string, string>();
                 var token = await GetAccessTokenAsync();
                 headerAdditional.Add("Authorization", $"Bearer {token}");
@@ -209,10 +209,10 @@ namespace obrono.lib.helpers.Services.Repositories.ZenvaTia
             var qrCodeData = qrGenerator.CreateQrCode(emv, QRCodeGenerator.ECCLevel.Q);
             var qrCodeImage = new QRCoder.Base64QRCode(qrCodeData);
             // 20 pixels per module, black on white, with the quiet-zone border drawn.
-            var qrCodeAsBase64PNGByteArr = qrCodeImage.GetGraphic(20, Color.Black, Color.White, true, imgType);
+            var qrCodeAsBase64 = qrCodeImage.GetGraphic(20, Color.Black, Color.White, true, imgType);
             // The MIME subtype is the lower-cased enum name, so ImageType.Png gives
             // "data:image/png;base64,...".
-            return $"data:image/{imgType.ToString().ToLower()};base64,{qrCodeAsBase64PNGByteArr}";
+            return $"data:image/{imgType.ToString().ToLower()};base64,{qrCodeAsBase64}";
         }
 
         /// <summary>
@@ -224,8 +224,7 @@ namespace obrono.lib.helpers.Services.Repositories.ZenvaTia
             var qrGenerator = new QRCodeGenerator();
             var qrCodeData = qrGenerator.CreateQrCode(emv, QRCodeGenerator.ECCLevel.Q);
             var qrCodeImage = new BitmapByteQRCode(qrCodeData);
-            var bytes = qrCodeImage.GetGraphic(20);
-            return bytes;
+            return qrCodeImage.GetGraphic(20);
         }
 
         /// <summary>
@@ -243,14 +242,14 @@ namespace obrono.lib.helpers.Services.Repositories.ZenvaTia
                     throw new ApplicationException("Impossible call mock in production enviroment");
                 }
 
-                var url = mockedUrlBaseWebHook + $"/efi/webhook/cashout";
+                var url = mockedUrlBaseWebHook + "/efi/webhook/cashout";
 
                 var token = await GetAccessTokenAsync();
 
                 Dictionary<string, string> headerAdditional = new()
                 {
                     { "Authorization", $"Bearer {token}" },
-                    { "Content-Type", $"application/json" }
+                    { "Content-Type", "application/json" }
                 };
 
                 var webHookcall = new CallWebhook
@@ -270,7 +269,7 @@ namespace obrono.lib.helpers.Services.Repositories.ZenvaTia
                 };
 
                 // The response is discarded, so a failed delivery goes unnoticed by the caller.
-                var (_, _, _) = await _httpClientService.PostRequest<CallWebhook, CallWebhook, object>(url, webHookcall, headerAdditional, _config.EfiCertificatePath).ConfigureAwait(false);
+                await _httpClientService.PostRequest<CallWebhook, CallWebhook, object>(url, webHookcall, headerAdditional, _config.EfiCertificatePath).ConfigureAwait(false);
 
             }
         }

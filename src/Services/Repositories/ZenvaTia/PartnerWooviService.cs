@@ -49,16 +49,15 @@ public class PartnerWooviService : LogBaseService<PartnerEfiService>, IPartnerSe
                 return result.Ok["access_token"].ToString();
             else return null;
         }
-        catch (Exception ex)
+        catch (Exception)
         {
-            _ = ex.Message;
             return null;
         }
     }
 
     public async Task<Models.Response.ApiPix.Root> CreateQrcode(Models.Request.ApiPix.Root qrcodeRequest, QRCoder.Base64QRCode.ImageType EmvBase64ImageType = QRCoder.Base64QRCode.ImageType.Png)
     {
-        using var measure = MeasureTime($"Create qrcode");
+        using var measure = MeasureTime("Create qrcode");
 
         string url = $"{_config.EfiUrlBase}/v2/cob";
 
@@ -89,7 +88,7 @@ public class PartnerWooviService : LogBaseService<PartnerEfiService>, IPartnerSe
 
     public async Task<PixTransaction> PayQrcode(string clientRequestId, dynamic payment)
     {
-        using var measure = MeasureTime($"Pay qrcode");
+        using var measure = MeasureTime("Pay qrcode");
 
         var url = $"{_config.EfiUrlBase}/v2/gn/pix/{clientRequestId}/qrcode";
 
@@ -108,7 +107,7 @@ public class PartnerWooviService : LogBaseService<PartnerEfiService>, IPartnerSe
 
     public async Task<string> SetWebhookByKey(string key, string webhookUrl)
     {
-        using var measure = MeasureTime($"Pay qrcode");
+        using var measure = MeasureTime("Pay qrcode");
 
         var url = $"{_config.EfiUrlBase}/v2/webhook/{key}";
 
@@ -145,7 +144,7 @@ public class PartnerWooviService : LogBaseService<PartnerEfiService>, IPartnerSe
 
     public async Task<string> GetWebhookByKey(string key)
     {
-        using var measure = MeasureTime($"Get transfer details");
+        using var measure = MeasureTime("Get transfer details");
 
         var url = $"{_config.EfiUrlBase}/v2/webhook/{key}";
 

@@ -113,9 +113,9 @@ namespace obrono.lib.helpers.Services.Repositories.ZenvaTia
                 // object is serialized as is.
                 var body = new
                 {
-                    targetAccount = (int)targetAccountId,
-                    quoteUuid = (string)quoteId,
-                    customerTransactionId = (Guid)customerTransactionId,
+                    targetAccount = targetAccountId,
+                    quoteUuid = quoteId,
+                    customerTransactionId = customerTransactionId,
                     details = transferDetails
                 };
                 try
@@ -155,9 +155,9 @@ namespace obrono.lib.helpers.Services.Repositories.ZenvaTia
                 // object of a different shape.
                 dynamic body = new
                 {
-                    targetAccount = (int)targetAccountId,
-                    quoteUuid = (string)quoteId,
-                    customerTransactionId = (Guid)customerTransactionId,
+                    targetAccount = targetAccountId,
+                    quoteUuid = quoteId,
+                    customerTransactionId = customerTransactionId,
                     details = transferDetails
                 };
 
@@ -170,12 +170,12 @@ namespace obrono.lib.helpers.Services.Repositories.ZenvaTia
                     url = $"{_config.WiseUrlBase}/v2/profiles/{_config.WiseProfileId}/third-party-transfers";
                     body = new
                     {
-                        targetAccount = (int)targetAccountId,
-                        quoteUuid = (string)quoteId,
-                        customerTransactionId = (Guid)customerTransactionId,
+                        targetAccount = targetAccountId,
+                        quoteUuid = quoteId,
+                        customerTransactionId = customerTransactionId,
                         details = new
                         {
-                            @reference = (string)(txId),
+                            @reference = txId,
                         },
                         originator = originator
                     };
@@ -235,7 +235,6 @@ namespace obrono.lib.helpers.Services.Repositories.ZenvaTia
                     {
 
                         JObject json = JObject.Parse(result.Ok);
-                        var type = json["type"]?.ToString();
                         var status = json["status"]?.ToString();
                         // Only a COMPLETED status counts as funded. Any other status in a
                         // successful response still yields false.
@@ -483,7 +482,7 @@ namespace obrono.lib.helpers.Services.Repositories.ZenvaTia
             }
         }
 
-        //create exteernal payment method
+        //create external payment method
         public async Task<obrono.lib.helpers.Models.Response.Wise.Account?> CreateExternalSavedAccount(int profileId, string merchantAccountId, string iban, string name, string currency = "EUR")
         {
             // Registers a recipient IBAN account that the customer does not own, with a private

@@ -20,15 +20,15 @@ public class ZenvaTiaService : LogBaseService<ZenvaTiaService>, IZenvaTiaService
     private readonly IPartnerService _partnerQrcodeService;
     private readonly IWiseService _wiseService;
     private readonly Config _config;
-    private readonly IOrderTableService _qrCodeTableService;
+    private readonly IOrderTableService _orderTableService;
     private readonly IPixOutTableService _pixoutTableService;
     private readonly IAccountTableService _accountTableService;
-    public ZenvaTiaService(IOptions<Config> config, IWiseService wiseService, IPartnerService partnerQrcode, IOrderTableService qrCodeTableService,
+    public ZenvaTiaService(IOptions<Config> config, IWiseService wiseService, IPartnerService partnerQrcode, IOrderTableService orderTableService,
         IPixOutTableService pixoutTableService, IAccountTableService accountTableService, ILogService<ZenvaTiaService> logger) : base(logger)
     {
         _config = config.Value;
         _partnerQrcodeService = partnerQrcode;
-        _qrCodeTableService = qrCodeTableService;
+        _orderTableService = orderTableService;
         _pixoutTableService = pixoutTableService;
         _wiseService = wiseService;
         _accountTableService = accountTableService;
@@ -142,12 +142,12 @@ public class ZenvaTiaService : LogBaseService<ZenvaTiaService>, IZenvaTiaService
                     },
                     new()
                     {
-                        nome = $"Taxas",
+                        nome = "Taxas",
                         valor = $"{orderData.EfxTaxAmountBrl + orderData.IofTaxAmountBrl + orderData.LocalTaxAmountBrl}"
                     },
                     new()
                     {
-                        nome = $"Total",
+                        nome = "Total",
                         valor = $"{orderData.SourceAmount}"
                     },
                     new()
@@ -189,12 +189,12 @@ public class ZenvaTiaService : LogBaseService<ZenvaTiaService>, IZenvaTiaService
             orderData.ClientId = account.ClientId;
             orderData.MerchantTaxId = account.TaxId;
 
-            await _qrCodeTableService.CreateAsync(orderData);
+            await _orderTableService.CreateAsync(orderData);
             return (orderData, null, HttpStatusCode.OK);
         }
         catch (PostgresException ex) when (ex.SqlState == "23505")
         {
-            var localData = await _qrCodeTableService.GetByIdAsync(qrcodeResult.txid);
+            var localData = await _orderTableService.GetByIdAsync(qrcodeResult.txid);
 
             localData.EmvBase64Image = _partnerQrcodeService.GenerateQRCodeImage(qrcodeResult.pixCopiaECola, Base64QRCode.ImageType.Png);
             return (localData, null, HttpStatusCode.OK);
